@@ -1,0 +1,4 @@
+namespace ObreVia.Engine;
+
+/// <summary>One entry of the document's table of contents.</summary>
+public sealed record OutlineItem(string Title, int? Page, IReadOnlyList<OutlineItem> Children);

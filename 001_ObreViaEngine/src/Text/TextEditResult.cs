@@ -1,0 +1,10 @@
+using ObreVia.Engine.Fonts;
+using ObreVia.Engine.Structure;
+
+namespace ObreVia.Engine.Text;
+
+/// <summary>
+/// The text a text edit writes, the bounds of the existing ink it covers, and whether the original
+/// font was substituted.
+/// </summary>
+public sealed record TextEditResult(byte[] Data, PdfRect Bounds, bool SubstitutedFont);
