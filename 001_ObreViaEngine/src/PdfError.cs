@@ -1,9 +1,10 @@
 namespace ObreVia.Engine;
 
-/// <summary>
+/// <summary>Why a document operation failed.</summary>
+/// <remarks>
 /// Values follow declaration order from zero; inserting a member shifts the number of every later
-/// one.
-/// </summary>
+/// one. Callers branch on these values, so keep existing names stable.
+/// </remarks>
 public enum PdfError
 {
     PasswordRequired,
@@ -22,4 +23,6 @@ public enum PdfError
     PictureNotRead,
     /// <summary>A change to a text block could not be made; the document is left as it was.</summary>
     OperationFailed,
+    /// <summary>A page could not be drawn to pixels.</summary>
+    RenderFailed,
 }

@@ -285,7 +285,7 @@ public sealed class PdfParser
                     dot = true;
                 }
             }
-            else if (char.IsDigit(c))
+            else if (char.IsAsciiDigit(c))
             {
                 sb.Append(c);
             }
@@ -357,7 +357,7 @@ public sealed class PdfParser
         {
             bytes.Add((byte)(pending << 4));
         }
-        return new PdfString(bytes.ToArray(), IsHex: true);
+        return new PdfString(bytes.ToArray(), hex: true);
     }
 
     /// <summary>
@@ -423,7 +423,7 @@ public sealed class PdfParser
             }
             bytes.Add(b);
         }
-        return new PdfString(bytes.ToArray(), IsHex: false);
+        return new PdfString(bytes.ToArray());
     }
 
     private PdfObject ReadStreamAfter(PdfDictionary dictionary)
@@ -465,7 +465,7 @@ public sealed class PdfParser
         // The declared length is trusted only if "endstream" follows it, possibly after
         // whitespace. Otherwise the scan finds "endstream" and trims one end-of-line before it:
         // "abc\r\nendstream" gives length 3.
-        if (length < 0 || start + length > data.Length || !EndsStream(start + length))
+        if (length < 0 || length > data.Length - start || !EndsStream(start + length))
         {
             var end = IndexOf(data, "endstream"u8, start);
             if (end < 0)

@@ -196,22 +196,23 @@ public sealed class PdfRewrite
     /// <summary>A trailer /ID whose two halves differ, regardless of the source.</summary>
     public static PdfArray NewId(byte[]? first = null) => new(new PdfObject[]
     {
-        new PdfString(first ?? RandomNumberGenerator.GetBytes(16), IsHex: true),
-        new PdfString(RandomNumberGenerator.GetBytes(16), IsHex: true),
+        new PdfString(first ?? RandomNumberGenerator.GetBytes(16), hex: true),
+        new PdfString(RandomNumberGenerator.GetBytes(16), hex: true),
     });
 
     /// <summary>
-    /// Encrypts every string and stream. The /Contents of a signature or a
-    /// document timestamp dictionary is left as it is.
+    /// Encrypts every string and stream with the key of object <paramref name="number"/> and
+    /// <paramref name="generation"/>. The /Contents of a signature or a document timestamp
+    /// dictionary is left as it is.
     /// </summary>
-    private static PdfObject Encrypted(StandardSecurity security, PdfObject value, int number, bool encryptMetadata)
+    internal static PdfObject Encrypted(StandardSecurity security, PdfObject value, int number, bool encryptMetadata, int generation = 0)
     {
         switch (value)
         {
             case PdfString text:
-                return new PdfString(security.EncryptString(text.Bytes, number, 0), text.IsHex);
+                return new PdfString(security.EncryptString(text.Bytes, number, generation), text.IsHex);
             case PdfArray array:
-                return new PdfArray(array.Items.Select(item => Encrypted(security, item, number, encryptMetadata)));
+                return new PdfArray(array.Items.Select(item => Encrypted(security, item, number, encryptMetadata, generation)));
             case PdfDictionary dictionary:
             {
                 var type = (dictionary["Type"] as PdfName)?.Value;
@@ -221,17 +222,17 @@ public sealed class PdfRewrite
                 var copy = new PdfDictionary();
                 foreach (var (key, item) in dictionary.Entries)
                 {
-                    copy[key] = skipContents && key == "Contents" ? item : Encrypted(security, item, number, encryptMetadata);
+                    copy[key] = skipContents && key == "Contents" ? item : Encrypted(security, item, number, encryptMetadata, generation);
                 }
                 return copy;
             }
             case PdfStream stream:
             {
-                var dictionary = (PdfDictionary)Encrypted(security, stream.Dictionary, number, encryptMetadata);
+                var dictionary = (PdfDictionary)Encrypted(security, stream.Dictionary, number, encryptMetadata, generation);
                 // Unencrypted metadata leaves only the stream data in the clear; strings in its
                 // dictionary are still encrypted.
                 var skip = !encryptMetadata && (stream.Dictionary["Type"] as PdfName)?.Value == "Metadata";
-                return new PdfStream(dictionary, skip ? stream.Data : security.EncryptStream(stream.Data, number, 0));
+                return new PdfStream(dictionary, skip ? stream.Data : security.EncryptStream(stream.Data, number, generation));
             }
             default:
                 return value;

@@ -14,7 +14,7 @@ public static class PdfSerializer
     /// </summary>
     public static byte[] Serialize(PdfObject value)
     {
-        var stream = new MemoryStream();
+        using var stream = new MemoryStream();
         Write(stream, value);
         return stream.ToArray();
     }
@@ -67,7 +67,7 @@ public static class PdfSerializer
             case PdfStream stream:
                 // This overwrites /Length in the stream's own dictionary with the byte count
                 // actually written, replacing any stale or indirect length.
-                stream.Dictionary["Length"] = new PdfNumber(stream.Data.Length);
+                stream.Dictionary["Length"] = new PdfNumber(stream.Data.LongLength);
                 Write(output, stream.Dictionary);
                 Ascii(output, "\nstream\n");
                 output.Write(stream.Data);
@@ -125,14 +125,14 @@ public static class PdfSerializer
         }
     }
 
-    public static void WriteString(Stream output, byte[] bytes, bool hex)
+    public static void WriteString(Stream output, byte[] bytes, bool hexadecimal)
     {
-        if (hex)
+        if (hexadecimal)
         {
             output.WriteByte((byte)'<');
             foreach (var b in bytes)
             {
-                Ascii(output, b.ToString("X2"));
+                Ascii(output, b.ToString("X2", CultureInfo.InvariantCulture));
             }
             output.WriteByte((byte)'>');
             return;
@@ -163,6 +163,16 @@ public static class PdfSerializer
             }
         }
         output.WriteByte((byte)')');
+    }
+
+    /// <summary>
+    /// Writes a file header: the version line, then a comment with high bytes so that transfer
+    /// tools treat the file as binary.
+    /// </summary>
+    public static void Header(Stream output, string version)
+    {
+        Ascii(output, "%PDF-" + version + "\n");
+        output.Write([0x25, 0xE2, 0xE3, 0xCF, 0xD3, 0x0A]);
     }
 
     public static void Ascii(Stream output, string text)
