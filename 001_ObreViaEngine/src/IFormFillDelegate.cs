@@ -7,7 +7,7 @@ namespace ObreVia.Engine;
 
 public interface IFormFillDelegate
 {
-    /// <summary>pdfium invalidated part of a page; the rect is in display space, top-left origin.</summary>
+    /// <summary>pdfium invalidated part of a page; the rect is in page space for the given page index.</summary>
     void FormNeedsDisplay(int page, PdfRect rect);
 
     /// <summary>pdfium wants the whole form redrawn.</summary>

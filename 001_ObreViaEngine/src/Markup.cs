@@ -13,7 +13,7 @@ public sealed record Markup
 {
     public enum Kind
     {
-        Highlight, Underline, Strikeout, Ink, Rectangle, Oval, Line, Arrow, Text, Note, Signature,
+        Highlight, Underline, Strikeout, Ink, Rectangle, Oval, Line, Arrow, Text, Note, Signature, Redact,
     }
 
     public Markup(Kind type, Rgba color)

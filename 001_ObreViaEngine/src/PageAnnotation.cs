@@ -23,4 +23,9 @@ public sealed record PageAnnotation(
     public bool IsStamp => Subtype == 13;
 
     public bool IsInk => Subtype == 15;
+
+    /// <summary>
+    /// A redaction mark: a PDF redact annotation (subtype 28), or one of the app's marks.
+    /// </summary>
+    public bool IsRedactionMark => Subtype == 28 || Markup?.Type == Engine.Markup.Kind.Redact;
 }

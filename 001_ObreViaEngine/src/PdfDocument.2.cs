@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Pdfium;
+using ObreVia.Engine.Redaction;
 using ObreVia.Engine.Text;
 using PdfiumThread = ObreVia.Engine.Pdfium.Pdfium;
 
@@ -554,13 +555,15 @@ public sealed partial class PdfDocument : IDisposable
 
     /// <summary>
     /// The document as a byte buffer. <paramref name="incremental"/> appends the changes instead
-    /// of rewriting the file.
+    /// of rewriting the file; with no choice made they are appended unless a form is running, so
+    /// signatures stay valid.
     /// </summary>
-    public unsafe byte[] Data(bool? incremental = null, bool commitFields = true)
+    /// <exception cref="PdfException"><see cref="PdfError.SaveFailed"/> when pdfium could not save.</exception>
+    public unsafe byte[] Data(bool? incremental = null, bool commitFormFields = true)
         => PdfiumThread.Run(() =>
         {
             FormFill? form = Form;
-            if (commitFields && form is not null)
+            if (commitFormFields && form is not null)
             {
                 // The focused field is taken off first, so that what was just typed into it is
                 // committed.
@@ -570,19 +573,18 @@ public sealed partial class PdfDocument : IDisposable
             _writeTarget = target;
             try
             {
-                FPDF_FILEWRITE writer = default;
-                nint ptr = (nint)(&writer);
-                *(int*)ptr = FPDF_FILEWRITE.MajorVersion;
-                *(delegate* unmanaged[Cdecl]<FPDF_FILEWRITE*, void*, uint, int>*)(ptr + nint.Size)
-                    = &WriteBlock;
+                var writer = new FPDF_FILEWRITE
+                {
+                    version = FPDF_FILEWRITE.MajorVersion,
+                    WriteBlock = &WriteBlock,
+                };
 
-                int flags = incremental == true ? Native.FPDF_INCREMENTAL
-                    : incremental == false ? Native.FPDF_NO_INCREMENTAL
-                    : Native.FPDF_SAVE_NO_REBUILD_META;
-                int result = Native.FPDF_SaveWithVersion(Handle, &writer, flags, 0);
-                // A failed save returns null despite the non-null return type, which callers must
-                // allow for.
-                return result == 0 ? null : target.ToArray();
+                int flags = (incremental ?? form is null) ? Native.FPDF_INCREMENTAL : Native.FPDF_NO_INCREMENTAL;
+                if (Native.FPDF_SaveWithVersion(Handle, &writer, flags, 0) == 0)
+                {
+                    throw new PdfException(PdfError.SaveFailed);
+                }
+                return target.ToArray();
             }
             finally
             {
@@ -1017,7 +1019,14 @@ public sealed partial class PdfDocument : IDisposable
                 {
                     // The stored markup is moved by the same mapping so it stays in step with the
                     // rectangle.
-                    Native.FPDFAnnot_SetStringValue(annot, MarkupKey, markup.Mapped(old, rect).Json);
+                    Markup mapped = markup.Mapped(old, rect);
+                    Native.FPDFAnnot_SetStringValue(annot, MarkupKey, mapped.Json);
+                    // The redaction look holds absolute coordinates, so it is redrawn from the
+                    // mapped rectangles.
+                    if (mapped.Type == Markup.Kind.Redact)
+                    {
+                        SetRedactionLook(annot, mapped);
+                    }
                 }
                 return true;
             }
@@ -1053,11 +1062,17 @@ public sealed partial class PdfDocument : IDisposable
                 {
                     return false;
                 }
+                Markup? markup = Markup.FromJson(AnnotString(annot, MarkupKey));
+                // Redaction marks keep their standard look: the colours say what each mark means.
+                if (markup?.Type == Markup.Kind.Redact)
+                {
+                    return false;
+                }
                 // The old appearance is cleared so the new colour is drawn rather than the stored
                 // picture.
                 Native.FPDFAnnot_SetAP(annot, 0, null);
                 SetColor(annot, color);
-                if (Markup.FromJson(AnnotString(annot, MarkupKey)) is { } markup)
+                if (markup is not null)
                 {
                     Native.FPDFAnnot_SetStringValue(annot, MarkupKey, (markup with { Color = color }).Json);
                 }
@@ -1688,7 +1703,7 @@ public sealed partial class PdfDocument : IDisposable
     }
 
     /// <summary>Matches on one page.</summary>
-    public unsafe List<CharRange> Search(string query, int page, bool matchCase = false, bool wholeWord = false)
+    public unsafe List<CharRange> Search(string query, int page = 0, bool matchCase = false, bool wholeWord = false)
     {
         if (string.IsNullOrEmpty(query))
         {
@@ -1842,6 +1857,227 @@ public sealed partial class PdfDocument : IDisposable
             child = Native.FPDFBookmark_GetNextSibling(Handle, current);
         }
         return items;
+    }
+
+    // ---- redaction marks ----------------------------------------------------
+
+    /// <summary>Every mark on the document, ready to apply.</summary>
+    public List<RedactionArea> RedactionMarks()
+    {
+        var areas = new List<RedactionArea>();
+        int count = PageCount;
+        for (int index = 0; index < count; index++)
+        {
+            List<PdfRect> rects = WithPage(index, page =>
+            {
+                var collected = new List<PdfRect>();
+                int annotationCount = Math.Max(Native.FPDFPage_GetAnnotCount(page.Handle), 0);
+                for (int i = 0; i < annotationCount; i++)
+                {
+                    nint annot = Native.FPDFPage_GetAnnot(page.Handle, i);
+                    if (annot == 0)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        // The same test as MarkIndexes, so marks listed here and marks removed
+                        // there agree.
+                        if (IsRedactionMark(annot))
+                        {
+                            collected.AddRange(MarkRects(annot));
+                        }
+                    }
+                    finally
+                    {
+                        Native.FPDFPage_CloseAnnot(annot);
+                    }
+                }
+                return collected;
+            }) ?? [];
+            areas.AddRange(rects.Select(rect => new RedactionArea(index, rect)));
+        }
+        return areas;
+    }
+
+    /// <summary>Whether any page carries one of our redaction mark annotations.</summary>
+    public bool HasRedactionMarks
+    {
+        get
+        {
+            int count = PageCount;
+            for (int index = 0; index < count; index++)
+            {
+                if (MarkIndexes(index).Count > 0)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+
+    /// <summary>Indexes of the mark annotations on one page, in page order.</summary>
+    private List<int> MarkIndexes(int index)
+        => WithPage(index, page =>
+        {
+            var indexes = new List<int>();
+            int count = Math.Max(Native.FPDFPage_GetAnnotCount(page.Handle), 0);
+            for (int i = 0; i < count; i++)
+            {
+                nint annot = Native.FPDFPage_GetAnnot(page.Handle, i);
+                if (annot == 0)
+                {
+                    continue;
+                }
+                try
+                {
+                    if (IsRedactionMark(annot))
+                    {
+                        indexes.Add(i);
+                    }
+                }
+                finally
+                {
+                    Native.FPDFPage_CloseAnnot(annot);
+                }
+            }
+            return indexes;
+        }) ?? [];
+
+    /// <summary>Adds a redaction mark annotation with a drawn look.</summary>
+    public bool AddRedactionMark(Markup markup, int index, string contents)
+    {
+        if (markup.Type != Markup.Kind.Redact || markup.Rects.Count == 0)
+        {
+            return false;
+        }
+        bool added = PdfiumThread.Run(() =>
+        {
+            if (Page(index) is not { } page)
+            {
+                return false;
+            }
+            nint annot = Native.FPDFPage_CreateAnnot(page.Handle, Native.FPDF_ANNOT_SQUARE);
+            if (annot == 0)
+            {
+                return false;
+            }
+            try
+            {
+                Configure(annot, markup, markup.Bounds);
+                SetColor(annot, markup.Color);
+                Native.FPDFAnnot_SetStringValue(annot, "Contents", contents);
+                SetRedactionLook(annot, markup);
+                return true;
+            }
+            finally
+            {
+                Native.FPDFPage_CloseAnnot(annot);
+            }
+        });
+        if (added)
+        {
+            FinishEditing(index);
+        }
+        return added;
+    }
+
+    /// <summary>Deletes every mark annotation without redacting anything.</summary>
+    public void RemoveRedactionMarks()
+    {
+        int count = PageCount;
+        for (int index = 0; index < count; index++)
+        {
+            List<int> marks = MarkIndexes(index);
+            if (marks.Count == 0)
+            {
+                continue;
+            }
+            WithPage(index, page =>
+            {
+                // Removing from the highest index down keeps the remaining collected positions
+                // valid.
+                for (int i = marks.Count - 1; i >= 0; i--)
+                {
+                    Native.FPDFPage_RemoveAnnot(page.Handle, marks[i]);
+                }
+            });
+            FinishEditing(index);
+        }
+    }
+
+    /// <summary>The document bytes without our mark annotations.</summary>
+    public static byte[] WithoutRedactionMarks(byte[] data, string? password = null)
+    {
+        using var document = new PdfDocument(data, password);
+        // With no marks, the same array comes back, not a copy.
+        if (!document.HasRedactionMarks)
+        {
+            return data;
+        }
+        document.RemoveRedactionMarks();
+        return document.Data();
+    }
+
+    /// <summary>Whether an annotation is one of our redaction marks.</summary>
+    internal static bool IsRedactionMark(nint annot)
+        => Native.FPDFAnnot_GetSubtype(annot) == Native.FPDF_ANNOT_REDACT
+            || Markup.FromJson(AnnotString(annot, MarkupKey))?.Type == Markup.Kind.Redact;
+
+    /// <summary>The rectangles a redaction mark covers.</summary>
+    internal static unsafe List<PdfRect> MarkRects(nint annot)
+    {
+        Markup? markup = Markup.FromJson(AnnotString(annot, MarkupKey));
+        // Rectangles stored in our markup win over the annotation's own geometry.
+        if (markup is { Type: Markup.Kind.Redact, Rects.Count: > 0 })
+        {
+            return markup.Rects.Where(r => r.Width > 0 && r.Height > 0).ToList();
+        }
+        var rects = new List<PdfRect>();
+        // Otherwise, each quad becomes its bounding box, whatever the corner order.
+        int points = (int)Native.FPDFAnnot_CountAttachmentPoints(annot);
+        for (int i = 0; i < points; i++)
+        {
+            FS_QUADPOINTSF quad;
+            if (Native.FPDFAnnot_GetAttachmentPoints(annot, (nuint)i, &quad) == 0)
+            {
+                continue;
+            }
+            float[] xs = [quad.X1, quad.X2, quad.X3, quad.X4];
+            float[] ys = [quad.Y1, quad.Y2, quad.Y3, quad.Y4];
+            rects.Add(PdfRect.FromEdges(xs.Min(), ys.Min(), xs.Max(), ys.Max()));
+        }
+        FS_RECTF box;
+        // The annotation rect is used only when there are no quads. Its edges are sorted, so a
+        // flipped rect still gives a positive size.
+        if (rects.Count == 0 && Native.FPDFAnnot_GetRect(annot, &box) != 0)
+        {
+            rects.Add(PdfRect.FromEdges(Math.Min(box.Left, box.Right), Math.Min(box.Bottom, box.Top),
+                Math.Max(box.Left, box.Right), Math.Max(box.Bottom, box.Top)));
+        }
+        return rects.Where(r => r.Width > 0 && r.Height > 0).ToList();
+    }
+
+    /// <summary>Draws the look of a redaction mark into its appearance stream.</summary>
+    internal static void SetRedactionLook(nint annot, Markup markup)
+    {
+        // Colour bytes become the 0–1 values of a content stream: 255 gives 1.000 and 128 gives
+        // 0.502. Invariant culture keeps '.' as the decimal separator.
+        string C(double v) => (v / 255).ToString("0.000", CultureInfo.InvariantCulture);
+        string F(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+        (uint red, uint green, uint blue, _) = markup.Color.Bytes;
+        var stream = new StringBuilder($"q {C(red)} {C(green)} {C(blue)} RG 1.2 w [3 2] 0 d\n");
+        foreach (PdfRect rect in markup.Rects)
+        {
+            // The inset is half the 1.2 line width, so the dashed stroke stays inside each
+            // rectangle.
+            PdfRect inner = rect.Inset(0.6, 0.6);
+            // Width and height are at least 0.1, so a collapsed rectangle still draws.
+            stream.Append($"{F(inner.MinX)} {F(inner.MinY)} {F(Math.Max(inner.Width, 0.1))} {F(Math.Max(inner.Height, 0.1))} re S\n");
+        }
+        stream.Append("Q\n");
+        Native.FPDFAnnot_SetAP(annot, 0, stream.ToString());
     }
 
     // ---- text that already exists -----------------------------------------
@@ -2180,6 +2416,31 @@ public sealed partial class PdfDocument : IDisposable
         => WithPage(index, page => TextWithin(page, rect)) ?? "";
 
     /// <summary>
+    /// What pdfium reads inside <paramref name="rect"/>, in page space, on a loaded page.
+    /// </summary>
+    private static unsafe string TextWithin(LoadedPage page, PdfRect rect)
+    {
+        nint text = page.Text;
+        if (text == 0)
+        {
+            return "";
+        }
+        // Called once with no buffer to learn the length, which leaves out the terminating zero.
+        int length = Native.FPDFText_GetBoundedText(text, rect.MinX, rect.MaxY, rect.MaxX, rect.MinY, null, 0);
+        if (length <= 0)
+        {
+            return "";
+        }
+        var buffer = new char[length + 1];
+        fixed (char* data = buffer)
+        {
+            length = Native.FPDFText_GetBoundedText(text, rect.MinX, rect.MaxY, rect.MaxX, rect.MinY,
+                (ushort*)data, buffer.Length);
+        }
+        return new string(buffer, 0, Math.Clamp(length, 0, buffer.Length)).TrimEnd('\0');
+    }
+
+    /// <summary>
     /// The characters whose origins lie on the given baselines, line by line, for reading back
     /// what an edit wrote.
     /// </summary>
@@ -2417,7 +2678,7 @@ public sealed partial class PdfDocument : IDisposable
             double width = block.Lines.Count <= 1
                 ? Math.Max(reach - origin.X, block.Bounds.Width)
                 : Math.Max(block.Bounds.Width, size * 4);
-            bool fromLeft = block.Alignment is TextBlock.TextAlignment.Start
+            bool fromLeft = block.Alignment is TextBlock.TextAlignment.Left
                 or TextBlock.TextAlignment.Justified;
             // Text set from the left wraps at a common right edge, so a first line that starts
             // further in gets less room than the lines after it.

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using ObreVia.Engine.Pdfium;
 
 namespace ObreVia.Engine;
 
@@ -16,6 +17,17 @@ internal static class PdfiumData
         public unsafe byte* Base;
         public int Count;
     }
+
+    /// <summary>
+    /// A file access that reads from <paramref name="source"/>, which must stay pinned for as long
+    /// as PDFium reads it.
+    /// </summary>
+    public static unsafe FPDF_FILEACCESS Access(Source* source) => new()
+    {
+        m_FileLen = (nuint)source->Count,
+        m_GetBlock = &GetBlock,
+        m_Param = source,
+    };
 
     // The callbacks PDFium reads ranges through return nonzero on success: a range PDFium asks for
     // outside the buffer must fail the read, not come back zero-filled.

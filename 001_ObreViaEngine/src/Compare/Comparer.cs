@@ -732,7 +732,7 @@ public static class Comparer
                     continue;
                 var other = _rows[bestRow].Right!.Value;
                 // The moved pair takes the left page's row. The right page's own row disappears.
-                _rows[row] = new PageRow(page, other, Changed: true);
+                _rows[row] = new PageRow(page, other, Moved: true);
                 _rows.RemoveAt(bestRow);
                 if (bestRow < row)
                     row--;   // the gap closed behind us; stay on this row
@@ -851,7 +851,7 @@ public static class Comparer
         private float[] Signature(CompareSide side, int page)
             => _signatures.TryGetValue((side, page), out var s)
                 ? s
-                : _signatures[(side, page)] = VisualDiff.VisualDiff.Signature(side == CompareSide.Left ? left : right, page);
+                : _signatures[(side, page)] = VisualDiff.Signature(side == CompareSide.Left ? left : right, page);
 
         /// <summary>Display row of every page on one side, 0 when the page is in no row.</summary>
         private int[] RowIndex(CompareSide side, int count)
@@ -918,7 +918,7 @@ public static class Comparer
                 var rightPage = _rows[row].Right;
                 if (leftPage is { } oldPage && rightPage is { } newPage)
                 {
-                    foreach (var (oldArea, newArea) in VisualDiff.VisualDiff.Compare(left, oldPage, right, newPage, cancel))
+                    foreach (var (oldArea, newArea) in VisualDiff.Compare(left, oldPage, right, newPage, cancel))
                         _changes.Add(new Change
                         {
                             Kind = ChangeKind.Changed,

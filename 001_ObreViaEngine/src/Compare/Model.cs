@@ -1,5 +1,3 @@
-using ObreVia.Engine.Geometry;
-
 namespace ObreVia.Engine.Compare;
 
 /// <summary>

@@ -294,8 +294,9 @@ public sealed class FontFace
     /// <summary>
     /// Subsets to the glyphs the document uses and returns the new font. Glyph ids are
     /// kept (missing glyphs become empty), so the existing cmap and PDF widths stay valid.
+    /// Null when no subset can be made; the whole font is then used.
     /// </summary>
-    public byte[] Subset(string text)
+    public byte[]? Subset(string text)
     {
         var glyphs = new SortedSet<ushort> { 0 };
         foreach (var rune in text.EnumerateRunes())

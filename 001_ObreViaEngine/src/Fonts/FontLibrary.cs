@@ -13,7 +13,7 @@ public sealed class FontLibrary
 {
     public enum Family { Sans, Serif, Mono }
 
-    public readonly record struct Style(Family Family, bool Bold, bool Italic);
+    public readonly record struct Style(Family Family, bool Bold = false, bool Italic = false);
 
     private readonly Dictionary<Style, byte[]> _files;
 

@@ -15,6 +15,13 @@ internal static class FontSubsetter
     private const ushort TTFCFP_UNICODE_CHAR_SET = 1;
     private const ushort TTFCFP_LANG_KEEP_ALL = 0;
 
+    /// <summary>
+    /// The font cut down to <paramref name="glyphIds"/>, keeping every glyph id in place. The
+    /// font-package library the flags above are for exists only on Windows, so on Linux no subset
+    /// is made: null, which callers take as "keep the whole font".
+    /// </summary>
+    public static byte[]? Subset(byte[] font, ushort[] glyphIds) => null;
+
     [UnmanagedCallersOnly]
     private static unsafe void* Allocate(nuint size)
         => NativeMemory.Alloc(size == 0 ? 1u : size);

@@ -488,7 +488,7 @@ internal sealed class ContentRedactor
                         // A zero size with a nonzero advance (from Tc or Tw) cannot be written as
                         // a TJ shift, because the shift is divided by the size.
                         if (Math.Abs(unit) < 1e-9)
-                            throw new RedactionException(RedactionException.Reason.TextRemains,
+                            throw new RedactionException(RedactionException.Reason.Unsafe,
                                 "A character of size 0 under a mark moves the text.");
                         // The removed character becomes a TJ shift of the same advance, so the
                         // kept text stays where it was. For example, an advance of 6 at size 10
@@ -648,7 +648,7 @@ internal sealed class ContentRedactor
                       RedactGeometry.Apply(matrix, 100000, state.Rise + 1.4 * size),
                       RedactGeometry.Apply(matrix, -100000, state.Rise + 1.4 * size) };
         if (RedactGeometry.Overlaps(box, _marks))
-            throw new RedactionException(RedactionException.Reason.TextRemains,
+            throw new RedactionException(RedactionException.Reason.Unsafe,
                 "Text in a font whose characters cannot be placed runs where a mark is.");
         if (state.Known) state.LastKnown = state.Tm;
         state.Known = false;
@@ -857,7 +857,7 @@ internal sealed class ContentRedactor
         byte[] content;
         // An unreadable form under a mark cannot be shown to be free of the marked material.
         try { content = _context.File.Decoded(form); }
-        catch (Exception) { throw new RedactionException(RedactionException.Reason.TextRemains, "A form under a mark could not be read."); }
+        catch (Exception) { throw new RedactionException(RedactionException.Reason.Unsafe, "A form under a mark could not be read."); }
 
         // The chain is copied so sibling draws of the same form are not treated as a cycle.
         var forms = new HashSet<int>(_forms);

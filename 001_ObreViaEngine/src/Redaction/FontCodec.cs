@@ -49,7 +49,7 @@ public sealed class FontCodec
     public static readonly FontCodec Simple = new() { _scheme = Scheme.OneByte };
     public static readonly FontCodec Unsupported = new() { Supported = false };
 
-    public static FontCodec For(PdfDictionary font, Func<PdfObject, PdfObject?> resolve)
+    public static FontCodec For(PdfDictionary font, Func<PdfObject?, PdfObject?> resolve)
     {
         // A missing or non-name subtype becomes an empty string and falls through to Unsupported.
         var subtype = resolve(font["Subtype"]) is PdfName n ? n.Value : "";
@@ -96,7 +96,7 @@ public sealed class FontCodec
         return new FontCodec { _scheme = scheme, _leads = leads, Vertical = vertical, IsComposite = true };
     }
 
-    private static FontCodec Embedded(PdfStream stream, Func<PdfObject, PdfObject?> resolve)
+    private static FontCodec Embedded(PdfStream stream, Func<PdfObject?, PdfObject?> resolve)
     {
         byte[] data;
         try { data = StreamFilters.Decode(stream, resolve); }

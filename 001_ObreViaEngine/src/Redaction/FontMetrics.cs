@@ -100,7 +100,7 @@ internal static class FontProbe
                     var second = Native.FPDFPage_GetObject(page.Handle, 2 * i + 1);
 
                     FS_MATRIX result1, result2;
-                    if (Native.FPDFPageObj_GetType(first) != (int)ObjectType.Text
+                    if (Native.FPDFPageObj_GetType(first) != Native.FPDF_PAGEOBJ_TEXT
                         || Native.FPDFPageObj_GetMatrix(first, &result1) == 0
                         || Native.FPDFPageObj_GetMatrix(second, &result2) == 0)
                     {

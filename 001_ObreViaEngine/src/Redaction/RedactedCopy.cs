@@ -71,9 +71,9 @@ internal static class RedactedCopy {
         /// Edits are read before the source, so later steps see pages, the catalog and forms as
         /// already cleaned.
         /// </summary>
-        PdfObject Get(PdfReference reference) => _changes.TryGetValue(reference.Number, out PdfObject? changed) ? changed : source.Get(reference);
+        PdfObject? Get(PdfReference reference) => _changes.TryGetValue(reference.Number, out PdfObject? changed) ? changed : source.Get(reference);
 
-        PdfObject? Resolve(PdfObject value) {
+        PdfObject? Resolve(PdfObject? value) {
             // Reference chains are followed up to 32 steps. A chain still unresolved after that
             // counts as missing.
             for (var depth = 0; value is PdfReference reference && depth < 32; depth++) value = Get(reference);
@@ -299,14 +299,14 @@ internal static class RedactedCopy {
                 foreach (string key in new[] { "AF", "Threads", "Collection", "AA" }) catalog[key] = null;
                 // OpenAction is dropped only when it runs JavaScript or launches something.
                 if (Resolve(catalog["OpenAction"]) is PdfDictionary action && IsRiskyAction(action)) catalog["OpenAction"] = null;
-                PdfObject names = catalog["Names"];
+                PdfObject? names = catalog["Names"];
                 if (names is PdfReference reference) {
                     // A referenced Names dictionary is replaced through _changes, so every
                     // reference to it sees the cleaned copy.
                     if (Get(reference) is PdfDictionary value) _changes[reference.Number] = WithoutRiskyNames(value);
                 } else if (names is PdfDictionary direct) catalog["Names"] = WithoutRiskyNames(direct);
             }
-            PdfObject form = catalog["AcroForm"];
+            PdfObject? form = catalog["AcroForm"];
             if (form is PdfReference formReference) {
                 if (Get(formReference) is PdfDictionary value) _changes[formReference.Number] = CleanForm(value);
             } else if (form is PdfDictionary formDictionary) catalog["AcroForm"] = CleanForm(formDictionary);

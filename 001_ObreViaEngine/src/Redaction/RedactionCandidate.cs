@@ -20,10 +20,24 @@ public static class RedactionSearch
 	public static List<string> Terms(string query) => [.. query.Split([',', ';', '\n', '\r', '\u2028', '\u2029'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
 
 	/// <summary>
-	/// Every hit on the page, the word search first (what was typed is what is wanted) then every checked pattern between words, each
-	/// to the rectangles it is drawn with. Overlaps resolve in favour of the word search.
+	/// The search the app runs: the query's words with its options (<see cref="RedactionFind.Case"/>, whole
+	/// <see cref="RedactionFind.Words"/>, any <see cref="RedactionFind.Digits"/>) and the categories it asks for, as matches of those
+	/// categories.
 	/// </summary>
-	public static List<RedactionCandidate> Find(PdfDocument document, int page, string words, IReadOnlySet<SensitiveKind> kinds)
+	public static List<RedactionMatch> Find(PdfDocument document, int page, RedactionQuery query) =>
+	[
+		.. Find(document, page, string.Join('\n', query.Words), query.Kinds.Select(RedactionFinds.Pattern).OfType<SensitiveKind>().ToHashSet(),
+				query.Kinds.Contains(RedactionFind.Case), query.Kinds.Contains(RedactionFind.Words), query.Kinds.Contains(RedactionFind.Digits))
+			.Select(hit => new RedactionMatch(hit.Page, hit.Range, hit.Text, RedactionFinds.Of(hit.Kind) ?? RedactionFind.Words, hit.Rects)),
+	];
+
+	/// <summary>
+	/// Every hit on the page, the word search first (what was typed is what is wanted) then every checked pattern between words, each
+	/// to the rectangles it is drawn with. Overlaps resolve in favour of the word search. The options are those of
+	/// <see cref="SensitiveText.FindWords"/>.
+	/// </summary>
+	public static List<RedactionCandidate> Find(PdfDocument document, int page, string words, IReadOnlySet<SensitiveKind> kinds,
+		bool matchCase = false, bool wholeWords = false, bool anyDigit = false)
 	{
 		List<RedactionCandidate> candidates = [];
 		int count = document.CharacterCount(page);
@@ -41,7 +55,7 @@ public static class RedactionSearch
 		List<SensitiveMatch> hits = [];
 		foreach (string word in Terms(words))
 		{
-			foreach (SensitiveMatch match in SensitiveText.FindWords(word, text))
+			foreach (SensitiveMatch match in SensitiveText.FindWords(word, text, matchCase, wholeWords, anyDigit))
 			{
 				// Ranges are half-open, so 2..5 and 5..8 touch without overlapping. On overlap,
 				// the earlier term keeps the hit.

@@ -39,12 +39,12 @@ internal sealed class RedactionContext
     /// </summary>
     public ImageRedactor Images => _images ??= new ImageRedactor(this);
 
-    public PdfObject Resolve(PdfObject value) => Store.Resolve(value);
+    public PdfObject? Resolve(PdfObject? value) => Store.Resolve(value);
 
     /// <summary>
     /// Returns the metrics of a font, cached by object number for references and by identity for direct dictionaries.
     /// </summary>
-    public FontMetrics? Font(PdfObject value)
+    public FontMetrics? Font(PdfObject? value)
     {
         if (value is PdfReference reference)
         {

@@ -1,5 +1,3 @@
-using ObreVia.Engine.Compare;
-
 namespace ObreVia.Engine.Redaction;
 
 /// <summary>A redactable category — one that can be switched on as a whole.</summary>
@@ -13,9 +11,20 @@ public static class RedactionFinds
     {
         SensitiveKind.Email => RedactionFind.Email,
         SensitiveKind.Phone => RedactionFind.Phone,
-        SensitiveKind.WebAddress => RedactionFind.WebAddress,
+        SensitiveKind.Url => RedactionFind.WebAddress,
         SensitiveKind.Iban => RedactionFind.Iban,
-        SensitiveKind.CardNumber => RedactionFind.CardNumber,
+        SensitiveKind.Card => RedactionFind.CardNumber,
+        _ => null,
+    };
+
+    /// <summary>The pattern a category looks for; null for the words and the options.</summary>
+    public static SensitiveKind? Pattern(RedactionFind find) => find switch
+    {
+        RedactionFind.Email => SensitiveKind.Email,
+        RedactionFind.Phone => SensitiveKind.Phone,
+        RedactionFind.WebAddress => SensitiveKind.Url,
+        RedactionFind.Iban => SensitiveKind.Iban,
+        RedactionFind.CardNumber => SensitiveKind.Card,
         _ => null,
     };
 }

@@ -1,7 +1,11 @@
 namespace ObreVia.Engine.Redaction;
 
 /// <summary>A verified, rehearsed output: the file to replace the open one, and what was done.</summary>
-public sealed record RedactionResult(byte[] Data, RedactionReport Report);
+public sealed record RedactionResult(byte[] Data, RedactionReport Report)
+{
+	/// <summary>How many areas the session removed; the same as the report's.</summary>
+	public int Areas => Report.Areas;
+}
 
 /// <summary>
 /// A session that must not produce a file says so, and says why. The reasons are of two different kinds: one the user gets back and has
@@ -26,5 +30,11 @@ public sealed class RedactionException(RedactionException.Reason kind, string me
 
 		/// <summary>Encrypted, damaged, half-written or otherwise not something this can redact safely.</summary>
 		Failed,
+
+		/// <summary>
+		/// Content under a mark that cannot be cut without guessing where it lies. The redactor flattens that page and runs
+		/// again, so this reason does not reach the caller.
+		/// </summary>
+		Unsafe,
 	}
 }

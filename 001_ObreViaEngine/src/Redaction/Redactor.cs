@@ -1,4 +1,3 @@
-using ObreVia.Engine.Core;
 using ObreVia.Engine.Objects;
 using ObreVia.Engine.Pdfium;
 using ObreVia.Engine.Text;
@@ -467,6 +466,25 @@ public static partial class Redactor
         trailer["ID"] = hidden || old == null ? PdfRewrite.NewId(file.Security != null ? old : null)
             : new PdfArray(new PdfObject[] { new PdfString(old, true), context.Resolve(id![1]) is PdfString current ? new PdfString(current.Bytes, true) : new PdfString(old, true) });
         return trailer;
+    }
+
+    /// <summary>
+    /// A fresh file of what the new trailer reaches: nothing the session removed, no earlier
+    /// revision and no leftover object comes along. With hidden information removed every
+    /// dictionary is cleaned on the way. An encrypted input stays encrypted under its own
+    /// Encrypt dictionary, which is written out as read.
+    /// </summary>
+    private static byte[] Write(RedactionContext context, PdfDictionary trailer, byte[] data, bool hidden)
+    {
+        var file = context.File;
+        var encrypt = file.Security != null ? Direct(context, file.Trailer["Encrypt"], 0) as PdfDictionary : null;
+        // Metadata stays in the clear only where the input said so.
+        bool encryptMetadata = context.Resolve(encrypt?["EncryptMetadata"]) is not PdfBoolean { Value: false };
+        return new PdfRewrite(number => context.Store.Get(new PdfReference(number, 0)))
+        {
+            Excluded = context.Removed.Contains,
+            Filter = hidden ? dictionary => WithoutHiddenInformation(context, dictionary) : null,
+        }.Write(trailer, PdfRewrite.HeaderVersion(data), file.Security, encrypt, encryptMetadata);
     }
 
     private static PdfObject? Direct(RedactionContext context, PdfObject? value, int depth)

@@ -37,7 +37,7 @@ public static class SensitiveText
 
         foreach (var kind in Priority)
         {
-            // Null means every kind. Word is never in Priority, so Find never reports keywords.
+            // Null means every kind. Words is never in Priority, so Find never reports keywords.
             if (kinds is not null && !kinds.Contains(kind))
             {
                 continue;
@@ -60,11 +60,14 @@ public static class SensitiveText
     }
 
     /// <summary>
-    /// Locates the literal keywords the user asked to hide. The search ignores case and
-    /// accents. The match is reported back as typed so the size and the overlap checks
-    /// work on the real characters.
+    /// Locates the literal keywords the user asked to hide. The search ignores accents, and
+    /// case unless <paramref name="matchCase"/>; <paramref name="wholeWords"/> keeps only
+    /// matches that neither start nor end inside a word, and with <paramref name="anyDigit"/>
+    /// each digit of the term matches any digit. The match is reported back as typed so the
+    /// size and the overlap checks work on the real characters.
     /// </summary>
-    public static IReadOnlyList<SensitiveMatch> FindWords(string words, string text)
+    public static IReadOnlyList<SensitiveMatch> FindWords(string words, string text,
+        bool matchCase = false, bool wholeWords = false, bool anyDigit = false)
     {
         // Splitting on null separators breaks on any white space. The term's spacing is folded the
         // same way as the haystack's. A blank or empty input returns no matches.
@@ -74,7 +77,10 @@ public static class SensitiveText
             return Array.Empty<SensitiveMatch>();
         }
 
-        const CompareOptions options = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
+        // Every digit on both sides becomes 0, one character for one, so positions do not move.
+        char Digit(char c) => anyDigit && char.IsDigit(c) ? '0' : c;
+        term = string.Concat(term.Select(Digit));
+        var options = matchCase ? CompareOptions.IgnoreNonSpace : CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
 
         // A match may cross a line break, so fold every run of white space to one space
         // and map each folded character back to its real position. Use the invariant
@@ -97,7 +103,7 @@ public static class SensitiveText
             }
             else
             {
-                folded.Append(text[at]);
+                folded.Append(Digit(text[at]));
                 positions.Add(at);
                 blank = false;
             }
@@ -128,7 +134,17 @@ public static class SensitiveText
             // run is reported.
             var end = positions[from + index + length - 1] + 1;
 
-            matches.Add(new SensitiveMatch(SensitiveKind.Word, begin, end, text[begin..end]));
+            // A letter or digit on both sides of either end means the match is part of a longer
+            // word: "cat" in "concatenate". The search goes on one character further.
+            bool Joined(int before) => before >= 0 && before + 1 < text.Length
+                && char.IsLetterOrDigit(text[before]) && char.IsLetterOrDigit(text[before + 1]);
+            if (wholeWords && (Joined(begin - 1) || Joined(end - 1)))
+            {
+                from += index + 1;
+                continue;
+            }
+
+            matches.Add(new SensitiveMatch(SensitiveKind.Words, begin, end, text[begin..end]));
             from += index + length;
         }
 

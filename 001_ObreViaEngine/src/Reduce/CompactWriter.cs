@@ -76,18 +76,18 @@ internal sealed class CompactWriter(PdfFile file, SortedDictionary<int, PdfObjec
             content.Write(offsets);
             group.WriteTo(content);
 
-            var packed = FlateCodec.Compress(content.ToArray());
+            var packed = ReductionJob.Deflate(content.ToArray());
             var dictionary = new PdfDictionary();
             dictionary["Type"] = new PdfName("ObjStm");
-            dictionary["N"] = new PdfInteger(numbers.Count);
+            dictionary["N"] = new PdfNumber(numbers.Count);
             // /First is the byte length of the offset header, which is where the first object
             // starts.
-            dictionary["First"] = new PdfInteger(offsets.Length);
+            dictionary["First"] = new PdfNumber(offsets.Length);
             dictionary["Filter"] = new PdfName("FlateDecode");
 
             // Object streams are only built for unencrypted files, so this one is written without
             // encryption.
-            WriteObject(next, 0, new PdfStream(dictionary, packed.Data), ref state);
+            WriteObject(next, 0, new PdfStream(dictionary, packed), ref state);
             next++;
         }
 
@@ -205,19 +205,18 @@ internal sealed class CompactWriter(PdfFile file, SortedDictionary<int, PdfObjec
         var cross = new PdfDictionary();
         cross["Type"] = new PdfName("XRef");
         // /Size and /Index cover numbers 0 through size inclusive.
-        cross["Size"] = new PdfInteger(size + 1);
-        PdfObject old(PdfName name)
-            => file.Trailer.TryGetValue(name, out var value) ? value ?? PdfNull.Value : PdfNull.Value;
-        // Offsets below 2^24 (16 MiB) fit in three bytes; larger files get a four-byte offset and
-        // a two-byte third field.
-        var widths = entries.Values.Max(entry => entry.Offset) < 1 << 24 ? (1, 3, 1) : (1, 4, 2);
-        cross["W"] = new PdfArray([new PdfInteger(widths.Item1), new PdfInteger(widths.Item2), new PdfInteger(widths.Item3)]);
-        cross["Index"] = new PdfArray([new PdfInteger(0), new PdfInteger(size + 1)]);
+        cross["Size"] = new PdfNumber(size + 1);
+        PdfObject old(PdfName name) => file.Trailer[name.Value] ?? PdfNull.Value;
+        // Offsets below 2^24 (16 MiB) fit in three bytes; larger files get a four-byte offset. The
+        // third field takes two bytes, so every generation up to the free head's 65535 fits.
+        var widths = entries.Values.Max(entry => entry.Offset) < 1 << 24 ? (1, 3, 2) : (1, 4, 2);
+        cross["W"] = new PdfArray([new PdfNumber(widths.Item1), new PdfNumber(widths.Item2), new PdfNumber(widths.Item3)]);
+        cross["Index"] = new PdfArray([new PdfNumber(0), new PdfNumber(size + 1)]);
         // /Root is copied from the original trailer, or null when it is missing.
         cross["Root"] = old(PdfName.Root);
-        if(file.Trailer.TryGetValue(PdfName.Info, out var info) && info is not null)
+        if(file.Trailer[PdfName.Info.Value] is { } info)
             cross["Info"] = info;
-        if(file.Trailer.TryGetValue(PdfName.ID, out var id) && id is not null)
+        if(file.Trailer[PdfName.ID.Value] is { } id)
             cross["ID"] = id;
         if(encryptNumber.HasValue)
             cross["Encrypt"] = new PdfReference(encryptNumber.Value, 0);
@@ -249,11 +248,11 @@ internal sealed class CompactWriter(PdfFile file, SortedDictionary<int, PdfObjec
             }
         }
 
-        var packed = FlateCodec.Compress(data.ToArray());
+        var packed = ReductionJob.Deflate(data.ToArray());
         cross["Filter"] = new PdfName("FlateDecode");
 
         PdfSerializer.Ascii(output, $"{size} 0 obj\n");
-        PdfSerializer.Write(output, new PdfStream(cross, packed.Data));
+        PdfSerializer.Write(output, new PdfStream(cross, packed));
         // startxref points at the cross-reference stream object itself.
         PdfSerializer.Ascii(output, $"\nendobj\nstartxref\n{position}\n%%EOF");
         return output.ToArray();

@@ -64,6 +64,13 @@ internal sealed class ReductionJob
     public byte[] Run()
     {
         CollectReachable();
+        // The encryption dictionary is no part of what the catalog reaches, yet the copy is written
+        // encrypted with it, so it goes along as it stands.
+        if (EncryptNumber is { } encrypt && _file.Get(encrypt) is { } encryption)
+        {
+            _objects[encrypt] = encryption;
+        }
+
         ObjectsRemoved = Math.Max(_file.Entries.Count(entry => entry.Value.Kind != PdfFile.EntryKind.Free) - _objects.Count, 0);
         _cancel.ThrowIfCancellationRequested();
 

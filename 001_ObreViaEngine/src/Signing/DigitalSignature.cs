@@ -27,8 +27,11 @@ public sealed record SignatureRequest
     /// <summary>Placeholder rectangle in PDF points; defaults to <see cref="PdfRect.Empty"/>.</summary>
     public PdfRect Rect { get; init; } = PdfRect.Empty;
 
-    /// <summary>Certificate with private key used to sign.</summary>
+    /// <summary>Certificate used to sign; it carries the private key unless <see cref="PrivateKey"/> is given.</summary>
     public required X509Certificate2 Certificate { get; init; }
+
+    /// <summary>The signing key when the certificate does not carry it, such as a key kept on a token.</summary>
+    public AsymmetricAlgorithm? PrivateKey { get; init; }
 
     /// <summary>Extra certificates embedded alongside the signer.</summary>
     public IReadOnlyList<X509Certificate2> Chain { get; init; } = [];

@@ -152,13 +152,16 @@ public static class PdfSigner {
         // the range ends just after '>'. Example: hex at 5000 and cmsSize 30000 give afterHex
         // 65002.
         int afterHex = hex + cmsSize * 2 + 2;
-        long[] byteRange = [0, hex, afterHex, stack.Length - afterHex];
+        // The ranges count from the %PDF- header, as the offsets of the update do; bytes before the
+        // header are not covered.
+        int header = document.HeaderOffset;
+        long[] byteRange = [0, hex - header, afterHex - header, stack.Length - afterHex];
         // PadRight keeps the rewritten range exactly as long as the placeholder, so no offset
         // saved in the update (the cross-reference positions, the hex position) moves after Save.
         string rewritten = $"[{byteRange[0]} {byteRange[1]} {byteRange[2]} {byteRange[3]}]"
             .PadRight(ByteRangePlaceholder.Length);
         Encoding.ASCII.GetBytes(rewritten).CopyTo(stack, placeholder);
-        ReadOnlySpan<byte> covered = stack.AsSpan(0, hex);
+        ReadOnlySpan<byte> covered = stack.AsSpan(header, hex - header);
         ReadOnlySpan<byte> covered2 = stack.AsSpan(afterHex);
         byte[] coveredBytes = new byte[covered.Length + covered2.Length];
         covered.CopyTo(coveredBytes);
@@ -193,7 +196,7 @@ public static class PdfSigner {
     private static (byte[] signed, byte[] withoutTimestamp, string? problem) Cms(byte[] signed,
         SignatureRequest request, Func<byte[], byte[]>? timestamp, bool timestampOptional) {
         SignedCms message = new(new ContentInfo(signed), detached: true);
-        CmsSigner signer = new(SubjectIdentifierType.IssuerAndSerialNumber, request.Certificate) {
+        CmsSigner signer = new(SubjectIdentifierType.IssuerAndSerialNumber, request.Certificate, request.PrivateKey) {
             DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1"), // sha256
             IncludeOption = X509IncludeOption.EndCertOnly
         };

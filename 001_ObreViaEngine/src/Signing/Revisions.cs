@@ -23,23 +23,25 @@ public static class Revisions
     /// <summary>
     /// The state of the document against an earlier one of its signed forms:
     /// <paramref name="signedLength"/>, the byte length of the document as its
-    /// signature was computed (<c>SignatureInfo.SignedLength</c>). A level of change
-    /// above <paramref name="certification"/> rates <c>NotPermitted</c>.
+    /// signature was computed (where its second byte range ends). A level of change
+    /// above <paramref name="certification"/> rates <c>Invalidated</c>.
     /// </summary>
     public static SignatureInfo.ChangeState Changes(byte[] pdf, long signedLength, string password, SignatureInfo.CertificationLevel? certification = null)
     {
         int level = Level(pdf, signedLength, password);
 
         // Levels 0 and -1 never exceed a certification, so an unreadable revision reports Unknown,
-        // not NotPermitted. The cast assumes the certification values line up with the levels 1 to
+        // not Invalidated. The cast assumes the certification values line up with the levels 1 to
         // 4.
         if (certification.HasValue && level > (int)certification.Value)
-            return SignatureInfo.ChangeState.NotPermitted;
+            return SignatureInfo.ChangeState.Invalidated;
 
         return level switch
         {
             0 => SignatureInfo.ChangeState.None,
-            Validation or Filling or Annotating => SignatureInfo.ChangeState.Allowed,
+            Validation => SignatureInfo.ChangeState.ValidationAdded,
+            Filling => SignatureInfo.ChangeState.FormFilled,
+            Annotating => SignatureInfo.ChangeState.AnnotationsAdded,
             Other => SignatureInfo.ChangeState.Other,
             _ => SignatureInfo.ChangeState.Unknown
         };

@@ -174,7 +174,7 @@ public static class SignatureCheck
         }
 
         var changes = coversWholeFile
-            ? SignatureInfo.ChangeState.NoChanges
+            ? SignatureInfo.ChangeState.None
             : SignatureInfo.ChangeState.Unknown;
         // Revisions are compared only for an intact signature with a valid range pair; the signed
         // revision ends at the end of the second range.

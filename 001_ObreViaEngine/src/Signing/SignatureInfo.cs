@@ -34,8 +34,8 @@ public sealed record SignatureInfo
     /// </summary>
     public CertificationLevel? Certification { get; init; }
     /// <summary>
-    /// Derived, not stored: true only when ChangesAfterSigning is None, so Allowed and Unknown both
-    /// count as not covering the whole document.
+    /// Derived, not stored: true only when ChangesAfterSigning is None, so ValidationAdded and
+    /// Unknown both count as not covering the whole document.
     /// </summary>
     public bool CoversWholeDocument => ChangesAfterSigning == ChangeState.None;
     public X509Certificate2? SignerCertificate { get; init; }   // the certificate that signed the SignedData CMS
@@ -46,14 +46,14 @@ public sealed record SignatureInfo
     public enum CertificationLevel
     {
         /// <summary>No changes are allowed.</summary>
-        NoChanges = 1,
+        NoChangesAllowed = 1,
         /// <summary>Form filling and signing are permitted, but nothing else.</summary>
-        FormFilling = 2,
+        FormFillingAndSigning = 2,
         /// <summary>Form filling and commenting are permitted, nothing else.</summary>
         Comments = 3,
     }
 
-    /// <summary>What changed between signing and now.</summary>
+    /// <summary>What changed between signing and now, after the grades of <see cref="Revisions"/>.</summary>
     public enum ChangeState
     {
         /// <summary>
@@ -61,12 +61,17 @@ public sealed record SignatureInfo
         /// changes and CoversWholeDocument is true.
         /// </summary>
         None,
-        /// <summary>Changes are there but all within what the signature permits.</summary>
-        Allowed,
+        /// <summary>An update follows the signed bytes, but it changes only validation data, a
+        /// timestamp that shows nothing, the metadata or the document information, or nothing at all.</summary>
+        ValidationAdded,
+        /// <summary>Form fields were filled in, or signature fields added (signing counts as filling).</summary>
+        FormFilled,
+        /// <summary>Annotations were added, changed or removed.</summary>
+        AnnotationsAdded,
         /// <summary>Changes are there and they're outside what's permitted.</summary>
         Other,
-        /// <summary>Changes are there although the signature permits none.</summary>
-        NotPermitted,
+        /// <summary>The changes go beyond what the certification permits, so it no longer holds.</summary>
+        Invalidated,
         /// <summary>The document was modified after signing; whether the changes are permitted couldn't
         /// be determined.</summary>
         Unknown,

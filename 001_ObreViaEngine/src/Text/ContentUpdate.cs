@@ -11,7 +11,7 @@ public sealed class ContentUpdate
     private readonly PdfUpdate _update;
 
     /// <exception cref="PdfException">Wrong password, or the data is not a PDF.</exception>
-    public ContentUpdate(byte[] data, string password)
+    public ContentUpdate(byte[] data, string? password)
     {
         // Any failure other than a PdfException while opening is reported as damaged data.
         try { _file = PdfFile.Open(data, password, true); }

@@ -1,5 +1,4 @@
 using ObreVia.Engine.Fonts;
-using ObreVia.Engine.Structure;
 
 namespace ObreVia.Engine.Text;
 

@@ -22,6 +22,55 @@ public static class TextLayout
         return Rune.IsValid((int)value) ? new Rune((int)value) : (Rune?)null;
     }
 
+    /// <summary>
+    /// One glyph per character of the text page that reads as a Unicode scalar, with everything the
+    /// layout and the edit checks need to know about it.
+    /// </summary>
+    internal static unsafe List<Glyph> Glyphs(IntPtr text)
+    {
+        var glyphs = new List<Glyph>();
+        int count = Native.FPDFText_CountChars(text);
+        for (int i = 0; i < count; i++)
+        {
+            if (Character(text, i) is not { } scalar) continue;
+            double x = 0, y = 0;
+            Native.FPDFText_GetCharOrigin(text, i, &x, &y);
+            FS_RECTF box;
+            // A character without a box gets an empty one at its origin.
+            var rect = Native.FPDFText_GetLooseCharBox(text, i, &box) != 0 ? PdfRect.FromEdges(box.Left, box.Bottom, box.Right, box.Top) : new PdfRect(x, y, 0, 0);
+            int flags = 0;
+            // The font name comes as UTF-8 with a terminating zero, asked for twice: once for its
+            // length, once for the bytes.
+            string name = "";
+            uint length = Native.FPDFText_GetFontInfo(text, i, null, 0, &flags);
+            if (length > 1)
+            {
+                var bytes = new byte[length];
+                fixed (byte* buffer = bytes) Native.FPDFText_GetFontInfo(text, i, buffer, length, &flags);
+                name = Encoding.UTF8.GetString(bytes, 0, (int)length - 1);
+            }
+            uint r = 0, g = 0, b = 0, a = 255;
+            Native.FPDFText_GetFillColor(text, i, &r, &g, &b, &a);
+            glyphs.Add(new Glyph
+            {
+                Index = i,
+                Scalar = scalar,
+                Generated = Native.FPDFText_IsGenerated(text, i) == 1,
+                Origin = new PdfPoint(x, y),
+                Box = rect,
+                Size = Native.FPDFText_GetFontSize(text, i),
+                Object = Native.FPDFText_GetTextObject(text, i),
+                FontName = name,
+                Flags = flags,
+                Weight = Native.FPDFText_GetFontWeight(text, i),
+                Color = Rgba.FromBytes(r, g, b, a),
+                Angle = Native.FPDFText_GetCharAngle(text, i),
+                MapError = Native.FPDFText_HasUnicodeMapError(text, i) == 1,
+            });
+        }
+        return glyphs;
+    }
+
     internal static List<LineDraft> Lines(List<Glyph> glyphs)
     {
         var lines = new List<LineDraft>();
@@ -163,7 +212,7 @@ public static class TextLayout
             string font = first.FontName.ToLowerInvariant();
             // Flag bit 1 is fixed pitch and bit 2 is serif, as in PDF font descriptor flags. Name
             // hints are checked first.
-            var family = font.Contains("courier") || font.Contains("mono") || (first.Flags & 1) != 0 ? FontLibrary.Family.Monospace : font.Contains("times") || font.Contains("georgia") || font.Contains("garamond") || font.Contains("cambria") || font.Contains("minion") || font.Contains("serif") && !font.Contains("sans") || (first.Flags & 2) != 0 ? FontLibrary.Family.Serif : FontLibrary.Family.SansSerif;
+            var family = font.Contains("courier") || font.Contains("mono") || (first.Flags & 1) != 0 ? FontLibrary.Family.Mono : font.Contains("times") || font.Contains("georgia") || font.Contains("garamond") || font.Contains("cambria") || font.Contains("minion") || font.Contains("serif") && !font.Contains("sans") || (first.Flags & 2) != 0 ? FontLibrary.Family.Serif : FontLibrary.Family.Sans;
             // Bit 0x40000 is the PDF force-bold flag and 64 is italic. A weight of 600 or more
             // also counts as bold.
             bool bold = first.Weight >= 600 || BoldNames.Any(font.Contains) || (first.Flags & 0x40000) != 0;

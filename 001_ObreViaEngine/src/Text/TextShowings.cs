@@ -18,6 +18,9 @@ public sealed class TextShowings
 
     public IReadOnlyList<Showing> Showings { get; }
 
+    /// <summary>The stream's operations, which <see cref="Showing.Operation"/> indexes.</summary>
+    public IReadOnlyList<Operation> Operations { get; }
+
     public TextShowings(ContentStream stream)
     {
         List<State> stack = [new State { Ctm = ContentMatrix.Identity, Line = ContentMatrix.Identity }];
@@ -27,6 +30,7 @@ public sealed class TextShowings
         PdfRect path = PdfRect.Null;
         bool hasClip = false;
         var showings = new List<Showing>();
+        Operations = stream.Operations;
 
         for (int index = 0; index < stream.Operations.Count; index++)
         {
