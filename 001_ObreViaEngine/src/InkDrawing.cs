@@ -25,7 +25,8 @@ public sealed class InkDrawing
                     var head = new ArrowHead(from, to, markup.LineWidth);
                     // The line ends at the head's base, not the tip: the head is its own filled path,
                     // and a stroked line running to the tip shows past the point at this width.
-                    Paths.Add(new VectorPath { Elements = [PathElement.MoveTo(from), PathElement.LineTo(head.Base)] });
+                    // Stroked, not filled: a path's standard is a filled shape, which a line has none of.
+                    Paths.Add(new VectorPath { Filled = false, Elements = [PathElement.MoveTo(from), PathElement.LineTo(head.Base)] });
                     Paths.Add(new VectorPath
                     {
                         Filled = true,
@@ -45,7 +46,7 @@ public sealed class InkDrawing
                 }
                 else
                 {
-                    Paths.Add(new VectorPath { Elements = [PathElement.MoveTo(from), PathElement.LineTo(to)] });
+                    Paths.Add(new VectorPath { Filled = false, Elements = [PathElement.MoveTo(from), PathElement.LineTo(to)] });
                     InkList.Add([from, to]);
                 }
                 break;

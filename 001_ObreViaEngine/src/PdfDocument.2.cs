@@ -1200,7 +1200,8 @@ public sealed partial class PdfDocument : IDisposable
             }
             foreach (VectorPath path in drawing.Paths)
             {
-                nint obj = MakePathObject(path, markup.Color, markup.LineWidth);
+                // The strokes are drawn at the markup's width, not a path's standard one.
+                nint obj = MakePathObject(path with { LineWidth = markup.LineWidth }, markup.Color, markup.LineWidth);
                 if (obj != 0)
                 {
                     Native.FPDFAnnot_AppendObject(annot, obj);

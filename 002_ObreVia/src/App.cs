@@ -9,7 +9,6 @@ using ObreVia.Document;
 using ObreVia.Foundation;
 using ObreVia.Home;
 using ObreVia.Platform;
-using ObreVia.Platform.Bus;
 using ObreVia.Sign;
 using Avalonia;
 using Avalonia.Controls;
@@ -69,6 +68,7 @@ public class App : Application
     private void Start(string[] args)
     {
         AppLanguage.Apply(Option(args, "--language")); // before any window exists
+        LicenseGate.Start(); // the trial runs from the first start
         AppWindows.Offscreen = args.Contains("--offscreen", StringComparer.OrdinalIgnoreCase);
         AppTheme.Apply();
         SystemAppearance.StartAsync();
@@ -91,7 +91,7 @@ public class App : Application
         Updater.Start(new UpdaterOptions("pdf-linux", "obrevia",
             () => Preferences.Shared.CheckForUpdates,
             () => false,
-            Restart), front: !args.Any(arg => CheckOptions.Contains(arg, StringComparer.OrdinalIgnoreCase)));
+            Restart), automatic: !args.Any(arg => CheckOptions.Contains(arg, StringComparer.OrdinalIgnoreCase)));
 
         var firstLaunch = FilesIn(args);
         if (firstLaunch.Length > 0)
@@ -144,7 +144,7 @@ public class App : Application
             .Select(Path.GetFullPath)
             .ToArray();
 
-    private static string? Option(string[] args, string name)
+    internal static string? Option(string[] args, string name)
     {
         int i = Array.FindIndex(args, arg => string.Equals(arg, name, StringComparison.OrdinalIgnoreCase));
         // Only the first match counts. The result is null when the name is missing or is the last
@@ -271,7 +271,7 @@ public class App : Application
             // Cleared before use, so a second exit cannot start a second process.
             s_restartWith = null;
             // A failure here is ignored so the relaunch still happens.
-            try { Session.Dispose(); } catch { }
+            try { Bus.Session.Dispose(); } catch { }
             try
             {
                 // ArgumentList passes each path as one argument, so spaces need no quoting.

@@ -418,7 +418,7 @@ internal sealed class ContentRedactor
         var font = state.Font;
         var vertical = font?.Codec.Vertical == true;
         // A string can only be cut when the font places every one of its characters.
-        var expressible = font is not null && !font.Failed && font.Codec?.Supported == true
+        var expressible = font is not null && !font.Failed && font.Codec.Supported
             && touches && items.All(item => item.Bytes is not { } bytes
                 || font.Codec.Split(bytes).All(c => font.Knows(c.Item2)));
         if (!touches)

@@ -252,7 +252,7 @@ public static partial class Redactor
             if (context.Resolve(item) is not PdfDictionary annotation) continue;
             string subtype = (context.Resolve(annotation["Subtype"]) as PdfName)?.Value ?? "";
             bool ours = (hidden && subtype is "FileAttachment") || subtype == "Redact"
-                || Markup.FromJson((context.Resolve(annotation["ObreVia"]) as PdfString)?.Text)?.Type == Markup.Kind.Redact;
+                || Markup.FromJson((context.Resolve(annotation["ObreVia"]) as PdfString)?.Text ?? "")?.Type == Markup.Kind.Redact;
             // Popups are not tested by position. They go with their parent, either through its
             // Popup entry or through their own Parent entry below.
             if (!ours && Rect(context, annotation["Rect"]) is { } rect && subtype != "Popup")

@@ -59,13 +59,13 @@ public sealed class CompareWindow: Window {
 	private readonly List<PDFEngine> _retired = [];
 	private readonly Side _original;
 	private readonly Side _revised;
-	private DocumentComparison? _comparison;
+	private Comparison? _comparison;
 	private CancellationTokenSource? _comparing;
 	private bool _following;
 	private bool _updatingList;
 
 	internal AppMenu TopMenu => AppMenu;
-	public DocumentComparison? Comparison => _comparison;
+	public Comparison? Comparison => _comparison;
 	internal Side Original => _original;
 	internal Side Revised => _revised;
 	internal ListBox Changes => ChangeList;
@@ -363,7 +363,7 @@ public sealed class CompareWindow: Window {
 
 	/// <summary>Asks for a file to put in a side</summary>
 	private void Choose(bool original) {
-		string[]? chosen = ChooseFilesForTests != null ? ChooseFilesForTests(this) : CS.AskForFiles(this, Strings.Compare_Title, multiple: true);
+		string[]? chosen = ChooseFilesForTests != null ? ChooseFilesForTests(this) : CS.AskForFiles(this, Strings.Compare_Title, pdfs: true, pictures: false);
 		if (chosen is { Length: > 0 }) Chosen(original, chosen);
 	}
 
@@ -386,7 +386,7 @@ public sealed class CompareWindow: Window {
 			byte[] bytes = File.ReadAllBytes(path);
 			// Only a password error leads to the prompt; any other failure reaches the outer catch
 			// and its error dialog.
-			try { document = new PDFEngine(bytes); } catch (PdfException loading) when (loading.Error == PdfError.Password) {
+			try { document = new PDFEngine(bytes); } catch (PdfException loading) when (loading.Error == PdfError.PasswordRequired) {
 				bool failed = false;
 				while (document == null) {
 					string? password = P.Ask(this, name, failed);
@@ -441,15 +441,15 @@ public sealed class CompareWindow: Window {
 		Progress.Value = 0;
 		// Passing the token to Task.Run as well makes a run cancelled before it starts end as
 		// cancelled, which Finish treats as silent.
-		var task = Task.Run(() => DocumentComparison.Compare(original, revised, cancel.Token, progress), cancel.Token);
+		var task = Task.Run(() => Comparer.Compare(original, revised, progress, cancel.Token), cancel.Token);
 		// Comparing is the Finish task rather than the raw comparison, so anyone waiting on it
 		// also waits for the list and views to be filled.
 		Comparing = Finish(task, cancel);
 		UpdateState();
 	}
 
-	private async Task Finish(Task<DocumentComparison> task, CancellationTokenSource cancel) {
-		DocumentComparison? result = null;
+	private async Task Finish(Task<Comparison> task, CancellationTokenSource cancel) {
+		Comparison? result = null;
 		Exception? failure = null;
 		try { result = await task; } catch (OperationCanceledException) { } catch (Exception thrown) { failure = thrown; }
 		// CancelComparison nulls _comparing and a newer run replaces it, so a cancelled or
@@ -483,7 +483,7 @@ public sealed class CompareWindow: Window {
 		_updatingList = false;
 	}
 
-	private void ShowComparison(DocumentComparison comparison) {
+	private void ShowComparison(Comparison comparison) {
 		_comparison = comparison;
 		_original.View.Comparison = comparison;
 		_revised.View.Comparison = comparison;
@@ -498,7 +498,7 @@ public sealed class CompareWindow: Window {
 	}
 
 	/// <summary>The row for one change - its kind, its page and what it says</summary>
-	private static ListBoxItem ItemFor(DocumentChange change, int index) {
+	private static ListBoxItem ItemFor(Change change, int index) {
 		TextBlock kind = new() { Text = KindText(change.Kind), FontWeight = FontWeight.SemiBold };
 		TextBlock page = new() { Text = PageText(change), HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(8, 0, 0, 0) };
 		page.Classes.Add("secondary");
@@ -511,7 +511,7 @@ public sealed class CompareWindow: Window {
 		body.Children.Add(top);
 		string text = change.IsVisual
 			? Strings.Compare_ChangedArea
-			: change.Kind switch { ChangeKind.Removed => change.Original?.Text ?? "", ChangeKind.Changed => $"{change.Original?.Text} → {change.Revised?.Text}", _ => change.Revised?.Text ?? "" };
+			: change.Kind switch { ChangeKind.Removed => change.Left.Text, ChangeKind.Changed => $"{change.Left.Text} → {change.Right.Text}", _ => change.Right.Text };
 		// A row with no text shows only its kind and page.
 		if (text.Length > 0) body.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, MaxLines = 3, TextTrimming = TextTrimming.CharacterEllipsis });
 		if (change.IsVisual) body.Children.Add(new TextBlock { Text = Strings.Compare_ScannedPage, TextWrapping = TextWrapping.Wrap, FontSize = 11, Classes = { "tertiary" } });
@@ -528,12 +528,12 @@ public sealed class CompareWindow: Window {
 	/// <summary>A kind's name</summary>
 	public static string KindText(ChangeKind kind) => kind switch { ChangeKind.Added => Strings.Compare_Added, ChangeKind.Removed => Strings.Compare_Removed, ChangeKind.Moved => Strings.Compare_Moved, _ => Strings.Compare_Changed };
 
-	private static string PageText(DocumentChange change) {
+	private static string PageText(Change change) {
 		// A removal is placed by its original page, anything else by its revised page, each
 		// falling back to the other side; pages count from 0, so page 4 reads as page 5, and a
-		// negative page gives no text.
-		ChangeSide? side = change.Kind == ChangeKind.Removed ? change.Original ?? change.Revised : change.Revised ?? change.Original;
-		return side is not { Page: >= 0 } ? "" : string.Format(Strings.Page_Number, side.Page + 1);
+		// change with no page on either side gives no text.
+		int? page = change.Kind == ChangeKind.Removed ? change.Left.Page ?? change.Right.Page : change.Right.Page ?? change.Left.Page;
+		return page is not >= 0 ? "" : string.Format(Strings.Page_Number, page + 1);
 	}
 
 	/// <summary>How many differences there are - "12 differences" and the zero/one/other forms</summary>
@@ -564,19 +564,19 @@ public sealed class CompareWindow: Window {
 
 	private void ShowChange(int index) {
 		if (_comparison is not { } comparison || index < 0 || index >= comparison.Changes.Count) return;
-		DocumentChange change = comparison.Changes[index];
+		Change change = comparison.Changes[index];
 		_original.View.Current = index;
 		_revised.View.Current = index;
 		// Revealing scrolls both views, and without this flag each scroll would make the other
 		// side follow and undo the reveal; only forced follows get through.
 		_following = true;
 		try {
-			if (change.Original is { Page: >= 0 } original) _original.View.Reveal(original.Areas[0]);
-			if (change.Revised is { Page: >= 0 } revised)    _revised.View.Reveal(revised.Areas[0]);
+			if (change.Left.First is { } original) _original.View.Reveal(original);
+			if (change.Right.First is { } revised)  _revised.View.Reveal(revised);
 			// An addition has no original area, so the original side is forced to follow even when
 			// scrolling together is off; a removal does the same the other way.
-			if (change.Original == null) Follow(_revised, true);            // an addition has nothing in the other document to show
-			else if (change.Revised == null) Follow(_original, true);       // nor has a removal
+			if (change.Left.Page == null) Follow(_revised, true);            // an addition has nothing in the other document to show
+			else if (change.Right.Page == null) Follow(_original, true);       // nor has a removal
 		} finally { _following = false; }
 		UpdateState();
 	}
@@ -688,36 +688,16 @@ public sealed class CompareWindow: Window {
 	// MARK: - Reports
 
 	/// <summary>The labels the report writes - the two file names, then a page's number</summary>
-	internal ReportTexts MakeReportTexts(DocumentComparison comparison) {
-		var texts = new ReportTexts {
-			Title = ReportTitle, OriginalName = _original.FileName, RevisedName = _revised.FileName, Summary = CountText(comparison.Changes.Count),
-			Added = Strings.Compare_Added, Removed = Strings.Compare_Removed, Changed = Strings.Compare_Changed, Moved = Strings.Compare_Moved,
-			PageLabel = page => string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.Page_Number, page + 1),
-			ChangedArea = Strings.Compare_ChangedArea, ScannedNote = Strings.Compare_ScannedPage,
-			Date = DateTime.Now.ToString("D", System.Globalization.CultureInfo.CurrentCulture)
-		};
-		string all = ObreVia.Engine.Compare.ComparisonReport.AllText(comparison, texts);
-		// Text Helvetica can show keeps the standard font; anything else makes the report carry
-		// its own glyph outlines.
-		return TextStamp.FitsHelvetica(all)
-			? texts
-			: texts with { Font = OutlinesFor(all) };    // text beyond Helvetica carries the outlines of its own glyphs
-	}
+	internal ReportTexts MakeReportTexts(Comparison comparison) => new() {
+		Title = ReportTitle, LeftName = _original.FileName, RightName = _revised.FileName, Changes = Strings.Compare_Changes, Summary = CountText(comparison.Changes.Count),
+		Added = Strings.Compare_Added, Removed = Strings.Compare_Removed, Changed = Strings.Compare_Changed, Moved = Strings.Compare_Moved,
+		// The report passes page numbers that already count from 1.
+		Page = page => string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.Page_Number, page),
+		ChangedArea = Strings.Compare_ChangedArea, ScannedPage = Strings.Compare_ScannedPage
+	};
 
 	/// <summary>The report's title - the two file names with their extensions taken off</summary>
 	internal string ReportTitle => string.Format(Strings.Compare_ReportTitle, Path.GetFileNameWithoutExtension(_original.FileName), Path.GetFileNameWithoutExtension(_revised.FileName));
-
-	/// <summary>The report's own outlines for the characters it writes - the title and the file names can be Korean, Japanese or whatever a client typed</summary>
-	private static byte[] OutlinesFor(string text) {
-		Dictionary<int, OutlineFont.Glyph> glyphs = new();
-		foreach (System.Text.Rune rune in text.EnumerateRunes()) {
-			// Control characters are skipped and each character is looked up once.
-			if (rune.Value < 32 || glyphs.ContainsKey(rune.Value)) continue;
-			// A character with no glyph is left out of the outlines.
-			if (TextStamp.GlyphOf(rune.Value, null) is { } glyph) glyphs[rune.Value] = glyph;
-		}
-		return OutlineFont.Make("ObreVia Outlines", 905, -212, glyphs, 1000).Item1;
-	}
 
 	/// <summary>Saves the comparison as a one-page PDF and reports whether it did</summary>
 	public bool ExportReport() {
@@ -739,7 +719,8 @@ public sealed class CompareWindow: Window {
 		// keep two exports apart, as in ".Report.pdf.ab12cd34.tmp".
 		string temporary = Path.Combine(Path.GetDirectoryName(destination) ?? ".", "." + Path.GetFileName(destination) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
 		try {
-			byte[] bytes = Modal.Wait(Task.Run(() => { using PDFEngine report = ComparisonReport.Write(comparison, original, revised, texts); return report.Data(false, true); }));
+			// Text the app fonts cannot show gets glyph outlines through DocumentEditor.Fonts' fallback.
+			byte[] bytes = Modal.Wait(Task.Run(() => ComparisonReport.Write(comparison, original, revised, texts, DocumentEditor.Fonts, PaperSize.Standard)));
 			File.WriteAllBytes(temporary, bytes);
 			File.Move(temporary, destination, overwrite: true);
 			return true;

@@ -10,6 +10,7 @@ using ObreVia.Resources;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 
@@ -91,7 +92,7 @@ public static class DocumentOpener
             {
                 editor = new DocumentEditor(new PdfDocument(bytes, null), bytes);
             }
-            catch (PdfException error) when (error.Error == PdfError.Password)
+            catch (PdfException error) when (error.Error == PdfError.PasswordRequired)
             {
                 // A PDF that wants a password still opens; the editor is given only the bytes, and
                 // unlocking is left to it.

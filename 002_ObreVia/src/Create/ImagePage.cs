@@ -36,11 +36,11 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
         // SKCodec.Create gives null when no codec recognises the bytes, and that is reported as a
         // corrupt document.
         using var codec = SKCodec.Create(new SKMemoryStream(data))
-            ?? throw new PdfException(PdfError.CorruptDocument);
+            ?? throw new PdfException(PdfError.Damaged);
         var decoded = codec.Info;
         if (decoded.Width <= 0 || decoded.Height <= 0)
         {
-            throw new PdfException(PdfError.CorruptDocument);
+            throw new PdfException(PdfError.Damaged);
         }
 
         // 5-8 lay the picture down turned 90 or 270 degrees, so its own width is the page's height.
@@ -62,7 +62,7 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
         }
 
         using var bitmap = Decode(codec)
-            ?? throw new PdfException(PdfError.CorruptDocument);
+            ?? throw new PdfException(PdfError.Damaged);
         // Upright always returns a new bitmap, even for TopLeft, so both usings dispose objects of
         // their own.
         using var upright = Upright(bitmap, codec.EncodedOrigin);
@@ -88,7 +88,7 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
     public static ImagePage FromEncoded(byte[] data)
     {
         using var bitmap = SKBitmap.Decode(data)
-            ?? throw new PdfException(PdfError.CorruptDocument);
+            ?? throw new PdfException(PdfError.Damaged);
         var pixels = PixelsOf(bitmap, 10_000);
         return new ImagePage(null, pixels, PageSizeFor(bitmap.Width, bitmap.Height, Resolution(data) ?? 96));
     }

@@ -57,7 +57,7 @@ public sealed class ImportSource : IDisposable
             {
                 return new ImportSource(new PdfDocument(bytes, null), null);
             }
-            catch (PdfException exception) when (exception.Error == PdfError.WrongPassword)
+            catch (PdfException exception) when (exception.Error == PdfError.PasswordRequired)
             {
                 // False on the first prompt, true after any password was refused.
                 var asked = false;

@@ -9,6 +9,7 @@ using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Pdfium;
 using ObreVia.Engine.Signing;
 using ObreVia.Engine.Text;
+using TextBlock = ObreVia.Engine.Text.TextBlock;
 using ObreVia.MarkupTools;
 using ObreVia.Recognition;
 using ObreVia.Resources;
@@ -151,7 +152,7 @@ public sealed partial class DocumentEditor
     {
         TextEditException.Reason.UnsupportedCharacters => Strings.EditText_UnsupportedCharacters,
         TextEditException.Reason.DoesNotFit => Strings.EditText_DoesNotFit,
-        TextEditException.Reason.CouldNotBeVerified => string.Format(
+        TextEditException.Reason.VerificationFailed => string.Format(
             Strings.EditText_VerificationFailed, Describe(error.Detail)),
         TextEditException.Reason.NotEditable when error.Detail is { } reason => Describe(reason),
         _ => Strings.EditText_Failed,
@@ -160,17 +161,17 @@ public sealed partial class DocumentEditor
     public static string Describe(TextEditProblem? problem) => problem switch
     {
         TextEditProblem.NotMatched => Strings.EditText_NotMatched,
-        TextEditProblem.SharesALine => Strings.EditText_SharesLine,
+        TextEditProblem.SharesLine => Strings.EditText_SharesLine,
         TextEditProblem.ClipsContent => Strings.EditText_ClipsContent,
         TextEditProblem.PageChanged => Strings.EditText_PageChanged,
-        TextEditProblem.InAGraphic => Strings.EditText_InGraphic,
-        TextEditProblem.AtAnAngle => Strings.EditText_Angled,
+        TextEditProblem.InGraphic => Strings.EditText_InGraphic,
+        TextEditProblem.Angled => Strings.EditText_Angled,
         TextEditProblem.Joined => Strings.EditText_Joined,
-        TextEditProblem.CantBeSeen => Strings.EditText_Invisible,
-        TextEditProblem.HasNoUnicode => Strings.EditText_NoUnicode,
-        TextEditProblem.WillNotReadBack => Strings.EditText_ReadBack,
-        TextEditProblem.OtherTextAppeared => Strings.EditText_OtherText,
-        TextEditProblem.OtherChangeAppeared => Strings.EditText_OtherPixels,
+        TextEditProblem.Invisible => Strings.EditText_Invisible,
+        TextEditProblem.NoUnicode => Strings.EditText_NoUnicode,
+        TextEditProblem.ReadBack => Strings.EditText_ReadBack,
+        TextEditProblem.OtherText => Strings.EditText_OtherText,
+        TextEditProblem.OtherPixels => Strings.EditText_OtherPixels,
         TextEditProblem.NotDrawn => Strings.EditText_NotDrawn,
         _ => Strings.EditText_Failed,
     };
@@ -202,7 +203,7 @@ public sealed partial class DocumentEditor
         // Null, not an empty font, tells the library no fallback exists for this text.
         if (glyphs.Count == 0) return null;
         return OutlineFont.Make(
-            "ObreVia Outlines", ascent: 905, descent: -212, glyphs: glyphs, unitsPerEm: 1000).Font;
+            "ObreVia Outlines", ascender: 905, descender: -212, glyphs: glyphs, unitsPerEm: 1000).FontFile2;
     }
 
     // -------------------------------------------------------- Recognizing the text of a scan
@@ -378,6 +379,9 @@ public sealed partial class DocumentEditor
     /// <summary>Raised with news for the user that is neither an error nor a caution.</summary>
     public event Action<string> NoticeRaised;
 
+    /// <summary>Passes news for the user to whoever shows this document, as a notice.</summary>
+    public void RaiseNotice(string message) => NoticeRaised?.Invoke(message);
+
     /// <summary>
     /// Reads the file's signatures and works out each one's trust on a worker thread; the
     /// result of a check that a newer one has replaced is dropped. <c>Signatures</c> and
@@ -534,8 +538,12 @@ public sealed partial class DocumentEditor
                 {
                     // A failure with no exception attached still reports as an invalid-data
                     // failure.
-                    var error = task.Exception?.InnerException ?? new PdfException(PdfError.InvalidInfo, null);
-                    ErrorRaised?.Invoke(Strings.CertificateSign_Failed, ErrorText.Describe(error));
+                    var error = task.Exception?.InnerException ?? new PdfException(PdfError.OperationFailed, null);
+                    // A key that refused (a wrong or locked PIN, a cancelled prompt) is told in the
+                    // signer's own words, which only the engine's message carries on.
+                    ErrorRaised?.Invoke(Strings.CertificateSign_Failed,
+                        task.Exception?.InnerException is PdfException { Error: PdfError.OperationFailed } refused
+                            ? refused.Message : ErrorText.Describe(error));
                     return;
                 }
                 // The signed file replaces the document as one undoable change, unless the

@@ -83,7 +83,7 @@ public sealed partial class DocumentEditor
     public void PlaceSignature(Signature signature, int page, PdfRect displayRect)
     {
         if (Pdf.Geometry(page) is not { } geometry) return;
-        var markup = new Markup(Markup.Kind.Stamp, signature.Color)
+        var markup = new Markup(Markup.Kind.Signature, signature.Color)
         {
             Rects = [geometry.ToPage(displayRect)],
         };
@@ -126,7 +126,7 @@ public sealed partial class DocumentEditor
                 // A false result is turned into a throw so Perform reopens the snapshot and no
                 // empty step is recorded.
                 if (!added)
-                    throw new PdfException(PdfError.InvalidInfo, Strings.Error_AnnotationNotAdded);
+                    throw new PdfException(PdfError.OperationFailed, Strings.Error_AnnotationNotAdded);
             });
         if (!added || !select) return;
         // The one just added is taken to be the last on the page.
@@ -156,7 +156,7 @@ public sealed partial class DocumentEditor
         if (moved != null) SelectedAnnotation = new AnnotationSelection(selection.Page, moved);
     }
 
-    /// <summary>Changes the selected mark's color in place, or replaces an ink drawing.</summary>
+    /// <summary>Changes the selected mark's color in place, or replaces an ink drawing or a text box with one in the new color.</summary>
     public void RecolorSelectedAnnotation(Rgba color)
     {
         if (SelectedAnnotation is not { } selection) return;
@@ -176,13 +176,26 @@ public sealed partial class DocumentEditor
             var added = Annotations(selection.Page).LastOrDefault();
             if (added != null) SelectedAnnotation = new AnnotationSelection(selection.Page, added);
         }
+        else if (annotation.Markup is { Type: Markup.Kind.Text } text && Pdf.Geometry(selection.Page) is { } geometry)
+        {
+            // A text box is a stamp of drawn lines, which keep their colour: it is stamped again.
+            Perform(Strings.Action_ChangeColor, new Change.OfPages([selection.Page]),
+                () =>
+                {
+                    Pdf.RemoveAnnotation(selection.Page, annotation.Index);
+                    if (!Pdf.Add(text with { Color = color }, selection.Page, TextStamp.Content(text.Text, TextStamp.Lines(text, geometry))))
+                        throw new PdfException(PdfError.OperationFailed, Strings.Error_ColorNotChanged);
+                });
+            var added = Annotations(selection.Page).LastOrDefault();
+            if (added != null) SelectedAnnotation = new AnnotationSelection(selection.Page, added);
+        }
         else
         {
             Perform(Strings.Action_ChangeColor, new Change.OfPages([selection.Page]),
                 () =>
                 {
                     if (!Pdf.RecolorAnnotation(selection.Page, annotation.Index, color))
-                        throw new PdfException(PdfError.InvalidInfo, Strings.Error_ColorNotChanged);
+                        throw new PdfException(PdfError.OperationFailed, Strings.Error_ColorNotChanged);
                 });
             var updated = Annotations(selection.Page).FirstOrDefault(a => a.Index == annotation.Index);
             if (updated != null) SelectedAnnotation = new AnnotationSelection(selection.Page, updated);
@@ -198,7 +211,8 @@ public sealed partial class DocumentEditor
         return annotation.Subtype is AnnotSubtype.Square or AnnotSubtype.Circle
                                   or AnnotSubtype.Highlight or AnnotSubtype.Underline
                                   or AnnotSubtype.Squiggly or AnnotSubtype.StrikeOut
-               || annotation.Markup?.Type is Markup.Kind.Line or Markup.Kind.Circle or Markup.Kind.FreeText;
+               || annotation.Markup?.Type is Markup.Kind.Ink or Markup.Kind.Line or Markup.Kind.Arrow
+                                          or Markup.Kind.Oval or Markup.Kind.Text;
     }
 
     public void ReplaceAnnotation(PageAnnotation old, int page, Markup markup, StampContent content)
@@ -212,6 +226,29 @@ public sealed partial class DocumentEditor
                 if (markup != null) Pdf.Add(markup, page, content);
             });
         SelectedAnnotation = null;
+    }
+
+    /// <summary>
+    /// Keeps what a note says: a new note on the page at the rectangle, or the existing one
+    /// replaced in its place. No text adds nothing and erases an existing note; the same text
+    /// leaves the page as it was.
+    /// </summary>
+    public void SaveNote(int page, PdfRect rect, PageAnnotation existing, string text)
+    {
+        text = text.Trim();
+        if (existing == null)
+        {
+            if (text.Length > 0)
+                Add(new Markup(Markup.Kind.Note, ToolStyles.Style(Tool.Note).Color) { Rects = [rect], Text = text }, page);
+            return;
+        }
+        if (text == (existing.Contents ?? "").Trim()) return;
+        var note = text.Length == 0 ? null : new Markup(Markup.Kind.Note, existing.Markup?.Color ?? ToolStyles.Style(Tool.Note).Color)
+        {
+            Rects = [existing.Rect],
+            Text = text,
+        };
+        ReplaceAnnotation(existing, page, note, null);
     }
 
     /// <summary>Underline, Strikethrough or Highlight the selected text, in the color of the tool's own style.</summary>

@@ -133,7 +133,7 @@ public sealed partial class DocumentEditor
         // Copies go in right after the last page given, even when the pages aren't contiguous.
         var at = pages.Max() + 1;
         if (Perform(
-                Strings.Action_DuplicatePages, new Change.Order(), () => Pdf.ImportPages(copy, at: at)))
+                Strings.Action_DuplicatePages, new Change.Order(), () => Pdf.ImportPages(copy, null, at)))
             SelectedPages = new HashSet<int>(Enumerable.Range(at, pages.Length));
     }
 

@@ -148,7 +148,17 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IFormFillDe
     private int _currentPage;
 
     /// <summary>Pages picked in the side bar, for moving, rotating or deleting.</summary>
-    public HashSet<int> SelectedPages { get; set; } = new();
+    public HashSet<int> SelectedPages
+    {
+        get => _selectedPages;
+        set
+        {
+            _selectedPages = value;
+            // The side bar shows the pages a command picked, such as those just inserted.
+            OnPropertyChanged(nameof(SelectedPages));
+        }
+    }
+    private HashSet<int> _selectedPages = new();
 
     public IReadOnlyList<OutlineItem> Outline { get; private set; } = Array.Empty<OutlineItem>();
 

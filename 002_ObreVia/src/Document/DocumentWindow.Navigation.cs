@@ -274,7 +274,7 @@ public partial class DocumentWindow
             "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
         try
         {
-            byte[] data = Editor.SavedData();
+            byte[] data = Editor.FileData();
             File.WriteAllBytes(temp, data);
             // The new file would get default permissions; copying the old file's mode keeps it as
             // restrictive or open as before.

@@ -239,7 +239,7 @@ public partial class DocumentWindow
         {
             return;
         }
-        catch (Engine.Redaction.RedactionNotSafeException)
+        catch (Exception error) when (error is Engine.Redaction.RedactionNotSafeException or Engine.Redaction.RedactionException)
         {
             MessageDialog.Show(this, Strings.Redact_Unsafe, null, MessageBoxImage.Error);
             return;
@@ -260,7 +260,7 @@ public partial class DocumentWindow
         }
 
         // Singular or plural text by the number of areas removed.
-        string message = string.Format(result.Areas == 1 ? Strings.Redact_DoneOne : Strings.Redact_DoneOther, result.Areas);
+        string message = string.Format(result.Report.Areas == 1 ? Strings.Redact_DoneOne : Strings.Redact_DoneOther, result.Report.Areas);
         var opened = DocumentOpener.OpenFile(path);
         // The notice goes to the new window if the copy opened, otherwise to this one.
         if (opened is not null) opened.Editor.RaiseNotice(message);

@@ -185,7 +185,7 @@ public partial class DocumentWindow
                 FillSwatches(DocumentEditor.CanRecolor(item) ? item.Markup?.Color ?? Rgba.Black : null,
                     Editor.RecolorSelectedAnnotation, DocumentEditor.CanRecolor(item));
                 LineWidthBox.IsVisible = FontSizeBox.IsVisible = false;
-                OptionsHint.Text = item.Markup?.Type == Engine.Markup.Kind.StrikeOut
+                OptionsHint.Text = item.Markup?.Type == Engine.Markup.Kind.Text
                     ? Strings.Options_DoubleClickText : item.IsNote ? Strings.Options_DoubleClickNote : "";
                 OptionsDelete.IsVisible = true;
                 // A locked object shows Delete but cannot be removed.
@@ -457,7 +457,8 @@ public partial class DocumentWindow
     /// </summary>
     private void BeginCertificateSigning()
     {
-        if (!Editor.CanSignWithCertificate) return;
+        // Skipped when the editor cannot sign or the licence does not allow changes.
+        if (!Editor.CanSignWithCertificate || !LicenseGate.AllowsChanges()) return;
         _canvas.EndTextBox(true);
 
         // Another tool would swallow the drag meant to place the signature.
@@ -468,7 +469,7 @@ public partial class DocumentWindow
             // An invisible signature goes on the current page at once; a visible one waits for a
             // place to be chosen.
             if (chosen.Appearance == CertificateSignJob.Look.Invisible)
-                Editor.SignWithCertificate(chosen, Editor.CurrentPage);
+                Editor.SignWithCertificate(chosen, Editor.CurrentPage, null);
             else
                 Editor.CertificatePlacement = chosen;
         }

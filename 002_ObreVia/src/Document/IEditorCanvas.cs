@@ -17,7 +17,7 @@ public interface IEditorCanvas
     /// <summary>
     /// A null rect means no particular region.
     /// </summary>
-    void EditorShow(int page, PdfRect? rect);
+    void EditorShow(int page, PdfRect? rect = null);
     void EditorOverlayChanged();
     void EditorCursorChanged(int kind);
 }

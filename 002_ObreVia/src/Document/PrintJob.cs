@@ -300,7 +300,7 @@ public static class PrintJob
 
         private LpDialog(int pageCount, int currentPage)
         {
-            Title = Resources.Strings.Linux_PrintTitle;
+            Title = ObreVia.Resources.Strings.Linux_PrintTitle;
             SizeToContent = SizeToContent.WidthAndHeight;
             CanResize = false;
             ShowInTaskbar = false;
@@ -309,16 +309,16 @@ public static class PrintJob
             var printers = Printers();
             var printer = new ComboBox
             {
-                ItemsSource = printers.Count > 0 ? printers : [Resources.Strings.Linux_DefaultPrinter],
+                ItemsSource = printers.Count > 0 ? printers : [ObreVia.Resources.Strings.Linux_DefaultPrinter],
                 SelectedIndex = 0,
                 MinWidth = 260
             };
             var copies = new NumericUpDown { Value = 1, Minimum = 1, Maximum = 999, Increment = 1,
                 FormatString = "0", MinWidth = 120 };
-            var all = new RadioButton { Content = Resources.Strings.Linux_PrintAll, IsChecked = true, GroupName = "pages" };
-            var current = new RadioButton { Content = string.Format(Resources.Strings.Linux_PrintCurrent, currentPage + 1),
+            var all = new RadioButton { Content = ObreVia.Resources.Strings.Linux_PrintAll, IsChecked = true, GroupName = "pages" };
+            var current = new RadioButton { Content = string.Format(ObreVia.Resources.Strings.Linux_PrintCurrent, currentPage + 1),
                 GroupName = "pages" };
-            var range = new RadioButton { Content = Resources.Strings.Linux_PrintRange, GroupName = "pages" };
+            var range = new RadioButton { Content = ObreVia.Resources.Strings.Linux_PrintRange, GroupName = "pages" };
             var rangeBox = new TextBox { Watermark = $"1-{pageCount}", MinWidth = 140, Margin = new Thickness(8, 0, 0, 0) };
             // focusing the range box selects the range option
             rangeBox.GotFocus += (_, _) => range.IsChecked = true;
@@ -327,10 +327,10 @@ public static class PrintJob
             pages.Children.Add(range);
             pages.Children.Add(rangeBox);
 
-            var ok = new Button { Content = AccessKeys.Remove(Resources.Strings.File_Print).TrimEnd('.', '…'),
+            var ok = new Button { Content = AccessKeys.Remove(ObreVia.Resources.Strings.File_Print).TrimEnd('.', '…'),
                 IsDefault = true, MinWidth = 96, Classes = { "accent" },
                 HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center };
-            var cancel = new Button { Content = Resources.Strings.Common_Cancel, IsCancel = true,
+            var cancel = new Button { Content = ObreVia.Resources.Strings.Common_Cancel, IsCancel = true,
                 MinWidth = 96, Margin = new Thickness(8, 0, 0, 0),
                 HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center };
             ok.Click += (_, _) =>
@@ -350,11 +350,11 @@ public static class PrintJob
             buttons.Children.Add(cancel);
 
             var panel = new StackPanel { Margin = new Thickness(24), Spacing = 8 };
-            panel.Children.Add(new TextBlock { Text = Resources.Strings.Linux_Printer });
+            panel.Children.Add(new TextBlock { Text = ObreVia.Resources.Strings.Linux_Printer });
             panel.Children.Add(printer);
-            panel.Children.Add(new TextBlock { Text = Resources.Strings.Linux_Copies, Margin = new Thickness(0, 8, 0, 0) });
+            panel.Children.Add(new TextBlock { Text = ObreVia.Resources.Strings.Linux_Copies, Margin = new Thickness(0, 8, 0, 0) });
             panel.Children.Add(copies);
-            panel.Children.Add(new TextBlock { Text = Resources.Strings.Linux_Pages, Margin = new Thickness(0, 8, 0, 0) });
+            panel.Children.Add(new TextBlock { Text = ObreVia.Resources.Strings.Linux_Pages, Margin = new Thickness(0, 8, 0, 0) });
             panel.Children.Add(all);
             panel.Children.Add(current);
             panel.Children.Add(pages);

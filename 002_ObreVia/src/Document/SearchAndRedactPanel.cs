@@ -15,7 +15,7 @@ namespace ObreVia.Document;
 /// through the editor; this panel is the UI half — it shows the
 /// matches, lets each be unticked, and hands the ticked ones' areas
 /// back through <see cref="Marked"/>.
-public sealed class SearchAndRedactPanel : Border
+public sealed partial class SearchAndRedactPanel : Border
 {
     private readonly DocumentEditor _editor;
     private readonly TextBox _words;
@@ -222,6 +222,13 @@ public sealed class SearchAndRedactPanel : Border
         // Disabled while nothing is ticked, including when there are no rows.
         _mark.IsEnabled = count > 0;
     }
+
+    /// A section of the panel under its own small heading.
+    private static Control Headed(string title, Control content) => new StackPanel
+    {
+        Spacing = 2,
+        Children = { new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, Opacity = 0.7 }, content },
+    };
 
     internal void MarkTicked()
     {

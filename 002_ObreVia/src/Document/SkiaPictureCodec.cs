@@ -11,6 +11,31 @@ public sealed class SkiaPictureCodec : IPictureCodec
 {
     public static SkiaPictureCodec Shared { get; } = new();
 
+    /// Decodes a JPEG into <paramref name="components"/> samples a pixel: RGB for 3, grey
+    /// (the red channel, which a grey JPEG repeats in all three) for 1. Null when Skia cannot
+    /// read the data.
+    public RasterImage? DecodeJpeg(byte[] jpeg, int components)
+    {
+        var bounds = SKBitmap.DecodeBounds(jpeg);
+        if (bounds.Width <= 0 || bounds.Height <= 0)
+            return null;
+        using var bitmap = SKBitmap.Decode(jpeg, new SKImageInfo(bounds.Width, bounds.Height, SKColorType.Rgba8888, SKAlphaType.Opaque));
+        if (bitmap is null)
+            return null;
+        var rgba = bitmap.Bytes;
+        var samples = new byte[bitmap.Width * bitmap.Height * components];
+        for (int i = 0, j = 0; j < samples.Length; i += 4, j += components)
+        {
+            samples[j] = rgba[i];
+            if (components == 3)
+            {
+                samples[j + 1] = rgba[i + 1];
+                samples[j + 2] = rgba[i + 2];
+            }
+        }
+        return new RasterImage(bitmap.Width, bitmap.Height, components, samples);
+    }
+
     public unsafe byte[]? EncodeJpeg(RasterImage image, int quality, bool fullChroma)
     {
         var pixels = image.Samples;

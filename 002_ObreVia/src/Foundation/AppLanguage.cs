@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 using ObreVia.Resources;
 
@@ -65,14 +66,23 @@ public static class AppLanguage
         // fallback.
         if (string.IsNullOrEmpty(name))
             return null;
+        CultureInfo culture;
         try
         {
-            return CultureInfo.GetCultureInfo(name);
+            culture = CultureInfo.GetCultureInfo(name);
         }
         catch (CultureNotFoundException)
         {
             return null;
         }
+        // With ICU any well-formed tag ("system", "xx") makes a culture, so only an offered
+        // language or a regional form of one ("de-AT") counts.
+        for (CultureInfo c = culture; c.Name.Length > 0; c = c.Parent)
+        {
+            if (Languages.Any(language => string.Equals(language.Code, c.Name, StringComparison.OrdinalIgnoreCase)))
+                return culture;
+        }
+        return null;
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ internal static class AppSettingsSync
             SyncSetting.Bool("viewing.show_sidebar", "ShowSidebar", () => p.ShowSidebar, v => p.ShowSidebar = v),
             SyncSetting.Bool("signing.timestamps", "TimestampsEnabled", () => p.TimestampsEnabled, v => p.TimestampsEnabled = v),
             SyncSetting.String("signing.timestamp_server", "TimestampServer", () => Timestamps.ServerUrl,
-                v => { if (!Timestamps.Servers.Any(s => s.Url == v)) throw new ArgumentException(null, nameof(v)); p.TimestampServer = v; }),
+                v => { if (!Timestamps.Servers.Any(s => s.Url == v)) throw new ArgumentException(null, nameof(v)); Timestamps.ServerUrl = v; }),
             SyncSetting.Bool("updates.check_automatically", "CheckForUpdates", () => p.CheckForUpdates, v => p.CheckForUpdates = v),
             // The language is machine-local.
             SyncSetting.String("general.language", "Language", () => p.Language, value => p.Language = value, defaultValue: "system", scope: SyncScope.System),

@@ -38,8 +38,9 @@ public sealed partial class Updater
     private static readonly byte[] PublicKey = UpdateSignature.PublicKey;
 
     /// Where the manifest lives, overriding the pages address the component
-    /// derives. Null leaves the derived address in use.
-    private static readonly Uri Origin = null;
+    /// derives. Null leaves the derived address in use; OBREVIA_SERVICES sets it
+    /// (see ServiceAddress).
+    private static readonly Uri Origin = ServiceAddress.StandIn;
 
     /// What runs an installer over a package that needs root.
     private static readonly string Elevate = "pkexec";
@@ -109,6 +110,11 @@ public sealed partial class Updater
             is { Status: UpdateStatus.Available, Update: { } update }
             ? update
             : null;
+
+    /// Whether the update can be installed here rather than downloaded by hand:
+    /// this copy was installed from a package, and the update has one in its format.
+    private bool CanInstall(UpdateInfo update) =>
+        Installed is { } installed && update.PackageFor(installed.Format) is not null;
 
     /// The menu item's text.
     public string MenuTitle => Available is { } update
@@ -435,14 +441,14 @@ public sealed partial class Updater
         }
         try
         {
-            var start = new ProcessStartInfo(command.Program)
+            var start = new ProcessStartInfo(command.Command)
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false
             };
             foreach (var argument in command.Arguments) start.ArgumentList.Add(argument);
-            Log("running " + string.Join(' ', [command.Program, .. command.Arguments]));
+            Log("running " + string.Join(' ', [command.Command, .. command.Arguments]));
 
             using var process = Process.Start(start)!;
             // Both streams are read concurrently before waiting, so a full pipe cannot stall the

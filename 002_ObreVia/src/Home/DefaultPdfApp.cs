@@ -94,6 +94,9 @@ public static class DefaultPdfApp
         }
     }
 
+    /// <summary>Whether this desktop has a settings panel for the default applications.</summary>
+    public static bool CanOpenFileAssociations => FileAssociationsCommand is not null;
+
     /// <summary>The command that shows a system's default-application settings, or null when there
     /// isn't one to reach</summary>
     static (string path, string arg)? FileAssociationsCommand

@@ -17,7 +17,7 @@ namespace ObreVia.Home;
 public sealed class HelpWindow : Window {
     // The address of ObreVia for Linux.
     public const string SupportAddress =
-        "mailto:support@pdfdesk.example?subject=BelsaRel%20PDF%20for%20Linux";
+        "mailto:support@pdfdesk.example?subject=ObreVia%20for%20Linux";
 
     static HelpWindow? s_shown;
     internal static HelpWindow? Shown => s_shown;
@@ -163,9 +163,10 @@ public sealed class HelpWindow : Window {
     }
 
     void Select(string key) {
-        // Setting the text raises TextChanged, which runs Filter at once. By the next line the
-        // list is already rebuilt with no words applied.
+        // TextChanged comes later (it is posted), so the list is rebuilt here with no words
+        // applied before an index into it is taken.
         _search.Text = "";
+        Filter();
         // Select searches HelpTopic.All, but the list shows only the filtered topics. The search
         // box is cleared first, so the list again holds every topic in the same order. Then an
         // index into All is also an index into the list.

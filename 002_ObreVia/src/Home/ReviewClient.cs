@@ -36,8 +36,8 @@ public abstract record ReviewResult
 /// </summary>
 public sealed class ReviewClient
 {
-	/// <summary>The address the service answers at.</summary>
-	public static readonly Uri Endpoint = new("https://pdftools.example/api/v1/reviews");
+	/// <summary>The address the service answers at (or the same path on <see cref="ServiceAddress.StandIn"/>).</summary>
+	public static readonly Uri Endpoint = ServiceAddress.For(new("https://pdftools.example/api/v1/reviews"));
 
 	/// <summary>
 	/// Where it is explained how reviews are handled.

@@ -197,12 +197,12 @@ public static class SampleDocument
         {
             ("Sample_Step2", Markup.Kind.Highlight),
             ("Sample_Step3", Markup.Kind.Underline),
-            ("Sample_Step7", Markup.Kind.StrikeThrough),
+            ("Sample_Step7", Markup.Kind.Strikeout),
         })
         {
             var rects = RectsOf(resource);
             if (rects.Count > 0)
-                editor.Add(new Markup(kind, ToolStyles.Style(Tools.ForMarkup(kind)).Color) { Rects = rects });
+                editor.Add(new Markup(kind, ToolStyles.Style(Tools.ForMarkup(kind)).Color) { Rects = rects }, 0);
         }
 
         // A pen ellipse around step four, drawn as one stroke.
@@ -218,14 +218,14 @@ public static class SampleDocument
                 return new PdfPoint(box.MidX + box.Width / 2 * Math.Cos(angle),
                                     box.MidY + box.Height / 2 * Math.Sin(angle));
             }).ToList();
-            editor.Add(new Markup(Markup.Kind.Pen, Palette.Ink) { LineWidth = 2, Strokes = [stroke] });
+            editor.Add(new Markup(Markup.Kind.Ink, Palette.Ink) { LineWidth = 2, Strokes = [stroke] }, 0);
         }
 
         // A rectangle around step eight, with an arrow coming into it.
         if (RectsOf("Sample_Step8").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect)) is { IsNull: false } signature)
         {
             var box = signature.Inset(-6, -5);
-            editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [box] });
+            editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [box] }, 0);
             editor.Add(new Markup(Markup.Kind.Arrow, Palette.Red)
             {
                 Strokes =
@@ -235,7 +235,7 @@ public static class SampleDocument
                         new PdfPoint(box.MaxX - 24, box.MaxY + 4),
                     ]
                 ]
-            });
+            }, 0);
         }
 
         // A name typed above the name and date fields, once in Latin and once in Greek letters.
@@ -264,12 +264,12 @@ public static class SampleDocument
 
         // An ordinary note - not part of the legend, only here to be opened .
         {
-            var note = new Markup(Markup.Kind.StickyNote, Palette.Yellow)
+            var note = new Markup(Markup.Kind.Note, Palette.Yellow)
             {
                 Text = "A note",
                 Rects = [geometry.ToPage(new PdfRect(520, 140, 22, 22))]
             };
-            editor.Add(note);
+            editor.Add(note, 0);
         }
     }
 

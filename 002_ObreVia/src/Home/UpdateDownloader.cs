@@ -54,7 +54,7 @@ public sealed class UpdateDownloader
         var size = response.Content.Headers.ContentLength;
         if (size != null && size != package.Length)
         {
-            throw new InvalidDataException("The package on belsarel.com is not the one the update file describes.");
+            throw new InvalidDataException("The package on the update server is not the one the update file describes.");
         }
         // An array is indexed by int, so this is checked before allocating.
         if (package.Length > int.MaxValue)
@@ -88,12 +88,12 @@ public sealed class UpdateDownloader
         // body is not the described package.
         if (received != data.Length || await stream.ReadAsync(new byte[1], stalled.Token).ConfigureAwait(false) != 0)
         {
-            throw new InvalidDataException("The package on belsarel.com is not the one the update file describes.");
+            throw new InvalidDataException("The package on the update server is not the one the update file describes.");
         }
 
         if (!UpdateSignature.Verify(data, package, _publicKey))
         {
-            throw new InvalidDataException("The package is not signed with BelsaRel's update key.");
+            throw new InvalidDataException("The package is not signed with the release key.");
         }
 
         // The folder is created only after the signature has passed, so a rejected package leaves

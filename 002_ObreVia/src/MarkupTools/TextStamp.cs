@@ -84,6 +84,25 @@ public static class TextStamp
     }
 
     /// <summary>
+    /// A text box's lines laid out again from its markup, as the editor first put them: each
+    /// line's baseline <see cref="Baseline"/> of a size below its top, the lines
+    /// <see cref="LineSpacing"/> apart from the box's top-left, in display space.
+    /// </summary>
+    public static List<StampContent.Line> Lines(Markup markup, PageGeometry geometry)
+    {
+        var box = geometry.ToDisplay(markup.Rects.Count > 0 ? markup.Rects[0] : PdfRect.Empty);
+        var text = markup.Text.Split('\n');
+        var lines = new List<StampContent.Line>();
+        for (int i = 0; i < text.Length; i++)
+        {
+            // A blank line still takes its place, as it did in the editor.
+            if (text[i].Length > 0)
+                lines.Add(new(text[i], new PdfPoint(box.MinX, box.MinY + (i * LineSpacing + Baseline) * markup.FontSize)));
+        }
+        return lines;
+    }
+
+    /// <summary>
     /// The Liberation face, pinned by its file. SkiaSharp is otherwise free to pick a system font
     /// that shares the family name — a different face with different advances and a taller baseline.
     /// </summary>
@@ -229,9 +248,9 @@ public static class TextStamp
                 PdfPoint Map(PdfPoint w) => new(left + w.X * scale, origin.Y - w.Y * scale);
                 builder.Add(element.Type switch
                 {
-                    PathElement.Kind.MoveTo => PathElement.MoveTo(Map(element.P1)),
-                    PathElement.Kind.LineTo => PathElement.LineTo(Map(element.P1)),
-                    PathElement.Kind.CurveTo => PathElement.CurveTo(Map(element.P1), Map(element.P2), Map(element.P3)),
+                    PathElement.Kind.Move => PathElement.MoveTo(Map(element.P1)),
+                    PathElement.Kind.Line => PathElement.LineTo(Map(element.P1)),
+                    PathElement.Kind.Curve => PathElement.CurveTo(Map(element.P1), Map(element.P2), Map(element.P3)),
                     _ => PathElement.ClosePath,
                 });
             }

@@ -17,5 +17,6 @@ public enum Tool
     Arrow,
     Text,
     Note,
-    EditText
+    EditText,
+    Redact
 }

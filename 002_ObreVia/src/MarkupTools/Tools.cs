@@ -1,5 +1,5 @@
 using ObreVia.Engine;
-using ObreVia.Engine.Markup;
+using Kind = ObreVia.Engine.Markup.Kind;
 using ObreVia.Resources;
 
 namespace ObreVia.MarkupTools;
@@ -29,6 +29,7 @@ public static class Tools
         Tool.Arrow => Strings.Tool_Arrow,
         Tool.Text => Strings.Tool_Text,
         Tool.EditText => Strings.Tool_EditText,
+        Tool.Redact => Strings.Tool_Redact,
         _ => Strings.Tool_Note,
     };
 
@@ -48,6 +49,7 @@ public static class Tools
         Tool.Arrow => "\uF1A3",   //phosphor-fill/arrow-right-fill
         Tool.Text => "\uED64",    //phosphor/text-t
         Tool.EditText => "\uF7DA",    //phosphor-fill/textbox-fill
+        Tool.Redact => "\uE5F6",      // the toolbar's redaction glyph
         _ => "\uF56C",            //phosphor-light/note-light
     };
 
@@ -63,6 +65,7 @@ public static class Tools
         Tool.Text => Strings.ToolHint_TextBox,
         Tool.Note => Strings.ToolHint_Note,
         Tool.EditText => Strings.ToolHint_EditText,
+        Tool.Redact => Strings.ToolHint_Redact,
         _ => "",
     };
 
@@ -74,13 +77,14 @@ public static class Tools
         Tool.Highlight => Kind.Highlight,
         Tool.Underline => Kind.Underline,
         Tool.Strikeout => Kind.Strikeout,
-        Tool.Pen => Kind.Pen,
+        Tool.Pen => Kind.Ink,
         Tool.Rectangle => Kind.Rectangle,
         Tool.Oval => Kind.Oval,
         Tool.Line => Kind.Line,
         Tool.Arrow => Kind.Arrow,
         Tool.Text => Kind.Text,
         Tool.Note => Kind.Note,
+        Tool.Redact => Kind.Redact,
         _ => null,
     };
 
@@ -92,7 +96,8 @@ public static class Tools
 
     public static bool HasLineWidth(this Tool tool) => tool == Tool.Pen || tool.IsShape();
     public static bool HasFontSize(this Tool tool) => tool == Tool.Text;
-    public static bool HasColor(this Tool tool) => tool is not (Tool.Select or Tool.EditText);
+    /// <summary>Redaction marks keep their one standard look, so that tool has no colour either.</summary>
+    public static bool HasColor(this Tool tool) => tool is not (Tool.Select or Tool.EditText or Tool.Redact);
 
     /// <summary>
     /// Kinds not listed fall through to the signing action name.
@@ -102,7 +107,7 @@ public static class Tools
         Kind.Highlight => Strings.Tool_Highlight,
         Kind.Underline => Strings.Tool_Underline,
         Kind.Strikeout => Strings.Tool_Strikeout,
-        Kind.Pen => Strings.Tool_Pen,
+        Kind.Ink => Strings.Tool_Pen,
         Kind.Rectangle => Strings.Tool_Rectangle,
         Kind.Oval => Strings.Tool_Oval,
         Kind.Line => Strings.Tool_Line,

@@ -64,6 +64,9 @@ public sealed class PageSidebar : UserControl
 
         _thumbnails = new ListBox
         {
+            // Focusable itself (a list is not by default), so a click on a page gives it the keyboard
+            // and Delete reaches the window's sidebar handler.
+            Focusable = true,
             SelectionMode = SelectionMode.Multiple,
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -216,6 +219,9 @@ public sealed class PageSidebar : UserControl
             case nameof(DocumentEditor.CurrentPage):
                 MarkCurrent();
                 break;
+            case nameof(DocumentEditor.SelectedPages):
+                ShowSelection();
+                break;
             case nameof(DocumentEditor.PageStamp):
                 RequestThumbnails();
                 break;
@@ -260,15 +266,28 @@ public sealed class PageSidebar : UserControl
             // does not write a partial selection back to the editor.
             _syncingSelection = true;
             _thumbnails.ItemsSource = _items;
-            _thumbnails.SelectedItems?.Clear();
-            foreach (int index in editor.SelectedPages)
-                if (index < _items.Count) _thumbnails.SelectedItems?.Add(_items[index]);
             _syncingSelection = false;
+            ShowSelection(force: true);
             MarkCurrent();
             Dispatcher.UIThread.Post(RequestThumbnails, DispatcherPriority.Loaded);
         }
         _contentsTree.ItemsSource = editor.Outline;
         _noContents.IsVisible = editor.Outline.Count == 0;
+    }
+
+    /// <summary>
+    /// Selects the editor's pages in the list. Unless forced, a list that already shows them is
+    /// left alone, so a selection the user is making is not redone under the pointer.
+    /// </summary>
+    void ShowSelection(bool force = false)
+    {
+        if (_editor is not { } editor || _thumbnails.SelectedItems is not { } selected) return;
+        var pages = editor.SelectedPages.Where(index => index < _items.Count).ToHashSet();
+        if (!force && pages.SetEquals(selected.Cast<PageItem>().Select(item => item.Index))) return;
+        _syncingSelection = true;
+        selected.Clear();
+        foreach (int index in pages.Order()) selected.Add(_items[index]);
+        _syncingSelection = false;
     }
 
     void MarkCurrent()

@@ -26,11 +26,11 @@ public sealed record SignatureStatus(SignatureStatus.Level Severity, string Titl
         // An empty signer name shows a generic unknown-signer label in every title below rather
         // than a blank name.
         string who = signature.SignerName.Length == 0 ? Strings.Status_UnknownSigner : signature.SignerName;
-        // Integrity is decided first: a corrupted or unknown signature returns here, so no later
+        // Integrity is decided first: a broken or unknown signature returns here, so no later
         // change or trust state can raise it.
         switch (signature.Integrity)
         {
-            case SignatureInfo.IntegrityState.Corrupted:
+            case SignatureInfo.IntegrityState.Broken:
                 return new(Level.Invalid, string.Format(Strings.Status_InvalidTitle, who),
                     Strings.Status_InvalidDetail);
             case SignatureInfo.IntegrityState.Unknown:
@@ -55,30 +55,40 @@ public sealed record SignatureStatus(SignatureStatus.Level Severity, string Titl
             };
             return new(Level.Invalid, string.Format(Strings.Status_CertificationInvalidTitle, who), reason);
         }
-        // Only form filling and added annotations count as changed for the title; an added
-        // attachment keeps the plain title and shows only in the detail text.
-        bool changed = changes == SignatureInfo.ChangeState.FormFilled
-                    || changes == SignatureInfo.ChangeState.AnnotationsAdded;
+        // Form filling, added annotations, other changes to the pages and changes that could not be
+        // rated all count as changed for the title; added validation data keeps the plain title and
+        // shows only in the detail text.
+        bool changed = changes is SignatureInfo.ChangeState.FormFilled or SignatureInfo.ChangeState.AnnotationsAdded
+            or SignatureInfo.ChangeState.Other or SignatureInfo.ChangeState.Unknown;
         string changedTitle = string.Format(Strings.Status_ChangedTitle, who);
         // With no trust result yet the signature is never shown as Valid, and the detail is empty
         // so Row adds no detail line.
         if (trust is null)
             return new(Level.Caution, changed ? changedTitle : string.Format(Strings.Status_SignedBy, who), "");
-        // Valid needs both a trusted signer and no form or annotation change; a trusted signer
-        // with such changes stays at Caution.
+        // Changes beyond filling and markup, or changes that could not be rated, are told as such
+        // whoever signed: a trusted signer does not vouch for what was changed after.
+        string? unrated = changes switch
+        {
+            SignatureInfo.ChangeState.Other => Strings.Status_ContentChanged,
+            SignatureInfo.ChangeState.Unknown => Strings.Status_ChangeNotChecked,
+            _ => null,
+        };
+        // Valid needs both a trusted signer and no change beyond added validation data; a trusted
+        // signer with changes stays at Caution.
         if (trust.SignerIsTrusted)
         {
             return changed
-                ? new(Level.Caution, changedTitle, Strings.Status_ValidChanged)
+                ? new(Level.Caution, changedTitle,
+                    unrated is null ? Strings.Status_ValidChanged : string.Format(unrated, "").TrimEnd())
                 : new(Level.Valid, string.Format(Strings.Status_SignedBy, who),
                     signature.CoversWholeDocument ? Strings.Status_ValidUnchanged : Strings.Status_ValidAdded);
         }
-        // None and AttachmentAdded get their own wording; every other state, including form and
-        // annotation changes, shares the changed wording.
-        string change = changes switch
+        // None and ValidationAdded get their own wording, as do other and unrated changes; form
+        // and annotation changes share the changed wording.
+        string change = unrated ?? changes switch
         {
             SignatureInfo.ChangeState.None => Strings.Status_UntrustedUnchanged,
-            SignatureInfo.ChangeState.AttachmentAdded => Strings.Status_UntrustedAdded,
+            SignatureInfo.ChangeState.ValidationAdded => Strings.Status_UntrustedAdded,
             _ => Strings.Status_UntrustedChanged,
         };
         // The chosen wording is formatted with trust.Why, and TrimEnd drops whatever trailing

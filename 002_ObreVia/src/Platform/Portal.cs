@@ -67,12 +67,12 @@ public static class Portal
             // The reply is the Request object path; it is read but not used, since the path was
             // already worked out from the token.
             await Bus.CallAsync(Service, ObjectPath, @interface, method, signature,
-                writer: (ref MessageWriter w) =>
+                body: (ref MessageWriter w) =>
                 {
                     arguments?.Invoke(ref w);
                     w.WriteDictionary(options);
                 },
-                reader: (m, _) => m.GetBodyReader().ReadObjectPathAsString());
+                read: (m, _) => m.GetBodyReader().ReadObjectPathAsString());
             // Registered only after the call returns, so cancelling aborts the wait for the answer
             // and not the call itself.
             using var abort = cancel.Register(() => answer.TrySetCanceled(cancel));
@@ -115,8 +115,8 @@ public static class Portal
             // Every failure gives null, including a missing portal or an unknown key, so callers
             // can fall back to a default.
             var value = await Bus.CallAsync(Service, ObjectPath, "org.freedesktop.portal.Settings", "ReadOne", "ss",
-                writer: (ref MessageWriter w) => { w.WriteString(@namespace); w.WriteString(key); },
-                reader: (m, _) => m.GetBodyReader().ReadVariantValue());
+                body: (ref MessageWriter w) => { w.WriteString(@namespace); w.WriteString(key); },
+                read: (m, _) => m.GetBodyReader().ReadVariantValue());
             return Bus.Unwrap(value);
         }
         catch { return null; }

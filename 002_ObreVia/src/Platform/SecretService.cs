@@ -210,8 +210,8 @@ public static class SecretService
                  var r = m.GetBodyReader();
                  return (r.ReadBool(), r.ReadVariantValue());
              },
-             (e, v) => { if (e is null) done.TrySetResult(v); else done.TrySetException(e); }
-            );
+             (e, v) => { if (e is null) done.TrySetResult(v); else done.TrySetException(e); },
+             null, false, ObserverFlags.None);
         // The empty string is the window id, leaving the prompt without a parent window.
         await Bus.CallAsync(Service, prompt, "org.freedesktop.Secret.Prompt", "Prompt", "s",
             (ref MessageWriter w) => w.WriteString(""));

@@ -28,7 +28,8 @@ public sealed class SingleInstance : IPathMethodHandler
         // the claim finds it.
         var instance = new SingleInstance { _open = onOpen };
         connection.AddMethodHandler(instance);
-        if (await connection.TryRequestNameAsync(Interface)) return instance;
+        // No options: the library's default would take the name over from the running copy.
+        if (await connection.TryRequestNameAsync(Interface, RequestNameOptions.None)) return instance;
         // Losing the name race means another instance owns it, so this handler is withdrawn and
         // the caller should forward its arguments.
         connection.RemoveMethodHandler(ObjectPath);

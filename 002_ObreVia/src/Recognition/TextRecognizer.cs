@@ -328,7 +328,7 @@ public static class TextRecognizer
         // fully encoded and copied out before the block ends.
         fixed (byte* data = pixels.Data)
         {
-            using var image = SKImage.FromPixels(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Rgba8888, SKAlphaType.Unpremul), (nint)data, pixels.Stride);
+            using var image = SKImage.FromPixels(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul), (nint)data, pixels.Stride);
             // The quality setting does not matter here, because PNG is lossless.
             using var data_ = image.Encode(SKEncodedImageFormat.Png, quality: 60);
             return data_.ToArray();

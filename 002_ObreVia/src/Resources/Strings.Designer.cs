@@ -82,6 +82,18 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string About_MadeIn {
+            get {
+                return ResourceManager.GetString("About_MadeIn", resourceCulture);
+            }
+        }
+
+        public static string About_PdfEngine {
+            get {
+                return ResourceManager.GetString("About_PdfEngine", resourceCulture);
+            }
+        }
+
         public static string About_Privacy {
             get {
                 return ResourceManager.GetString("About_Privacy", resourceCulture);
@@ -91,6 +103,12 @@ namespace ObreVia.Resources {
         public static string About_PrivacyNote {
             get {
                 return ResourceManager.GetString("About_PrivacyNote", resourceCulture);
+            }
+        }
+
+        public static string About_SupportLink {
+            get {
+                return ResourceManager.GetString("About_SupportLink", resourceCulture);
             }
         }
 
@@ -862,6 +880,132 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Compare_Added {
+            get {
+                return ResourceManager.GetString("Compare_Added", resourceCulture);
+            }
+        }
+
+        public static string Compare_Changed {
+            get {
+                return ResourceManager.GetString("Compare_Changed", resourceCulture);
+            }
+        }
+
+        public static string Compare_ChangedArea {
+            get {
+                return ResourceManager.GetString("Compare_ChangedArea", resourceCulture);
+            }
+        }
+
+        public static string Compare_Changes {
+            get {
+                return ResourceManager.GetString("Compare_Changes", resourceCulture);
+            }
+        }
+
+        public static string Compare_Choose {
+            get {
+                return ResourceManager.GetString("Compare_Choose", resourceCulture);
+            }
+        }
+
+        public static string Compare_ChooseTwo {
+            get {
+                return ResourceManager.GetString("Compare_ChooseTwo", resourceCulture);
+            }
+        }
+
+        public static string Compare_Compare {
+            get {
+                return ResourceManager.GetString("Compare_Compare", resourceCulture);
+            }
+        }
+
+        public static string Compare_Comparing {
+            get {
+                return ResourceManager.GetString("Compare_Comparing", resourceCulture);
+            }
+        }
+
+        public static string Compare_CountOne {
+            get {
+                return ResourceManager.GetString("Compare_CountOne", resourceCulture);
+            }
+        }
+
+        public static string Compare_CountOther {
+            get {
+                return ResourceManager.GetString("Compare_CountOther", resourceCulture);
+            }
+        }
+
+        public static string Compare_ExportReport {
+            get {
+                return ResourceManager.GetString("Compare_ExportReport", resourceCulture);
+            }
+        }
+
+        public static string Compare_Failed {
+            get {
+                return ResourceManager.GetString("Compare_Failed", resourceCulture);
+            }
+        }
+
+        public static string Compare_Moved {
+            get {
+                return ResourceManager.GetString("Compare_Moved", resourceCulture);
+            }
+        }
+
+        public static string Compare_NextChange {
+            get {
+                return ResourceManager.GetString("Compare_NextChange", resourceCulture);
+            }
+        }
+
+        public static string Compare_NoDifferences {
+            get {
+                return ResourceManager.GetString("Compare_NoDifferences", resourceCulture);
+            }
+        }
+
+        public static string Compare_PreviousChange {
+            get {
+                return ResourceManager.GetString("Compare_PreviousChange", resourceCulture);
+            }
+        }
+
+        public static string Compare_Removed {
+            get {
+                return ResourceManager.GetString("Compare_Removed", resourceCulture);
+            }
+        }
+
+        public static string Compare_ReportTitle {
+            get {
+                return ResourceManager.GetString("Compare_ReportTitle", resourceCulture);
+            }
+        }
+
+        public static string Compare_ScannedPage {
+            get {
+                return ResourceManager.GetString("Compare_ScannedPage", resourceCulture);
+            }
+        }
+
+        public static string Compare_ScrollTogether {
+            get {
+                return ResourceManager.GetString("Compare_ScrollTogether", resourceCulture);
+            }
+        }
+
+        public static string Compare_Title {
+            get {
+                return ResourceManager.GetString("Compare_Title", resourceCulture);
+            }
+        }
+
         public static string CreateCertificate_Create {
             get {
                 return ResourceManager.GetString("CreateCertificate_Create", resourceCulture);
@@ -1294,6 +1438,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string File_Compare {
+            get {
+                return ResourceManager.GetString("File_Compare", resourceCulture);
+            }
+        }
+
         public static string File_Exit {
             get {
                 return ResourceManager.GetString("File_Exit", resourceCulture);
@@ -1363,6 +1513,18 @@ namespace ObreVia.Resources {
         public static string File_ShowInExplorer {
             get {
                 return ResourceManager.GetString("File_ShowInExplorer", resourceCulture);
+            }
+        }
+
+        public static string Find_MatchCase {
+            get {
+                return ResourceManager.GetString("Find_MatchCase", resourceCulture);
+            }
+        }
+
+        public static string Find_WholeWords {
+            get {
+                return ResourceManager.GetString("Find_WholeWords", resourceCulture);
             }
         }
 
@@ -2278,6 +2440,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Ideas_Suggest {
+            get {
+                return ResourceManager.GetString("Ideas_Suggest", resourceCulture);
+            }
+        }
+
         public static string InstallCount_Copied {
             get {
                 return ResourceManager.GetString("InstallCount_Copied", resourceCulture);
@@ -3067,6 +3235,264 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Redact_Apply {
+            get {
+                return ResourceManager.GetString("Redact_Apply", resourceCulture);
+            }
+        }
+
+        public static string Redact_ApplyAndSave {
+            get {
+                return ResourceManager.GetString("Redact_ApplyAndSave", resourceCulture);
+            }
+        }
+
+        public static string Redact_Applying {
+            get {
+                return ResourceManager.GetString("Redact_Applying", resourceCulture);
+            }
+        }
+
+        public static string Redact_ApplyTitle {
+            get {
+                return ResourceManager.GetString("Redact_ApplyTitle", resourceCulture);
+            }
+        }
+
+        public static string Redact_ApplyWarning {
+            get {
+                return ResourceManager.GetString("Redact_ApplyWarning", resourceCulture);
+            }
+        }
+
+        public static string Redact_ChooseAnotherName {
+            get {
+                return ResourceManager.GetString("Redact_ChooseAnotherName", resourceCulture);
+            }
+        }
+
+        public static string Redact_DeselectAll {
+            get {
+                return ResourceManager.GetString("Redact_DeselectAll", resourceCulture);
+            }
+        }
+
+        public static string Redact_Digits {
+            get {
+                return ResourceManager.GetString("Redact_Digits", resourceCulture);
+            }
+        }
+
+        public static string Redact_DoneOne {
+            get {
+                return ResourceManager.GetString("Redact_DoneOne", resourceCulture);
+            }
+        }
+
+        public static string Redact_DoneOther {
+            get {
+                return ResourceManager.GetString("Redact_DoneOther", resourceCulture);
+            }
+        }
+
+        public static string Redact_FileName {
+            get {
+                return ResourceManager.GetString("Redact_FileName", resourceCulture);
+            }
+        }
+
+        public static string Redact_FindHelp {
+            get {
+                return ResourceManager.GetString("Redact_FindHelp", resourceCulture);
+            }
+        }
+
+        public static string Redact_FindResults {
+            get {
+                return ResourceManager.GetString("Redact_FindResults", resourceCulture);
+            }
+        }
+
+        public static string Redact_MarkAll {
+            get {
+                return ResourceManager.GetString("Redact_MarkAll", resourceCulture);
+            }
+        }
+
+        public static string Redact_MarkCountOne {
+            get {
+                return ResourceManager.GetString("Redact_MarkCountOne", resourceCulture);
+            }
+        }
+
+        public static string Redact_MarkCountOther {
+            get {
+                return ResourceManager.GetString("Redact_MarkCountOther", resourceCulture);
+            }
+        }
+
+        public static string Redact_MarkSelection {
+            get {
+                return ResourceManager.GetString("Redact_MarkSelection", resourceCulture);
+            }
+        }
+
+        public static string Redact_MatchesOne {
+            get {
+                return ResourceManager.GetString("Redact_MatchesOne", resourceCulture);
+            }
+        }
+
+        public static string Redact_MatchesOther {
+            get {
+                return ResourceManager.GetString("Redact_MatchesOther", resourceCulture);
+            }
+        }
+
+        public static string Redact_NoMatches {
+            get {
+                return ResourceManager.GetString("Redact_NoMatches", resourceCulture);
+            }
+        }
+
+        public static string Redact_OriginalStays {
+            get {
+                return ResourceManager.GetString("Redact_OriginalStays", resourceCulture);
+            }
+        }
+
+        public static string Redact_RemoveAllMarks {
+            get {
+                return ResourceManager.GetString("Redact_RemoveAllMarks", resourceCulture);
+            }
+        }
+
+        public static string Redact_RemoveHiddenInformation {
+            get {
+                return ResourceManager.GetString("Redact_RemoveHiddenInformation", resourceCulture);
+            }
+        }
+
+        public static string Redact_RemoveMark {
+            get {
+                return ResourceManager.GetString("Redact_RemoveMark", resourceCulture);
+            }
+        }
+
+        public static string Redact_SaveFailed {
+            get {
+                return ResourceManager.GetString("Redact_SaveFailed", resourceCulture);
+            }
+        }
+
+        public static string Redact_SearchAndRedact {
+            get {
+                return ResourceManager.GetString("Redact_SearchAndRedact", resourceCulture);
+            }
+        }
+
+        public static string Redact_SignedWarning {
+            get {
+                return ResourceManager.GetString("Redact_SignedWarning", resourceCulture);
+            }
+        }
+
+        public static string Redact_Unsafe {
+            get {
+                return ResourceManager.GetString("Redact_Unsafe", resourceCulture);
+            }
+        }
+
+        public static string Redact_WordsWatermark {
+            get {
+                return ResourceManager.GetString("Redact_WordsWatermark", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Balanced {
+            get {
+                return ResourceManager.GetString("Reduce_Balanced", resourceCulture);
+            }
+        }
+
+        public static string Reduce_BalancedDetail {
+            get {
+                return ResourceManager.GetString("Reduce_BalancedDetail", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Explanation {
+            get {
+                return ResourceManager.GetString("Reduce_Explanation", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Failed {
+            get {
+                return ResourceManager.GetString("Reduce_Failed", resourceCulture);
+            }
+        }
+
+        public static string Reduce_FileName {
+            get {
+                return ResourceManager.GetString("Reduce_FileName", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Heading {
+            get {
+                return ResourceManager.GetString("Reduce_Heading", resourceCulture);
+            }
+        }
+
+        public static string Reduce_HighQuality {
+            get {
+                return ResourceManager.GetString("Reduce_HighQuality", resourceCulture);
+            }
+        }
+
+        public static string Reduce_HighQualityDetail {
+            get {
+                return ResourceManager.GetString("Reduce_HighQualityDetail", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Menu {
+            get {
+                return ResourceManager.GetString("Reduce_Menu", resourceCulture);
+            }
+        }
+
+        public static string Reduce_SaveCopy {
+            get {
+                return ResourceManager.GetString("Reduce_SaveCopy", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Saved {
+            get {
+                return ResourceManager.GetString("Reduce_Saved", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Smallest {
+            get {
+                return ResourceManager.GetString("Reduce_Smallest", resourceCulture);
+            }
+        }
+
+        public static string Reduce_SmallestDetail {
+            get {
+                return ResourceManager.GetString("Reduce_SmallestDetail", resourceCulture);
+            }
+        }
+
+        public static string Reduce_Working {
+            get {
+                return ResourceManager.GetString("Reduce_Working", resourceCulture);
+            }
+        }
+
         public static string Review_AlreadySent {
             get {
                 return ResourceManager.GetString("Review_AlreadySent", resourceCulture);
@@ -3415,6 +3841,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Settings_BuyCoffee {
+            get {
+                return ResourceManager.GetString("Settings_BuyCoffee", resourceCulture);
+            }
+        }
+
         public static string Settings_CertificateFooter {
             get {
                 return ResourceManager.GetString("Settings_CertificateFooter", resourceCulture);
@@ -3595,6 +4027,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Settings_Links {
+            get {
+                return ResourceManager.GetString("Settings_Links", resourceCulture);
+            }
+        }
+
         public static string Settings_MyCertificate {
             get {
                 return ResourceManager.GetString("Settings_MyCertificate", resourceCulture);
@@ -3655,6 +4093,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Settings_PrivacyHeadline {
+            get {
+                return ResourceManager.GetString("Settings_PrivacyHeadline", resourceCulture);
+            }
+        }
+
         public static string Settings_PrivateDataFile {
             get {
                 return ResourceManager.GetString("Settings_PrivateDataFile", resourceCulture);
@@ -3676,6 +4120,12 @@ namespace ObreVia.Resources {
         public static string Settings_Remove {
             get {
                 return ResourceManager.GetString("Settings_Remove", resourceCulture);
+            }
+        }
+
+        public static string Settings_Sections {
+            get {
+                return ResourceManager.GetString("Settings_Sections", resourceCulture);
             }
         }
 
@@ -3751,6 +4201,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Settings_WindowTitle {
+            get {
+                return ResourceManager.GetString("Settings_WindowTitle", resourceCulture);
+            }
+        }
+
         public static string Sidebar_Contents {
             get {
                 return ResourceManager.GetString("Sidebar_Contents", resourceCulture);
@@ -3784,6 +4240,12 @@ namespace ObreVia.Resources {
         public static string Sign_Initials {
             get {
                 return ResourceManager.GetString("Sign_Initials", resourceCulture);
+            }
+        }
+
+        public static string Sign_Manage {
+            get {
+                return ResourceManager.GetString("Sign_Manage", resourceCulture);
             }
         }
 
@@ -4111,6 +4573,18 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Status_ChangeNotChecked {
+            get {
+                return ResourceManager.GetString("Status_ChangeNotChecked", resourceCulture);
+            }
+        }
+
+        public static string Status_ContentChanged {
+            get {
+                return ResourceManager.GetString("Status_ContentChanged", resourceCulture);
+            }
+        }
+
         public static string Status_ChangedTitle {
             get {
                 return ResourceManager.GetString("Status_ChangedTitle", resourceCulture);
@@ -4267,6 +4741,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Tool_Redact {
+            get {
+                return ResourceManager.GetString("Tool_Redact", resourceCulture);
+            }
+        }
+
         public static string Tool_Select {
             get {
                 return ResourceManager.GetString("Tool_Select", resourceCulture);
@@ -4327,6 +4807,12 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Toolbar_SeeMore {
+            get {
+                return ResourceManager.GetString("Toolbar_SeeMore", resourceCulture);
+            }
+        }
+
         public static string Toolbar_Sidebar {
             get {
                 return ResourceManager.GetString("Toolbar_Sidebar", resourceCulture);
@@ -4372,6 +4858,12 @@ namespace ObreVia.Resources {
         public static string ToolHint_Pen {
             get {
                 return ResourceManager.GetString("ToolHint_Pen", resourceCulture);
+            }
+        }
+
+        public static string ToolHint_Redact {
+            get {
+                return ResourceManager.GetString("ToolHint_Redact", resourceCulture);
             }
         }
 

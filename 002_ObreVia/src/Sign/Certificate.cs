@@ -73,6 +73,9 @@ public IReadOnlyList<X509Certificate2> Chain()
         .Select(e => e.Certificate)
         .Where(c => !CertificateInfo.IssuedByItself(c))
         .ToList();
+    // A token's other certificates belong to other keys: only those the chain reached are kept.
+    if (Origin == Source.SmartCard)
+        return path;
     // included certificates the built chain did not reach are added at the end
     foreach (var c in chain)
         if (!path.Any(p => p.RawData.AsSpan().SequenceEqual(c.RawData)))

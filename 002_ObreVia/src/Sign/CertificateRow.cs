@@ -2,9 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ObreVia.Engine;
-using ObreVia.Engine.Document;
 using ObreVia.Engine.Signing;
-using ObreVia.Services;
 using ObreVia.Resources;
 
 namespace ObreVia.Sign;

@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.LowLevelAPI80;
+using MechanismParams = Net.Pkcs11Interop.LowLevelAPI80.MechanismParams;
 
 namespace ObreVia.Sign;
 
@@ -21,6 +22,14 @@ public static class Pkcs11Tokens
     private static readonly object Gate = new();
 
     private static readonly Dictionary<string, Pkcs11Module> Loaded = new();
+
+    static Pkcs11Tokens()
+    {
+        // Pkcs11Interop loads modules through "libdl", which glibc 2.34 and later ship only as
+        // libdl.so.2; without this every module fails to load and no token is ever listed.
+        System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly,
+            (name, _, _) => name == "libdl" ? System.Runtime.InteropServices.NativeLibrary.Load("libdl.so.2") : IntPtr.Zero);
+    }
 
     public static IEnumerable<SigningIdentity> Identities()
     {
@@ -241,7 +250,7 @@ public static class Pkcs11Tokens
                 AsymmetricAlgorithm? algorithm = Pkcs11Key.For(certificate, token, id);
                 if (algorithm is null) continue;
                 // Every other certificate on the token is offered as a chain candidate, in the
-                // order it was found.
+                // order it was found; Chain() keeps only those the signer's chain reaches.
                 var chain = found.Where(other => other.Certificate != certificate)
                     .Select(other => other.Certificate).ToList();
                 result.Add(new SigningIdentity(

@@ -118,7 +118,7 @@ public sealed record Signature
 
                     break;
 
-                case PathElement.Kind.Cubic:
+                case PathElement.Kind.Curve:
 
                     if (open)
                         context.CubicBezierTo(

@@ -1,6 +1,7 @@
 using System;
 using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Text;
+using TextBlock = ObreVia.Engine.Text.TextBlock;
 using Avalonia.Media;
 using Avalonia.Media.Fonts;
 using Avalonia.Platform;

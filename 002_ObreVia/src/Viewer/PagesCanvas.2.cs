@@ -12,7 +12,6 @@ using ObreVia.MarkupTools;
 using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Redaction;
 using ObreVia.Engine.Text;
-using ObreVia.ToolProperties;
 using ObreVia.Resources;
 
 namespace ObreVia.Viewer;
@@ -382,7 +381,7 @@ public sealed partial class PagesCanvas : Control, IEditorCanvas
         {
             var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
 
-            if (focused is MenuItem or ContextMenu || IsKeyboardFocusWithin)
+            if (focused is MenuItem or Avalonia.Controls.ContextMenu || IsKeyboardFocusWithin)
             {
                 return;
             }
@@ -464,8 +463,8 @@ public sealed partial class PagesCanvas : Control, IEditorCanvas
             Add(menu, Strings.Edit_SelectAll, "Ctrl+A", true, SelectAllText);
             menu.Items.Add(new Separator());
             Add(menu, Strings.Tools_HighlightSelection, "Ctrl+Shift+H", selectable, Highlight);
-            Add(menu, Strings.Tools_UnderlineSelection, null, selectable, () => Mark(TextMarkup.Underline));
-            Add(menu, Strings.Tools_StrikeSelection, null, selectable, () => Mark(TextMarkup.StrikeThrough));
+            Add(menu, Strings.Tools_UnderlineSelection, null, selectable, () => Editor.MarkSelectedText(Markup.Kind.Underline));
+            Add(menu, Strings.Tools_StrikeSelection, null, selectable, () => Editor.MarkSelectedText(Markup.Kind.Strikeout));
             menu.Items.Add(new Separator());
             Add(menu, Strings.Redact_MarkSelection, null, selectable, Editor.MarkSelectionForRedaction);
         }

@@ -7,7 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using ObreVia.Document;
-using ObreVia.Document.Search;
 using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Text;
 using ObreVia.Engine;
@@ -21,7 +20,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.TextFormatting;
 using Avalonia.Input.TextInput;
-using ObreVia.Engine.Crypto;
 using System.Collections;
 using System.Collections.Generic;
 using System;
@@ -168,19 +166,19 @@ namespace ObreVia.Viewer
             {
                 switch (e.Type)
                 {
-                    case PathElement.Kind.MoveTo:
+                    case PathElement.Kind.Move:
                         // Each MoveTo closes the figure before it, open, because a figure must end
                         // before the next begins.
                         if (open) c.EndFigure(false);
                         c.BeginFigure(View(e.P1, frame), path.Filled);
                         open = true;
                         break;
-                    case PathElement.Kind.LineTo:
+                    case PathElement.Kind.Line:
                         // Segments before the first MoveTo are dropped, as there is no figure to
                         // add them to.
                         if (open) c.LineTo(View(e.P1, frame));
                         break;
-                    case PathElement.Kind.CurveTo:
+                    case PathElement.Kind.Curve:
                         if (open) c.CubicBezierTo(View(e.P1, frame), View(e.P2, frame), View(e.P3, frame));
                         break;
                 }
@@ -352,6 +350,9 @@ namespace ObreVia.Viewer
 
         private void MeasureTextBox()
         {
+            // The paragraph editor takes the zoom's size before the canvas measures it with the
+            // other children.
+            _paragraph?.ApplyScale(Scale);
             PageTextBox? box = _textBox;
             if (box is null) return;
             // The typed text rides at the same point size and leading the stamp bakes.
@@ -415,10 +416,14 @@ namespace ObreVia.Viewer
                 PlacementRect = anchor,
                 IsLightDismissEnabled = true,
             };
-            text.KeyDown += (_, e) =>
+            // Escape drops the edit; Ctrl+Enter, or a click away from the card, keeps it. Tunnel
+            // routing sees Enter before the field takes it as a new line.
+            bool cancelled = false;
+            text.AddHandler(KeyDownEvent, (_, e) =>
             {
                 if (e.Key == Key.Escape)
                 {
+                    cancelled = true;
                     popup.IsOpen = false;
                     e.Handled = true;
                     return;
@@ -428,14 +433,14 @@ namespace ObreVia.Viewer
                     popup.IsOpen = false;
                     e.Handled = true;
                 }
-            };
+            }, RoutingStrategies.Tunnel);
             popup.Closed += (_, _) =>
             {
                 Children.Remove(popup);
-                Editor.Add(
-                    new Markup(Markup.Kind.Text, AppTheme.InkBlack),
-                    index,
-                    NoteContent.Content(text.Text?.Trim() ?? ""));
+                Focus();
+                if (cancelled || Geometry(index) is not { } geometry) return;
+                // A new note goes on the anchor square; an existing one keeps its place.
+                Editor.SaveNote(index, geometry.ToPage(new PdfRect(display.X, display.Y, 18, 18)), existing, text.Text ?? "");
             };
             Children.Add(popup);
             popup.IsOpen = true;

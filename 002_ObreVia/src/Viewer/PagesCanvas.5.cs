@@ -2,7 +2,6 @@ using ObreVia.Document;
 using ObreVia.Engine;
 using ObreVia.Engine.Text;
 using ObreVia.MarkupTools;
-using ObreVia.Viewer.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

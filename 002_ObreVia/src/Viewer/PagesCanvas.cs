@@ -74,7 +74,7 @@ public sealed partial class PagesCanvas : Control, IEditorCanvas
 
             case Tool.Text:
                 Editor.SelectedAnnotation = null;
-                BeginTextBox(index, display);
+                BeginTextBox(index, display, null);
                 break;
 
             case Tool.Note:
@@ -127,7 +127,7 @@ public sealed partial class PagesCanvas : Control, IEditorCanvas
             // A double-click reopens the text box or note editor and starts no drag.
             if (clickCount == 2)
             {
-                if (hit.Markup?.Type == Markup.Kind.Freetext)
+                if (hit.Markup?.Type == Markup.Kind.Text)
                 {
                     BeginTextBox(index, geometry.ToDisplay(hit.Rect).Origin, hit);
                 }

@@ -156,7 +156,7 @@ public sealed class SearchState : System.ComponentModel.INotifyPropertyChanged {
       int count = Hits.Count;
       // With no current hit, Next lands on 0 and Previous on the last; with 3 hits, Previous from
       // 0 gives (0 - 1 + 3) % 3 = 2.
-      Current = ((Current ?? -delta) + delta + count) % count;
+      Current = ((Current ?? (delta > 0 ? -1 : 0)) + delta + count) % count;
       ShowCurrent();
       Changed();
    }

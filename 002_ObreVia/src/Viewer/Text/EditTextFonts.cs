@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Text;
+using TextBlock = ObreVia.Engine.Text.TextBlock;
 using Avalonia.Media;
 
 namespace ObreVia.Viewer.Text;
