@@ -1,4 +1,3 @@
-using System.Threading;
 using Avalonia.Layout;
 using ObreVia.Create;
 using ObreVia.Engine.Reduce;

@@ -150,11 +150,14 @@ public sealed class SignTests
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
         request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
-        DateTimeOffset from = DateTimeOffset.UtcNow.AddDays(-2), until = DateTimeOffset.UtcNow.AddDays(2);
+        // One moment for every authority, so that no issued certificate outlives its issuer by the seconds between them.
+        DateTimeOffset from = s_now.AddDays(-2), until = s_now.AddDays(2);
         return issuer is null
             ? request.CreateSelfSigned(from, until)
             : request.Create(issuer, from, until, RandomNumberGenerator.GetBytes(8));
     }
+
+    private static readonly DateTimeOffset s_now = DateTimeOffset.UtcNow;
 
     [System.Runtime.InteropServices.DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
