@@ -271,7 +271,7 @@ public partial class DocumentWindow
     /// Written under a name nothing else occupies and put in place at the end,
     /// so a disk that fills midway leaves no finished file behind.
     /// </summary>
-    private static void WriteCopy(string path, byte[] data)
+    internal static void WriteCopy(string path, byte[] data)
     {
         // The same temporary-name scheme as WriteTo. On failure the file is removed and the error
         // passed on to the caller's message.

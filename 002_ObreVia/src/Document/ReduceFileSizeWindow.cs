@@ -146,21 +146,8 @@ public sealed class ReduceFileSizeWindow : Window
         cancel.ThrowIfCancellationRequested();
         byte[] data = reduced.IsSmaller ? reduced.Data : file;
 
-        string temp = Path.Combine(Path.GetDirectoryName(path) ?? ".",
-            "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
-        try
-        {
-            File.WriteAllBytes(temp, data);
-            // A file being replaced keeps its permissions.
-            if (File.Exists(path) && !OperatingSystem.IsWindows())
-                try { File.SetUnixFileMode(temp, File.GetUnixFileMode(path)); } catch { }
-            File.Move(temp, path, overwrite: true);
-        }
-        catch
-        {
-            try { File.Delete(temp); } catch { }
-            throw;
-        }
+        // Written beside the target and moved over it, as the window writes its copies.
+        DocumentWindow.WriteCopy(path, data);
         return file.Length - data.Length;
     }
 }

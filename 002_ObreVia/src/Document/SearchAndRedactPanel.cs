@@ -52,6 +52,19 @@ public sealed partial class SearchAndRedactPanel : Border
         _kinds[RedactionFind.Words] = new CheckBox { Content = Strings.Find_WholeWords };
         _kinds[RedactionFind.Case] = new CheckBox { Content = Strings.Find_MatchCase, Margin = new Thickness(10, 0, 0, 0) };
         _kinds[RedactionFind.Digits] = new CheckBox { Content = Strings.Redact_Digits, Margin = new Thickness(10, 0, 0, 0) };
+        // The patterns found without typing them, each switched on as a whole; their hits join the
+        // words' in one list.
+        _kinds[RedactionFind.Email] = new CheckBox { Content = Strings.Redact_FindEmail };
+        _kinds[RedactionFind.Phone] = new CheckBox { Content = Strings.Redact_FindPhone };
+        _kinds[RedactionFind.WebAddress] = new CheckBox { Content = Strings.Redact_FindWebAddress };
+        _kinds[RedactionFind.Iban] = new CheckBox { Content = Strings.Redact_FindIban };
+        _kinds[RedactionFind.CardNumber] = new CheckBox { Content = Strings.Redact_FindCardNumber };
+        var patterns = new WrapPanel();
+        foreach (var find in new[] { RedactionFind.Email, RedactionFind.Phone, RedactionFind.WebAddress, RedactionFind.Iban, RedactionFind.CardNumber })
+        {
+            if (patterns.Children.Count > 0) _kinds[find].Margin = new Thickness(10, 0, 0, 0);
+            patterns.Children.Add(_kinds[find]);
+        }
         foreach (var box in _kinds.Values)
         {
             box.VerticalAlignment = VerticalAlignment.Center;
@@ -84,7 +97,8 @@ public sealed partial class SearchAndRedactPanel : Border
         _results.Children.Add(Headed(Strings.Redact_FindResults, toolbar));
         _results.Children.Add(scroller);
         Grid.SetRow(scroller, 1);
-        _empty = new TextBlock { Text = Strings.Redact_NoMatches, Opacity = 0.55 };
+        // Shown only once a search has found nothing.
+        _empty = new TextBlock { Text = Strings.Redact_NoMatches, Opacity = 0.55, IsVisible = false };
 
         _mark = new Button { Padding = new Thickness(10, 6), Classes = { "primary" } };
         _mark.Click += (_, _) => MarkTicked();
@@ -96,6 +110,7 @@ public sealed partial class SearchAndRedactPanel : Border
             {
                 words,
                 new WrapPanel { Children = { _kinds[RedactionFind.Words], _kinds[RedactionFind.Case], _kinds[RedactionFind.Digits] } },
+                patterns,
                 _results,
                 _empty,
                 _mark,

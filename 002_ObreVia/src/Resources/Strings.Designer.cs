@@ -3301,15 +3301,45 @@ namespace ObreVia.Resources {
             }
         }
 
+        public static string Redact_FindCardNumber {
+            get {
+                return ResourceManager.GetString("Redact_FindCardNumber", resourceCulture);
+            }
+        }
+
+        public static string Redact_FindEmail {
+            get {
+                return ResourceManager.GetString("Redact_FindEmail", resourceCulture);
+            }
+        }
+
         public static string Redact_FindHelp {
             get {
                 return ResourceManager.GetString("Redact_FindHelp", resourceCulture);
             }
         }
 
+        public static string Redact_FindIban {
+            get {
+                return ResourceManager.GetString("Redact_FindIban", resourceCulture);
+            }
+        }
+
+        public static string Redact_FindPhone {
+            get {
+                return ResourceManager.GetString("Redact_FindPhone", resourceCulture);
+            }
+        }
+
         public static string Redact_FindResults {
             get {
                 return ResourceManager.GetString("Redact_FindResults", resourceCulture);
+            }
+        }
+
+        public static string Redact_FindWebAddress {
+            get {
+                return ResourceManager.GetString("Redact_FindWebAddress", resourceCulture);
             }
         }
 

@@ -53,7 +53,7 @@ public sealed class DocumentWindowTests : IDisposable
     }
 
     /// <summary>Chooses button <paramref name="index"/> of the question the window is about to ask; the returned check says whether it was asked.</summary>
-    private static Func<bool> Answer(Window window, int index)
+    internal static Func<bool> Answer(Window window, int index)
     {
         bool asked = false;
         Dispatcher.UIThread.Post(() =>
