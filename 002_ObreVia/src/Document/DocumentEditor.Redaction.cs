@@ -55,8 +55,10 @@ public sealed partial class DocumentEditor
     /// <summary>Takes every redaction mark off the document, as one undoable change; nothing is redacted.</summary>
     public void RemoveAllRedactionMarks()
     {
-        if (!HasRedactionMarks) return;
+        if (State != EditorState.Ready) return;
+        // The pages that carry marks, found once: none means there is nothing to remove.
         var pages = Enumerable.Range(0, PageCount).Where(page => RedactionMarksOn(page).Any()).ToList();
+        if (pages.Count == 0) return;
         Perform(Strings.Redact_RemoveAllMarks, new Change.OfPages(pages), () => Pdf.RemoveRedactionMarks());
         // A mark picked for the context menu is gone with the rest.
         if (SelectedAnnotation is { Annotation.IsRedactionMark: true }) SelectedAnnotation = null;

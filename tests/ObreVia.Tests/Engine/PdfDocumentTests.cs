@@ -22,7 +22,7 @@ public class PdfDocumentTests
     }
 
     /// <summary>A PDF written by hand from its objects (1 is the catalog), with a correct xref.</summary>
-    private static byte[] Handmade(string trailer, params string[] objects)
+    internal static byte[] Handmade(string trailer, params string[] objects)
     {
         var text = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
