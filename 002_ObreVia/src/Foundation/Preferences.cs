@@ -30,8 +30,6 @@ public sealed class Preferences : INotifyPropertyChanged
         public bool MatchCase { get; set; }
         public double SidebarWidth { get; set; } = 180;
         public Dictionary<string, ToolStyle> ToolStyles { get; set; } = [];
-        /// <summary>When the trial began: the first start of the app (see <c>LicenseGate</c>).</summary>
-        public DateTimeOffset? TrialStarted { get; set; }
     }
 
     private static readonly JsonSerializerOptions Json = new()
@@ -87,7 +85,6 @@ public sealed class Preferences : INotifyPropertyChanged
     public bool CountInstallation { get => _data.CountInstallation; set => Set(value, _data.CountInstallation, v => _data.CountInstallation = v); }
     public bool MatchCase { get => _data.MatchCase; set => Set(value, _data.MatchCase, v => _data.MatchCase = v); }
     public double SidebarWidth { get => _data.SidebarWidth; set => Set(value, _data.SidebarWidth, v => _data.SidebarWidth = v); }
-    public DateTimeOffset? TrialStarted { get => _data.TrialStarted; set => Set(value, _data.TrialStarted, v => _data.TrialStarted = v); }
 
     /// <summary>
     /// The tool styles by tool name. Changed in place by its callers, who then call
@@ -110,7 +107,10 @@ public sealed class Preferences : INotifyPropertyChanged
         Changed(name);
     }
 
-    private void Save()
+    /// <summary>Whether the file is there: a first start or a change wrote it.</summary>
+    internal bool Saved => File.Exists(_path);
+
+    internal void Save()
     {
         try
         {

@@ -16,7 +16,7 @@ public sealed class CombineCollection;
 [Collection(nameof(CombineTests))]
 public sealed class CombineTests : IDisposable
 {
-    // Preferences.Shared (the trial start) is read from here rather than the user's folder.
+    // Settings files go to a folder of their own, not the user's (Preferences.Shared is read at the trial's first start, PreferencesTests.StartTheTrial).
     static CombineTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
         Directory.CreateTempSubdirectory("obrevia-combine-config-").FullName);
 

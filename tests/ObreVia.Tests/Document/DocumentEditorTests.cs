@@ -8,7 +8,7 @@ namespace ObreVia.Tests.Document;
 /// <summary>The rules the document window's page, undo, save and search jobs rest on, through DocumentEditor.</summary>
 public sealed class DocumentEditorTests
 {
-    // Preferences.Shared (the trial start, match case) is read from here rather than the user's folder.
+    // Settings files go to a folder of their own, not the user's (Preferences.Shared is read at the trial's first start, PreferencesTests.StartTheTrial).
     static DocumentEditorTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
         Directory.CreateTempSubdirectory("obrevia-document-config-").FullName);
 

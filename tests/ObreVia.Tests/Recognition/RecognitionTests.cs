@@ -8,7 +8,7 @@ namespace ObreVia.Tests.Recognition;
 /// <summary>Recognize text on a scanned page, through the editor and the `tesseract` program (.ci/run installs it).</summary>
 public sealed class RecognitionTests
 {
-    // Preferences.Shared (the trial start) is read from here rather than the user's folder.
+    // Settings files go to a folder of their own, not the user's (Preferences.Shared is read at the trial's first start, PreferencesTests.StartTheTrial).
     static RecognitionTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
         Directory.CreateTempSubdirectory("obrevia-recognition-config-").FullName);
 

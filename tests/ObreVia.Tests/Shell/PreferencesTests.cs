@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using ObreVia.Document;
 using ObreVia.Engine;
 using ObreVia.Foundation;
@@ -34,27 +35,38 @@ public sealed class PreferencesTests : IDisposable
         Assert.Equal(["Appearance", "Language", "ShowSidebar", "ToolStyles"], announced);
     }
 
-    [Fact]
-    public void ChangesAreAllowedDuringTheTrialAndRefusedAfterIt()
+    /// <summary>Every test runs behind the gate as the app does: a true first start, in a home of its own, begins the trial.</summary>
+    [ModuleInitializer]
+    internal static void StartTheTrial()
     {
-        var started = new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero);
-        Directory.CreateDirectory(Path.GetDirectoryName(File)!);
-        System.IO.File.WriteAllText(File, $$"""{ "TrialStarted": "{{started:O}}" }""");
-        var preferences = Preferences.Load(File);
-
-        Assert.True(LicenseGate.Allows(preferences, started.AddDays(29)));
-        Assert.False(LicenseGate.Allows(preferences, started.AddDays(30)));
-        Assert.False(LicenseGate.Allows(preferences, started.AddYears(1)));
+        foreach (string name in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME" })
+            Environment.SetEnvironmentVariable(name, Directory.CreateTempSubdirectory("obrevia-first-start-").FullName);
+        LicenseGate.Start();
     }
 
     [Fact]
-    public void TheTrialStartsWhenNoStartIsKept()
+    public void TheTrialRunsThirtyDaysFromAFirstStartKeptInThePrivateRecord()
     {
-        var now = DateTimeOffset.Now;
-        Assert.True(LicenseGate.Allows(Preferences.Load(File), now));
+        string record = Path.Combine(_folder, "data", "trial-start");
+        var started = new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero);
+        Assert.Equal(started, LicenseGate.Started(Preferences.Load(File), record, started));
+        Assert.True(System.IO.File.Exists(File));
+        Assert.DoesNotContain("2026", System.IO.File.ReadAllText(record));
 
-        var read = Preferences.Load(File);
-        Assert.Equal(now, read.TrialStarted);
-        Assert.False(LicenseGate.Allows(read, now.AddDays(31)));
+        DateTimeOffset? kept = LicenseGate.Started(Preferences.Load(File), record, started.AddDays(40));
+        Assert.Equal(started, kept);
+        Assert.True(LicenseGate.Allows(kept, started.AddDays(29)));
+        Assert.False(LicenseGate.Allows(kept, started.AddDays(30)));
+        // A clock set back before the recorded start does not reopen it.
+        Assert.False(LicenseGate.Allows(kept, started.AddDays(-1)));
+
+        // Nor does a record taken away or changed after the first start.
+        byte[] sealedRecord = System.IO.File.ReadAllBytes(record);
+        sealedRecord[^1] ^= 1;
+        System.IO.File.WriteAllBytes(record, sealedRecord);
+        Assert.Null(LicenseGate.Started(Preferences.Load(File), record, started));
+        System.IO.File.Delete(record);
+        Assert.Null(LicenseGate.Started(Preferences.Load(File), record, started));
+        Assert.False(LicenseGate.Allows(null, started));
     }
 }
