@@ -25,7 +25,7 @@ namespace ObreVia.Tests.MarkupAndEditing;
 /// </summary>
 public sealed class MarkupTests
 {
-    // The tools' styles are kept in the preferences, read from here rather than the user's folder.
+    // Settings files go to a folder of their own, not the user's (Preferences.Shared is read at the trial's first start, PreferencesTests.StartTheTrial).
     static MarkupTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
         Directory.CreateTempSubdirectory("obrevia-markup-config-").FullName);
 
@@ -55,8 +55,9 @@ public sealed class MarkupTests
         return new DocumentEditor(new PdfDocument(data), data);
     }
 
+    // On the UI thread, as the app changes tool styles: open document windows (of tests running in parallel) follow ToolStyles.Changed.
     [Fact]
-    public void ToolsMakeTheirMarkupAndKeepTheirOwnStyles()
+    public Task ToolsMakeTheirMarkupAndKeepTheirOwnStyles() => Run(() =>
     {
         Assert.Equal(Kind.Ink, Tool.Pen.MarkupKind());
         Assert.Equal(Tool.Strikeout, Tools.ForMarkup(Kind.Strikeout));
@@ -83,7 +84,7 @@ public sealed class MarkupTests
         using var locked = new DocumentEditor(Page());
         locked.Tool = Tool.Pen;
         Assert.Equal(Tool.Select, locked.Tool);
-    }
+    });
 
     [Fact]
     public void AnnotationsAreAddedMovedRecolouredAndRemovedAsUndoableSteps()
