@@ -140,6 +140,9 @@ public sealed unsafe partial class FormFill
         _document.WithPage(page, p =>
         {
             var handled = Native.FORM_OnKeyDown(Handle, p.Handle, code, modifiers) != 0;
+            // A keystroke is key-down, character, key-up: Back deletes before the caret and Enter breaks
+            // a line on the character (Tab moves to the next field on the key-down).
+            if (code is 8 or 9 or 13) handled |= Native.FORM_OnChar(Handle, p.Handle, code, modifiers) != 0;
             // Key-up is always sent so PDFium sees a complete keystroke. Only the key-down result
             // says whether the key was handled.
             Native.FORM_OnKeyUp(Handle, p.Handle, code, modifiers);

@@ -556,6 +556,9 @@ internal static unsafe class Native
     public static extern int FORM_OnKeyUp(nint form, nint page, int keyCode, int modifiers);
 
     [DllImport(Lib, ExactSpelling = true)]
+    public static extern int FORM_OnChar(nint form, nint page, int character, int modifiers);
+
+    [DllImport(Lib, ExactSpelling = true)]
     public static extern void FORM_ReplaceSelection(nint form, nint page, [MarshalAs(UnmanagedType.LPWStr)] string text);
 
     [DllImport(Lib, ExactSpelling = true)]

@@ -358,8 +358,8 @@ public sealed partial class PagesCanvas : Control, IEditorCanvas
             return;
         }
 
-        // Control characters are dropped because Back, Tab and Enter already reach the field as
-        // key codes in OnKeyDown. If nothing printable remains, nothing is inserted.
+        // Control characters are dropped because Back, Tab and Enter already reach the field from
+        // OnKeyDown, through FormFill.Key (key and character). If nothing printable remains, nothing is inserted.
         var text = new string([.. e.Text.Where(c => !char.IsControl(c))]);
 
         if (text.Length == 0)

@@ -133,7 +133,9 @@ public sealed class MarkupTests
         editor.FormWillEdit();
         form.MouseDown(0, new PdfPoint(150, 315), 0, 1);
         form.MouseUp(0, new PdfPoint(150, 315), 0);
-        form.Insert("Ada", 0);
+        form.Insert("Adm", 0);
+        form.Key(8, 0, 0); // Backspace
+        form.Insert("a", 0);
         form.EndEditing();
         Assert.Equal(Strings.Action_FillForm, editor.UndoName);
 
