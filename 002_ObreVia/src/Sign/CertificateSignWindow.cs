@@ -44,7 +44,8 @@ public sealed class CertificateSignWindow : Window
     private readonly Control _previewRow;
     private readonly Button _sign;
     private bool _departmentTyped;
-    private bool _filling;
+    /// <summary>What <see cref="Chosen"/> last put in the department field.</summary>
+    private string _filled = "";
     private CertificateSignJob? _result;
 
     /// <summary>Asks how to sign; null when cancelled.</summary>
@@ -132,7 +133,8 @@ public sealed class CertificateSignWindow : Window
         _department = Field(form, Strings.CertificateSign_Department, Strings.CertificateSign_DepartmentHint);
         _department.TextChanged += (_, _) =>
         {
-            if (!_filling) _departmentTyped = true;
+            // Raised after the assignment has returned, so only text other than the certificate's own counts as typed.
+            if ((_department.Text ?? "") != _filled) _departmentTyped = true;
             _preview!.InvalidateVisual();
         };
         _reason = Field(form, Strings.CertificateSign_Reason, Strings.CertificateSign_ReasonHint);
@@ -248,11 +250,7 @@ public sealed class CertificateSignWindow : Window
         _problem.IsVisible = false;
         // The certificate's own department fills the field until the user types one.
         if (Identity is { } identity && !_departmentTyped)
-        {
-            _filling = true;
-            _department.Text = identity.Info.Department;
-            _filling = false;
-        }
+            _department.Text = _filled = identity.Info.Department;
         _preview.InvalidateVisual();
     }
 

@@ -5,6 +5,11 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using ObreVia.Engine;
 using ObreVia.Engine.Signing;
 using ObreVia.Pages;
@@ -142,6 +147,58 @@ public sealed class SignTests
         }
         Assert.Equal(SignatureStatus.Level.Valid, SignatureStatus.Of(Signed(SignatureInfo.ChangeState.ValidationAdded), trusted).Severity);
     }
+
+    [Fact]
+    public Task ChoosingACertificateFillsInItsDepartmentUntilTheUserTypesOne() =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SignTests).Assembly).Dispatch(() =>
+    {
+        string folder = Directory.CreateTempSubdirectory("obrevia-sign-window-").FullName;
+        OwnCertificate.FileForTests = Path.Combine(folder, "own.dat");
+        ImportedCertificates.FolderForTests = Path.Combine(folder, "imported");
+        try
+        {
+            // Your own (department Legal) is listed first, an imported one (QA) after it.
+            OwnCertificate.Create("Ana Test", "", "", "Legal");
+            using (X509Certificate2 imported = PdfSigner.MakeSelfSignedCertificate("Ben Test", "", "", "QA", 1))
+                File.WriteAllBytes(Path.Combine(folder, "qa.p12"), imported.Export(X509ContentType.Pfx, "pw"));
+            ImportedCertificates.Import(Path.Combine(folder, "qa.p12"), "pw");
+
+            var owner = new Window();
+            owner.Show();
+            var shown = new List<string?>();
+            Dispatcher.UIThread.Post(() =>
+            {
+                Window dialog = owner.OwnedWindows.Single();
+                var list = dialog.GetLogicalDescendants().OfType<ListBox>().Single();
+                var department = dialog.GetLogicalDescendants().OfType<TextBox>().Single(box => box.PlaceholderText == Strings.CertificateSign_DepartmentHint);
+                for (var clock = Stopwatch.StartNew(); list.ItemCount < 2 && clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(20))
+                    Dispatcher.UIThread.RunJobs();
+                void Choose(int index)
+                {
+                    list.SelectedIndex = index;
+                    Dispatcher.UIThread.RunJobs();
+                    shown.Add(department.Text);
+                }
+                Choose(0);
+                Choose(1);
+                department.Text = "Ops";
+                Dispatcher.UIThread.RunJobs();
+                Choose(0);
+                dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            }, DispatcherPriority.Background);
+            CertificateSignJob? job = CertificateSignWindow.Ask(owner);
+            owner.Close();
+
+            Assert.Equal(["Legal", "QA", "Ops"], shown);
+            Assert.Equal(("Ana Test", "Ops"), (job?.Identity.Name, job?.Department));
+        }
+        finally
+        {
+            OwnCertificate.FileForTests = null;
+            ImportedCertificates.FolderForTests = null;
+            Directory.Delete(folder, recursive: true);
+        }
+    }, CancellationToken.None);
 
     /// <summary>A CA certificate, self-signed without <paramref name="issuer"/> (which must hold its key).</summary>
     private static X509Certificate2 Authority(string name, RSA key, X509Certificate2? issuer)
