@@ -196,6 +196,7 @@ public sealed class SignTests
         {
             OwnCertificate.FileForTests = null;
             ImportedCertificates.FolderForTests = null;
+            Pkcs11Tokens.Release(); // the listing loaded the token modules; the SoftHSM test loads its own
             Directory.Delete(folder, recursive: true);
         }
     }, CancellationToken.None);
