@@ -51,6 +51,9 @@ public sealed class RedactionWindowTests : IDisposable
         panel.Marked += () => marked = true;
 
         panel.Words.Text = "muster";
+        // Its TextChanged (raised later) starts the typing delay, which the options' search then stops:
+        // else the delay ends during the wait and starts a newer search, cancelling the one waited for.
+        Dispatcher.UIThread.RunJobs();
         foreach (var find in new[] { RedactionFind.Case, RedactionFind.Email, RedactionFind.Iban })
             panel.Kinds[find].IsChecked = true;
         Wait(panel.Searching);
