@@ -12,8 +12,8 @@ namespace ObreVia.Document;
 /// <summary>
 /// The trial: changes to documents (editing, new documents, combining, recognition, signing with a
 /// certificate) are allowed for <see cref="TrialDays"/> days from the app's first start, whose moment
-/// is kept with the app's private data (<see cref="PrivateData"/>). After that they are refused with the trial-ended message; opening,
-/// reading, searching and printing stay. Nothing in this build opens it again.
+/// is kept with the app's private data (<see cref="PrivateData"/>). After that they are refused with
+/// the trial-ended message; opening, reading, searching and printing stay. Nothing in this build opens it again.
 /// </summary>
 public static class LicenseGate
 {
