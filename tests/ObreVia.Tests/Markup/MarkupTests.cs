@@ -173,7 +173,7 @@ public sealed class MarkupTests
     }
 
     /// <summary>Runs the UI's queued work until the condition holds (work on other threads comes back to it).</summary>
-    private static void Until(Func<bool> done)
+    internal static void Until(Func<bool> done)
     {
         for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(20))
         {

@@ -171,8 +171,7 @@ public sealed class SignTests
                 Window dialog = owner.OwnedWindows.Single();
                 var list = dialog.GetLogicalDescendants().OfType<ListBox>().Single();
                 var department = dialog.GetLogicalDescendants().OfType<TextBox>().Single(box => box.PlaceholderText == Strings.CertificateSign_DepartmentHint);
-                for (var clock = Stopwatch.StartNew(); list.ItemCount < 2 && clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(20))
-                    Dispatcher.UIThread.RunJobs();
+                ObreVia.Tests.MarkupAndEditing.MarkupTests.Until(() => list.ItemCount == 2);
                 void Choose(int index)
                 {
                     list.SelectedIndex = index;
