@@ -168,7 +168,7 @@ public sealed class CompareLayout
     public RowFrame? RowAt(double y) =>
         _rows.Count == 0 ? null
         : RowsBetween(y, y).FirstOrDefault()
-          ?? (y < _rows[0].Top ? _rows[0] : _rows[^1]);
+          ?? (y < _rows[0].Top ? _rows[0] : RowsBetween(y, double.MaxValue).FirstOrDefault() ?? _rows[^1]);
 
     public double Width(CompareSide side) => side == CompareSide.Left ? LeftWidth : RightWidth;
     public double LeftWidth { get; }
