@@ -969,7 +969,7 @@ public sealed partial class PdfDocument : IDisposable
 				WriteBlock = &WriteBlock,
 			};
 			nint writerPointer = (nint)(&writer);
-			if (!useIncremental || Native.FPDF_SaveWithVersion(Handle, writerPointer, Native.FPDF_NO_INCREMENTAL, 0) == 0)
+			if (!useIncremental || Native.FPDF_SaveWithVersion(Handle, writerPointer, Native.FPDF_INCREMENTAL, 0) == 0)
 				Native.FPDF_SaveWithVersion(Handle, writerPointer, 0, 0);
 			// The stream is released so the thread-static field holds no reference between saves.
 			_writeTarget = null;
