@@ -432,10 +432,9 @@ internal sealed class ContentRedactor
         // Without a font the position after the string is unknown.
         if (font is null)
         {
-            // The last known position is kept so a later uncertain show can still be checked
-            // against the marks.
-            if (state.Known) state.LastKnown = state.Tm;
-            state.Known = false;
+            // The text is checked against the marks, and the last known position is kept so a
+            // later uncertain show can still be checked against them.
+            Uncertain(ref state, vertical);
             return;
         }
         // This throws when the unplaceable text could run under a mark. Otherwise the position
