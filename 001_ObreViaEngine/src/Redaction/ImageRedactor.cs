@@ -215,7 +215,9 @@ internal sealed class ImageRedactor
                     if (!(point.X < grown.MinX) && !(point.X > grown.MaxX) &&
                         !(point.Y < grown.MinY) && !(point.Y > grown.MaxY))
                     {
-                        // Allocated on the first hit, so an untouched image yields null.
+                        // Allocated on the first hit, so an untouched image yields null. An image
+                        // too large to map is only reported as touched; the pixel cap drops it.
+                        if ((long)width * height > int.MaxValue) return [];
                         covered ??= new bool[width * height];
                         covered[y * width + x] = true;
                     }
