@@ -30,6 +30,7 @@ internal sealed class ReductionJob
     private readonly Dictionary<PdfDictionary, HashSet<int>> _fontCodes = new(ReferenceEqualityComparer.Instance);
     private readonly HashSet<PdfDictionary> _unknownFonts = new(ReferenceEqualityComparer.Instance);
     private readonly HashSet<PdfDictionary> _readResources = new(ReferenceEqualityComparer.Instance);
+    private readonly HashSet<PdfDictionary> _readPages = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<PdfStream, IReadOnlyList<Operation>> _parsed = new(ReferenceEqualityComparer.Instance);
     private readonly HashSet<PdfStream> _formsOpen = new(ReferenceEqualityComparer.Instance);
     private bool _textUncertain;
@@ -672,6 +673,8 @@ internal sealed class ReductionJob
                 continue;
             }
 
+            _readPages.Add(page);
+
             // /UserUnit scales the default user space, so a picture's drawn size scales with it.
             var unit = (Resolve(page["UserUnit"]) as PdfNumber)?.Value is > 0 and var u ? u : 1;
             ReadContent(PageContent(page), Resolve(Inherited(page, "Resources")) as PdfDictionary,
@@ -696,8 +699,8 @@ internal sealed class ReductionJob
             MarkUnknown(defaults, 0);
         }
 
-        // Resources no content was read through may be drawn at any size, and a graphics state that
-        // sets a font makes the shown text unknown.
+        // Resources no content was read through, or held by content that was never read, may be drawn
+        // at any size, and a graphics state that sets a font makes the shown text unknown.
         foreach (var (_, value) in _objects)
         {
             var dictionary = value is PdfStream s ? s.Dictionary : value as PdfDictionary;
@@ -706,7 +709,8 @@ internal sealed class ReductionJob
                 continue;
             }
 
-            if (Resolve(dictionary["Resources"]) is PdfDictionary ownResources && !_readResources.Contains(ownResources))
+            var contentRead = value is PdfStream read ? _parsed.ContainsKey(read) : _readPages.Contains(dictionary) || dictionary.ContainsKey("Kids");
+            if (Resolve(dictionary["Resources"]) is PdfDictionary ownResources && (!contentRead || !_readResources.Contains(ownResources)))
             {
                 MarkUnknown(ownResources, 0);
             }
