@@ -279,7 +279,8 @@ public static class Revisions
     private static bool SameValue(PdfObject a, PdfObject b)
     {
         if (a is PdfNumber x && b is PdfNumber y)
-            return Math.Abs(x.Value - y.Value) <= 1e-5 * Math.Max(1, Math.Max(Math.Abs(x.Value), Math.Abs(y.Value)));
+            return x.IsInteger && y.IsInteger ? x.Long == y.Long
+                : Math.Abs(x.Value - y.Value) <= 1e-5 * Math.Max(1, Math.Max(Math.Abs(x.Value), Math.Abs(y.Value)));
 
         if (a is PdfArray xa && b is PdfArray ya)
         {

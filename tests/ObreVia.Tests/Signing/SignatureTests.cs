@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using ObreVia.Engine;
+using ObreVia.Engine.Objects;
 using ObreVia.Engine.Signing;
 using Xunit;
 
@@ -81,7 +82,7 @@ public class SignatureTests
     }
 
     [Fact]
-    public void AnAnnotationAddedAfterSigningIsReported()
+    public void AnAnnotationOrAPageChangeAfterSigningIsReported()
     {
         using var document = new PdfDocument(Signed());
         Assert.True(document.Add(new Markup(Markup.Kind.Rectangle, Rgba.Black) { Rects = [new PdfRect(300, 300, 80, 40)] }, 0));
@@ -89,6 +90,20 @@ public class SignatureTests
         Assert.Equal(SignatureInfo.IntegrityState.Intact, info.Integrity);
         Assert.Equal(SignatureInfo.ChangeState.AnnotationsAdded, info.ChangesAfterSigning);
         Assert.False(info.CoversWholeDocument);
+
+        // A whole number of the page raised by one after signing, however large it is.
+        static byte[] WithPageEntry(byte[] pdf, long value)
+        {
+            PdfFile file = PdfFile.Open(pdf, null);
+            var update = new PdfUpdate(file);
+            PdfReference reference = file.Pages()[0];
+            var page = ((PdfDictionary)file.Get(reference)!).Copy();
+            page["StructParents"] = new PdfNumber(value);
+            update.Set(reference, page);
+            return update.Save(out _);
+        }
+        byte[] signed = PdfSigner.Sign(WithPageEntry(OnePage(), 200000), "", Request(PdfSigner.MakeSelfSignedCertificate("Ana Test", "", "", "", 1)));
+        Assert.Equal(SignatureInfo.ChangeState.Other, Check(WithPageEntry(signed, 200001)).ChangesAfterSigning);
     }
 
     /// <summary>Answers an RFC 3161 request in-process with a token signed by a self-signed TSA certificate.</summary>
