@@ -144,6 +144,11 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
                 while (offset + 12 <= data.Length)
                 {
                     var length = (int)BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(offset));
+                    if (length < 0)
+                    {
+                        break;
+                    }
+
                     var chunk = System.Text.Encoding.ASCII.GetString(data, offset + 4, 4);
                     // The unit byte follows the two 4-byte densities, and 1 means per metre. Only
                     // the horizontal density is used.
