@@ -329,7 +329,7 @@ public sealed class PageSidebar : UserControl
                     // The callback runs after the render finishes, so it drops results that belong
                     // to a document or generation replaced in the meantime, or to an index that no
                     // longer exists.
-                    if (bitmap == null || document != editor.Pdf || generation != editor.Generation || index >= _items.Count) return;
+                    if (bitmap == null || _editor != editor || document != editor.Pdf || generation != editor.Generation || index >= _items.Count) return;
                     _items[index].Thumbnail = bitmap;
                     _items[index].DrawnStamp = stamp;
                 }));
