@@ -192,6 +192,8 @@ public static class SignatureStore
 
     static List<Signature>? s_signatures;
 
+    static bool s_loadFailed;
+
     /// <summary>
     /// The file is loaded lazily on first access, and sorted by creation time.
     /// </summary>
@@ -244,15 +246,20 @@ public static class SignatureStore
                 .OrderBy(s => s.Created)
                 .ToList();
         }
-        catch
+        catch (Exception exception)
         {
+            // The file is left untouched so that signatures that could not be read are not lost.
+            Foundation.Log.Write(exception);
+
+            s_loadFailed = true;
+
             return [];
         }
     }
 
     static void Save()
     {
-        if (InMemory)
+        if (InMemory || s_loadFailed)
         {
             Changed?.Invoke();
 
