@@ -1,3 +1,5 @@
+using ObreVia.Engine.Pdfium;
+
 namespace ObreVia.Engine;
 
 /// <summary>One annotation in a page snapshot: /Subtype, /Rect, and the markup behind it, if any.</summary>
@@ -16,16 +18,16 @@ public sealed record PageAnnotation(
     /// <summary>
     /// Subtype 1 is the note: it can move but never resizes.
     /// </summary>
-    public bool CanResize => CanMove && Subtype != 1;
+    public bool CanResize => CanMove && Subtype != Native.FPDF_ANNOT_TEXT;
 
-    public bool IsNote => Subtype == 1;
+    public bool IsNote => Subtype == Native.FPDF_ANNOT_TEXT;
 
-    public bool IsStamp => Subtype == 13;
+    public bool IsStamp => Subtype == Native.FPDF_ANNOT_STAMP;
 
-    public bool IsInk => Subtype == 15;
+    public bool IsInk => Subtype == Native.FPDF_ANNOT_INK;
 
     /// <summary>
     /// A redaction mark: a PDF redact annotation (subtype 28), or one of the app's marks.
     /// </summary>
-    public bool IsRedactionMark => Subtype == 28 || Markup?.Type == Engine.Markup.Kind.Redact;
+    public bool IsRedactionMark => Subtype == Native.FPDF_ANNOT_REDACT || Markup?.Type == Engine.Markup.Kind.Redact;
 }

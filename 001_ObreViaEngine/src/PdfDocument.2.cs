@@ -62,10 +62,10 @@ public sealed partial class PdfDocument : IDisposable
                 byte[] utf8 = System.Text.Encoding.UTF8.GetBytes(password);
                 // pdfium wants a NUL-terminated UTF-8 string, so the buffer holds one byte more
                 // than the encoded password.
-                Span<byte> nul = new byte[utf8.Length + 1];
-                utf8.CopyTo(nul);
-                nul[utf8.Length] = 0;
-                fixed (byte* pass = nul)
+                Span<byte> terminated = new byte[utf8.Length + 1];
+                utf8.CopyTo(terminated);
+                terminated[utf8.Length] = 0;
+                fixed (byte* pass = terminated)
                 {
                     opened = Native.FPDF_LoadMemDocument64(bytes, (nuint)count, pass);
                 }
@@ -394,7 +394,7 @@ public sealed partial class PdfDocument : IDisposable
     public void StartForms(IFormFillDelegate formDelegate)
         => PdfiumThread.Run(() =>
         {
-            if (Form is not null || Handle == 0 || Native.FPDF_GetFormType(Handle) == 0)
+            if (Form is not null || Handle == 0 || Native.FPDF_GetFormType(Handle) == Native.FORMTYPE_NONE)
             {
                 return;
             }
@@ -440,7 +440,7 @@ public sealed partial class PdfDocument : IDisposable
             fixed (byte* data = pixels.Data)
             {
                 // 4 is BGRA.
-                nint bitmap = Native.FPDFBitmap_CreateEx(width, height, 4, data, pixels.Stride);
+                nint bitmap = Native.FPDFBitmap_CreateEx(width, height, Native.FPDFBitmap_BGRA, data, pixels.Stride);
                 if (bitmap == 0)
                 {
                     return false;
@@ -452,7 +452,7 @@ public sealed partial class PdfDocument : IDisposable
                     Native.FPDFBitmap_FillRect(bitmap, 0, 0, width, height, 0xFFFFFFFF);
 
                     // FPDF_ANNOT, and FPDF_PRINTING when printing.
-                    int flags = 1 | (forPrinting ? 2048 : 0);
+                    int flags = Native.FPDF_ANNOT | (forPrinting ? Native.FPDF_PRINTING : 0);
                     Native.FPDF_RenderPageBitmap(bitmap, page.Handle, left, bottom, drawWidth, drawHeight,
                         0, flags);
                     if (Form is { } form)
@@ -493,7 +493,7 @@ public sealed partial class PdfDocument : IDisposable
             }
             fixed (byte* data = pixels.Data)
             {
-                nint bitmap = Native.FPDFBitmap_CreateEx(width, height, 4, data, pixels.Stride);
+                nint bitmap = Native.FPDFBitmap_CreateEx(width, height, Native.FPDFBitmap_BGRA, data, pixels.Stride);
                 if (bitmap == 0)
                 {
                     return false;
@@ -503,11 +503,11 @@ public sealed partial class PdfDocument : IDisposable
                     Native.FPDFBitmap_FillRect(bitmap, 0, 0, width, height, 0xFFFFFFFF);
                     // Drawn at display orientation, with annotations and form fields.
                     Native.FPDF_RenderPageBitmap(bitmap, page.Handle, -left, -top, pageWidth, pageHeight,
-                        0, 1);
+                        0, Native.FPDF_ANNOT);
                     if (Form is { } form)
                     {
                         Native.FPDF_FFLDraw(form.Handle, bitmap, page.Handle, -left, -top, pageWidth,
-                            pageHeight, 0, 1);
+                            pageHeight, 0, Native.FPDF_ANNOT);
                     }
                 }
                 finally
@@ -621,7 +621,7 @@ public sealed partial class PdfDocument : IDisposable
 
     public int SignatureCount => PdfiumThread.Run(() => Handle == 0 ? 0 : Native.FPDF_GetSignatureCount(Handle));
 
-    public bool HasForm => PdfiumThread.Run(() => Handle != 0 && Native.FPDF_GetFormType(Handle) != 0);
+    public bool HasForm => PdfiumThread.Run(() => Handle != 0 && Native.FPDF_GetFormType(Handle) != Native.FORMTYPE_NONE);
 
     /// <summary>
     /// The printed label. Null when there is none, in which case the number is all anyone needs.
@@ -797,7 +797,7 @@ public sealed partial class PdfDocument : IDisposable
             {
                 fixed (byte* data = pixels.Data)
                 {
-                    nint bitmap = Native.FPDFBitmap_CreateEx(pixels.Width, pixels.Height, 4,
+                    nint bitmap = Native.FPDFBitmap_CreateEx(pixels.Width, pixels.Height, Native.FPDFBitmap_BGRA,
                         data, pixels.Stride);
                     if (bitmap != 0)
                     {
@@ -892,7 +892,7 @@ public sealed partial class PdfDocument : IDisposable
                 // else is in use.
                 if (Page(i) is { } page)
                 {
-                    Native.FPDFPage_Flatten(page.Handle, 0);
+                    Native.FPDFPage_Flatten(page.Handle, Native.FLAT_NORMALDISPLAY);
                 }
             }
             // Flattening changes page contents, so the pages already loaded are dropped.
@@ -1004,14 +1004,14 @@ public sealed partial class PdfDocument : IDisposable
                 PdfRect old = PdfRect.FromEdges(current.Left, current.Bottom, current.Right, current.Top);
                 int subtype = Native.FPDFAnnot_GetSubtype(annot);
                 // Ink keeps its strokes in the annotation itself, so they are moved with it.
-                if (subtype == 15)
+                if (subtype == Native.FPDF_ANNOT_INK)
                 {
                     MapInkList(annot, old, rect);
                 }
                 FS_RECTF target = ToRectF(rect);
                 Native.FPDFAnnot_SetRect(annot, &target);
                 // Squares and circles lose their old appearance and are drawn from the rectangle.
-                if (subtype is 5 or 6)
+                if (subtype is Native.FPDF_ANNOT_SQUARE or Native.FPDF_ANNOT_CIRCLE)
                 {
                     Native.FPDFAnnot_SetAP(annot, 0, null);
                 }
@@ -1058,7 +1058,7 @@ public sealed partial class PdfDocument : IDisposable
                 int subtype = Native.FPDFAnnot_GetSubtype(annot);
                 // Only squares and circles (5, 6) and the text markups, highlight to strikeout (9
                 // to 12), are recoloured.
-                if (subtype is not (5 or 6 or (>= 9 and <= 12)))
+                if (subtype is not (Native.FPDF_ANNOT_SQUARE or Native.FPDF_ANNOT_CIRCLE or (>= 9 and <= 12)))
                 {
                     return false;
                 }
@@ -1126,7 +1126,7 @@ public sealed partial class PdfDocument : IDisposable
     }
 
     /// <summary><paramref name="type"/> 0 is the colour, 1 the interior colour.</summary>
-    private static void SetColor(nint annot, Rgba color, int type = 0)
+    private static void SetColor(nint annot, Rgba color, int type = Native.FPDFANNOT_COLORTYPE_Color)
     {
         (uint r, uint g, uint b, uint a) = color.Bytes;
         Native.FPDFAnnot_SetColor(annot, type, r, g, b, a);
@@ -1178,7 +1178,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             return false;
         }
-        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, 15);
+        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, Native.FPDF_ANNOT_INK);
         if (annot == 0)
         {
             return false;
@@ -1222,7 +1222,7 @@ public sealed partial class PdfDocument : IDisposable
             return false;
         }
         // Circle or square.
-        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, markup.Type == Markup.Kind.Oval ? 6 : 5);
+        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, markup.Type == Markup.Kind.Oval ? Native.FPDF_ANNOT_CIRCLE : Native.FPDF_ANNOT_SQUARE);
         if (annot == 0)
         {
             return false;
@@ -1251,7 +1251,7 @@ public sealed partial class PdfDocument : IDisposable
             return false;
         }
         // 1 is a text, or note, annotation.
-        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, 1);
+        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, Native.FPDF_ANNOT_TEXT);
         if (annot == 0)
         {
             return false;
@@ -1280,7 +1280,7 @@ public sealed partial class PdfDocument : IDisposable
             return false;
         }
         // 13 is a stamp.
-        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, 13);
+        nint annot = Native.FPDFPage_CreateAnnot(page.Handle, Native.FPDF_ANNOT_STAMP);
         if (annot == 0)
         {
             return false;
@@ -1301,7 +1301,7 @@ public sealed partial class PdfDocument : IDisposable
                 {
                     // Font type 2 is TrueType, and 1 marks it as a CID font, which allows
                     // characters outside a single-byte encoding.
-                    font = Native.FPDFText_LoadFont(Handle, data, (uint)fontData.Length, 2, 1);
+                    font = Native.FPDFText_LoadFont(Handle, data, (uint)fontData.Length, Native.FPDF_FONT_TRUETYPE, 1);
                 }
             }
             foreach (StampContent.Line line in content.Lines)
@@ -1346,7 +1346,7 @@ public sealed partial class PdfDocument : IDisposable
                     bool set;
                     fixed (byte* data = image.Data)
                     {
-                        nint bitmap = Native.FPDFBitmap_CreateEx(image.Width, image.Height, 4, data, image.Stride);
+                        nint bitmap = Native.FPDFBitmap_CreateEx(image.Width, image.Height, Native.FPDFBitmap_BGRA, data, image.Stride);
                         // Null and 0 are passed for the page list, as the stamp's picture is not
                         // tied to any page.
                         set = bitmap != 0 && Native.FPDFImageObj_SetBitmap(null, 0, picture, bitmap) != 0;
@@ -1722,11 +1722,11 @@ public sealed partial class PdfDocument : IDisposable
             // 1 is the match-case bit and 2 whole-word, in PDFium's own flag words.
             if (matchCase)
             {
-                flags |= 0x1;
+                flags |= Native.FPDF_MATCHCASE;
             }
             if (wholeWord)
             {
-                flags |= 0x2;
+                flags |= Native.FPDF_MATCHWHOLEWORD;
             }
             nint search = Native.FPDFText_FindStart(text, query, flags, 0);
             if (search == 0)
@@ -1785,7 +1785,7 @@ public sealed partial class PdfDocument : IDisposable
             switch (Native.FPDFAction_GetType(action))
             {
                 // PDFACTION_GOTO
-                case 1:
+                case Native.PDFACTION_GOTO:
                 {
                     dest = Native.FPDFAction_GetDest(Handle, action);
                     if (dest == 0)
@@ -1796,7 +1796,7 @@ public sealed partial class PdfDocument : IDisposable
                     return index < 0 ? (LinkTarget?)null : new LinkTarget.ToPage(index);
                 }
                 // PDFACTION_URI
-                case 3:
+                case Native.PDFACTION_URI:
                 {
                     string uri = PdfiumThread.ReadBytes((buffer, length)
                         => Native.FPDFAction_GetURIPath(Handle, action, (void*)buffer, length));
@@ -2037,8 +2037,8 @@ public sealed partial class PdfDocument : IDisposable
         }
         var rects = new List<PdfRect>();
         // Otherwise, each quad becomes its bounding box, whatever the corner order.
-        int points = (int)Native.FPDFAnnot_CountAttachmentPoints(annot);
-        for (int i = 0; i < points; i++)
+        int quadCount = (int)Native.FPDFAnnot_CountAttachmentPoints(annot);
+        for (int i = 0; i < quadCount; i++)
         {
             FS_QUADPOINTSF quad;
             if (Native.FPDFAnnot_GetAttachmentPoints(annot, (nuint)i, &quad) == 0)
@@ -2134,11 +2134,11 @@ public sealed partial class PdfDocument : IDisposable
             return;
         }
         // One writer, and with it one font, for every page rather than one per page.
-        using var font = new InvisibleTextWriter(this, words);
+        using var writer = new InvisibleTextWriter(this, words);
         // Pages are written in ascending index order.
         foreach ((int index, List<RecognizedWord> onPage) in pages.OrderBy(pair => pair.Key))
         {
-            font.Add(onPage, index);
+            writer.Add(onPage, index);
         }
     }
 
@@ -2263,9 +2263,9 @@ public sealed partial class PdfDocument : IDisposable
             // page gets min(1.5, 1600/792 ≈ 2.02) = 1.5, so 918 by 1188 pixels. A page of at least
             // one point on its long side keeps the division finite.
             double scale = Math.Min(1.5, 1600 / Math.Max(Math.Max(size.Width, size.Height), 1));
-            var everything = new PdfRect(0, 0, size.Width, size.Height);
+            var pageRect = new PdfRect(0, 0, size.Width, size.Height);
             // Drawn before anything changes, to compare the result with.
-            if (trial.Render(block.Page, everything, scale) is not { } before)
+            if (trial.Render(block.Page, pageRect, scale) is not { } before)
             {
                 throw new TextEditException(TextEditException.Reason.Failed);
             }
@@ -2296,7 +2296,7 @@ public sealed partial class PdfDocument : IDisposable
             // located text objects.
             update.SetContent(block.Page, edit.Applying(replacement, placed.LineCount,
                 placed.Stretches, placed.SpaceCode));
-            return new StagedEdit(update.Save(), wanted, placed, before, everything, scale,
+            return new StagedEdit(update.Save(), wanted, placed, before, pageRect, scale,
                 charactersBefore, located.RemovedCharacters);
         }
         finally
@@ -2313,9 +2313,9 @@ public sealed partial class PdfDocument : IDisposable
     /// </summary>
     public TextEditException? EditProblem(TextBlock block, string? password = null, byte[]? source = null)
     {
-        if (block.Problem is { } no)
+        if (block.Problem is { } problem)
         {
-            return new TextEditException(TextEditException.Reason.NotEditable, no);
+            return new TextEditException(TextEditException.Reason.NotEditable, problem);
         }
         try
         {
@@ -2526,7 +2526,7 @@ public sealed partial class PdfDocument : IDisposable
             nint text = page.Text;
             // The block was read from another copy of the file, so the page may have changed
             // since.
-            var moved = new TextEditException(TextEditException.Reason.NotEditable,
+            var pageChanged = new TextEditException(TextEditException.Reason.NotEditable,
                 TextEditProblem.PageChanged);
             var objects = new List<nint>();
             var seen = new HashSet<nint>();
@@ -2538,7 +2538,7 @@ public sealed partial class PdfDocument : IDisposable
                 // layout the block was read from.
                 if (line.End > total)
                 {
-                    throw moved;
+                    throw pageChanged;
                 }
                 var composed = new StringBuilder();
                 for (int i = line.Start; i < line.End; i++)
@@ -2568,21 +2568,21 @@ public sealed partial class PdfDocument : IDisposable
                 // The line as the page reads now has to be the line as it was shown.
                 if (TextLayout.Squeezed(composed.ToString()) != TextLayout.Squeezed(line.Text))
                 {
-                    throw moved;
+                    throw pageChanged;
                 }
             }
             if (objects.Count == 0)
             {
                 throw new TextEditException(TextEditException.Reason.Failed);
             }
-            var mine = new HashSet<int>();
+            var ordinals = new HashSet<int>();
             int ordinal = 0;
-            int everything = Native.FPDFPage_CountObjects(page.Handle);
-            for (int i = 0; i < everything; i++)
+            int objectCount = Native.FPDFPage_CountObjects(page.Handle);
+            for (int i = 0; i < objectCount; i++)
             {
                 nint obj = Native.FPDFPage_GetObject(page.Handle, i);
                 // 1 is a text object.
-                if (obj == 0 || Native.FPDFPageObj_GetType(obj) != 1)
+                if (obj == 0 || Native.FPDFPageObj_GetType(obj) != Native.FPDF_PAGEOBJ_TEXT)
                 {
                     continue;
                 }
@@ -2590,16 +2590,16 @@ public sealed partial class PdfDocument : IDisposable
                 // counts them.
                 if (seen.Contains(obj))
                 {
-                    mine.Add(ordinal);
+                    ordinals.Add(ordinal);
                 }
                 ordinal++;
             }
             // A text object that is not among the page's own objects is inside a graphic.
-            if (mine.Count != objects.Count)
+            if (ordinals.Count != objects.Count)
             {
                 throw new TextEditException(TextEditException.Reason.NotEditable, TextEditProblem.InGraphic);
             }
-            return new LocatedText(objects, mine, ordinal, counts);
+            return new LocatedText(objects, ordinals, ordinal, counts);
         }));
 
     private PlacedText PlaceText(TextBlock block, LocatedText located, string newText,
@@ -2690,7 +2690,7 @@ public sealed partial class PdfDocument : IDisposable
                 line => face.Width(line, size));
             double pitch = block.Lines.Count > 1 ? block.LineSpacing : size * 1.2;
             (double ascent, double descent) = face.LineMetrics(size);
-            var glyphs = new List<(string Text, double X, double Y, double Advance, double? Stretch)>();
+            var placedLines = new List<(string Text, double X, double Y, double Advance, double? Stretch)>();
             PdfRect drawn = PdfRect.Null;
             for (int row = 0; row < lines.Count; row++)
             {
@@ -2729,7 +2729,7 @@ public sealed partial class PdfDocument : IDisposable
                     _ => startsParagraph ? origin.X : block.LeftEdge,
                 };
                 double y = origin.Y - row * pitch;
-                glyphs.Add((line, x, y, advance, stretch));
+                placedLines.Add((line, x, y, advance, stretch));
                 drawn = drawn.Union(new PdfRect(x, y + descent, advance, ascent - descent));
             }
             // The clip is widened by one point so that glyphs touching its edge still count as
@@ -2752,7 +2752,7 @@ public sealed partial class PdfDocument : IDisposable
                 fixed (byte* data = subset)
                 {
                     // 2 is TrueType.
-                    newFont = Native.FPDFText_LoadFont(Handle, data, (uint)subset.Length, 2, 1);
+                    newFont = Native.FPDFText_LoadFont(Handle, data, (uint)subset.Length, Native.FPDF_FONT_TRUETYPE, 1);
                 }
             }
             if (newFont == 0)
@@ -2762,7 +2762,7 @@ public sealed partial class PdfDocument : IDisposable
             try
             {
                 (uint r, uint g, uint b, uint a) = block.Color.Bytes;
-                foreach ((string line, double x, double y, double advance, double? stretch) in glyphs)
+                foreach ((string line, double x, double y, double advance, double? stretch) in placedLines)
                 {
                     nint obj = Native.FPDFPageObj_CreateTextObj(Handle, newFont, (float)size);
                     if (obj == 0)
@@ -2792,12 +2792,12 @@ public sealed partial class PdfDocument : IDisposable
             ushort? spaceCode = FontFace.Load(subset)?.Glyph(32);
             return new PlacedText
             {
-                LineCount = glyphs.Count,
+                LineCount = placedLines.Count,
                 Bounds = drawn,
                 SubstitutedFont = substituted,
-                Stretches = [.. glyphs.Select(item => item.Stretch)],
+                Stretches = [.. placedLines.Select(item => item.Stretch)],
                 SpaceCode = spaceCode,
-                Baselines = [.. glyphs.Select(item => (new PdfPoint(item.X, item.Y), item.Advance))],
+                Baselines = [.. placedLines.Select(item => (new PdfPoint(item.X, item.Y), item.Advance))],
             };
         }));
     }

@@ -38,7 +38,7 @@ internal static class PdfiumData
         // The widening to long keeps position + size from wrapping around in uint arithmetic
         // before the bounds check.
         if ((long)position + size > source->Count) return 0;
-        System.Buffer.MemoryCopy((byte*)source->Base + position, destination, size, size);
+        System.Buffer.MemoryCopy(source->Base + position, destination, size, size);
         return 1;
     }
 }

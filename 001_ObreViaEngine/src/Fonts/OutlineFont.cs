@@ -184,7 +184,7 @@ public static class OutlineFont
         nameWriter.Bytes(storage.ToArray());
         var scalarsBmp = scalars.Where(scalar => scalar <= 0xFFFF).ToArray();
         var segCount = scalarsBmp.Length + 1;
-        var mapWriter = new Writer();
+        var format4Writer = new Writer();
         var searchRange = 1;
         var entrySelector = 0;
         // searchRange is the largest power of two not above segCount. For segCount 11 it gives
@@ -194,25 +194,25 @@ public static class OutlineFont
         // The format 4 subtable is a 16-byte fixed part plus four 16-bit arrays of segCount
         // entries. One segment per BMP scalar plus the 0xFFFF terminator means 10 scalars give
         // segCount 11, length 104.
-        mapWriter.U16(4); mapWriter.U16((ushort)(16 + segCount * 8));
-        mapWriter.U16(0); mapWriter.U16((ushort)(segCount * 2));
-        mapWriter.U16((ushort)(searchRange * 2)); mapWriter.U16((ushort)entrySelector);
-        mapWriter.U16((ushort)(segCount * 2 - searchRange * 2));
-        foreach (var scalar in scalarsBmp) mapWriter.U16((ushort)scalar); // endCode; final segment 0xFFFF
-        mapWriter.U16(0xFFFF);
-        mapWriter.U16(0); // reserved
-        foreach (var scalar in scalarsBmp) mapWriter.U16((ushort)scalar); // start scalar
-        mapWriter.U16(0xFFFF);
+        format4Writer.U16(4); format4Writer.U16((ushort)(16 + segCount * 8));
+        format4Writer.U16(0); format4Writer.U16((ushort)(segCount * 2));
+        format4Writer.U16((ushort)(searchRange * 2)); format4Writer.U16((ushort)entrySelector);
+        format4Writer.U16((ushort)(segCount * 2 - searchRange * 2));
+        foreach (var scalar in scalarsBmp) format4Writer.U16((ushort)scalar); // endCode; final segment 0xFFFF
+        format4Writer.U16(0xFFFF);
+        format4Writer.U16(0); // reserved
+        foreach (var scalar in scalarsBmp) format4Writer.U16((ushort)scalar); // start scalar
+        format4Writer.U16(0xFFFF);
         // idDelta is added modulo 65536, so the ushort cast wraps on purpose. Scalar 0x41 with gid
         // 1 stores 0xFFC0, and 0x41 + 0xFFC0 wraps back to 1.
-        foreach (var scalar in scalarsBmp) mapWriter.U16((ushort)(scalarToGid[scalar] - scalar)); // idDelta
+        foreach (var scalar in scalarsBmp) format4Writer.U16((ushort)(scalarToGid[scalar] - scalar)); // idDelta
         // This is the delta for the final 0xFFFF segment: 0xFFFF + 1 wraps to glyph 0 (.notdef).
-        mapWriter.U16(1);
-        for (var pad = 0; pad < segCount; pad++) mapWriter.U16(0); // idRangeOffset: deltas only
-        var cmapWriter = new Writer();
-        cmapWriter.U16(12); cmapWriter.U16(0); cmapWriter.U32((uint)(16 + scalars.Length * 12));
-        cmapWriter.U32(0); cmapWriter.U32((uint)scalars.Length); // language, numGroups
-        foreach (var scalar in scalars) { cmapWriter.U32((uint)scalar); cmapWriter.U32((uint)scalar); cmapWriter.U32(scalarToGid[scalar]); }
+        format4Writer.U16(1);
+        for (var pad = 0; pad < segCount; pad++) format4Writer.U16(0); // idRangeOffset: deltas only
+        var format12Writer = new Writer();
+        format12Writer.U16(12); format12Writer.U16(0); format12Writer.U32((uint)(16 + scalars.Length * 12));
+        format12Writer.U32(0); format12Writer.U32((uint)scalars.Length); // language, numGroups
+        foreach (var scalar in scalars) { format12Writer.U32((uint)scalar); format12Writer.U32((uint)scalar); format12Writer.U32(scalarToGid[scalar]); }
         var cmap = new Writer();
         // With one segment per scalar, about 8190 BMP scalars make the format 4 length pass
         // 0xFFFF.
@@ -222,15 +222,15 @@ public static class OutlineFont
             // Format 4 begins right after the 4-byte header and two 8-byte encoding records, at
             // offset 20, and format 12 follows it.
             cmap.U16(3); cmap.U16(1); cmap.U32(20);
-            cmap.U16(3); cmap.U16(10); cmap.U32((uint)(20 + mapWriter.Length));
-            cmap.Bytes(mapWriter.ToArray());
+            cmap.U16(3); cmap.U16(10); cmap.U32((uint)(20 + format4Writer.Length));
+            cmap.Bytes(format4Writer.ToArray());
         }
         else
         {
             // Format 4 would overflow its 16-bit length: format 12 only.
             cmap.U16(0); cmap.U16(1); cmap.U16(3); cmap.U16(10); cmap.U32(12);
         }
-        cmap.Bytes(cmapWriter.ToArray());
+        cmap.Bytes(format12Writer.ToArray());
 
         // Table records must be sorted by tag.
         (string Tag, byte[] Data)[] tables =
@@ -238,33 +238,33 @@ public static class OutlineFont
             ("cmap", cmap.ToArray()), ("glyf", glyfWriter.ToArray()), ("head", head.ToArray()), ("hhea", hhea.ToArray()),
             ("hmtx", hmtxWriter.ToArray()), ("loca", locaWriter.ToArray()), ("maxp", maxp.ToArray()), ("name", nameWriter.ToArray()), ("post", post.ToArray()),
         };
-        var dictionary = new Writer();
-        var searchRange2 = 1;
-        var entrySelector2 = 0;
-        // For 9 tables searchRange2 ends at 8 and entrySelector2 at 3, so the directory stores
+        var fontWriter = new Writer();
+        var tableSearchRange = 1;
+        var tableEntrySelector = 0;
+        // For 9 tables tableSearchRange ends at 8 and tableEntrySelector at 3, so the directory stores
         // 128, 3 and rangeShift 144 − 128 = 16.
-        while (searchRange2 * 2 <= tables.Length) { searchRange2 *= 2; entrySelector2++; }
-        dictionary.U32(0x00010000);
-        dictionary.U16((ushort)tables.Length); dictionary.U16((ushort)(searchRange2 * 16));
-        dictionary.U16((ushort)entrySelector2); dictionary.U16((ushort)(tables.Length * 16 - searchRange2 * 16));
+        while (tableSearchRange * 2 <= tables.Length) { tableSearchRange *= 2; tableEntrySelector++; }
+        fontWriter.U32(0x00010000);
+        fontWriter.U16((ushort)tables.Length); fontWriter.U16((ushort)(tableSearchRange * 16));
+        fontWriter.U16((ushort)tableEntrySelector); fontWriter.U16((ushort)(tables.Length * 16 - tableSearchRange * 16));
         // Table data begins after the 12-byte offset table and one 16-byte record per table.
-        var offset3 = 12 + tables.Length * 16;
+        var tableOffset = 12 + tables.Length * 16;
         foreach (var (tag, data) in tables)
         {
-            dictionary.Bytes(Encoding.ASCII.GetBytes(tag));
-            dictionary.U32(Checksum(data));
-            dictionary.U32((uint)offset3);
-            dictionary.U32((uint)data.Length);
+            fontWriter.Bytes(Encoding.ASCII.GetBytes(tag));
+            fontWriter.U32(Checksum(data));
+            fontWriter.U32((uint)tableOffset);
+            fontWriter.U32((uint)data.Length);
             // Each table starts on a 4-byte boundary, so the next offset skips the zero padding
             // that Pad adds after this table's data.
-            offset3 += (data.Length + 3) & ~3;
+            tableOffset += (data.Length + 3) & ~3;
         }
         foreach (var (_, data) in tables)
         {
-            dictionary.Bytes(data);
-            dictionary.Pad();
+            fontWriter.Bytes(data);
+            fontWriter.Pad();
         }
-        return (dictionary.ToArray(), scalarToGid);
+        return (fontWriter.ToArray(), scalarToGid);
     }
 
     /// <summary>Splits a path into closed contours of font-unit points, cubics turned into quadratics by <see cref="Quadratics"/>.</summary>
@@ -327,7 +327,7 @@ public static class OutlineFont
         for (var index = 0; index < 16; index++)
         {
             // The fallback pieces skip the tolerance check.
-            var piece = Halves(p0, p1, p2, p3, index / 16.0, (index + 1) / 16.0);
+            var piece = SubCubic(p0, p1, p2, p3, index / 16.0, (index + 1) / 16.0);
             pieces.Add((ControlPoint(piece), piece.P3));
         }
         return pieces;
@@ -369,7 +369,7 @@ public static class OutlineFont
         var result = new List<(PdfPoint, PdfPoint)>();
         for (var index = 0; index < count; index++)
         {
-            var piece = Halves(p0, p1, p2, p3, (double)index / count, (double)(index + 1) / count);
+            var piece = SubCubic(p0, p1, p2, p3, (double)index / count, (double)(index + 1) / count);
             var control = ControlPoint(piece);
             foreach (var fraction in new[] { 0.25, 0.5, 0.75 })
             {
@@ -408,7 +408,7 @@ public static class OutlineFont
     }
 
     /// <summary>The part of the cubic between t0 and t1 as its own cubic (inner control points from the end derivatives).</summary>
-    private static (PdfPoint P0, PdfPoint P1, PdfPoint P2, PdfPoint P3) Halves(PdfPoint p0, PdfPoint p1, PdfPoint p2, PdfPoint p3, double t0, double t1)
+    private static (PdfPoint P0, PdfPoint P1, PdfPoint P2, PdfPoint P3) SubCubic(PdfPoint p0, PdfPoint p1, PdfPoint p2, PdfPoint p3, double t0, double t1)
     {
         var a = CubicAt(p0, p1, p2, p3, t0);
         var d = CubicAt(p0, p1, p2, p3, t1);
