@@ -118,10 +118,10 @@ public sealed class PdfRewrite
         {
             throw new PdfException(PdfError.Damaged, "No catalog.");
         }
-        var items = new PdfDictionary { ["Root"] = new PdfReference(Number(root.Number), 0) };
+        var outputTrailer = new PdfDictionary { ["Root"] = new PdfReference(Number(root.Number), 0) };
         if (trailer["Info"] is PdfReference info && _source(info.Number) is PdfDictionary)
         {
-            items["Info"] = new PdfReference(Number(info.Number), 0);
+            outputTrailer["Info"] = new PdfReference(Number(info.Number), 0);
         }
 
         var copies = new Dictionary<int, PdfObject>();
@@ -168,14 +168,14 @@ public sealed class PdfRewrite
             PdfSerializer.Ascii(output, $"{encryptNumber} 0 obj\n");
             PdfSerializer.Write(output, encrypt);
             PdfSerializer.Ascii(output, "\nendobj\n");
-            items["Encrypt"] = new PdfReference(encryptNumber.Value, 0);
+            outputTrailer["Encrypt"] = new PdfReference(encryptNumber.Value, 0);
         }
 
         var size = (encryptNumber ?? count) + 1;
         // An ID is carried over only as a two-element array.
         if (trailer["ID"] is PdfArray id && id.Count == 2)
         {
-            items["ID"] = id;
+            outputTrailer["ID"] = id;
         }
 
         var xrefPosition = output.Position;
@@ -186,9 +186,9 @@ public sealed class PdfRewrite
         {
             PdfSerializer.Ascii(output, $"{offsets[n]:D10} 00000 n\r\n");
         }
-        items["Size"] = new PdfNumber(size);
+        outputTrailer["Size"] = new PdfNumber(size);
         PdfSerializer.Ascii(output, "trailer\n");
-        PdfSerializer.Write(output, items);
+        PdfSerializer.Write(output, outputTrailer);
         PdfSerializer.Ascii(output, $"\nstartxref\n{xrefPosition}\n%%EOF\n");
         return output.ToArray();
     }

@@ -84,13 +84,13 @@ public sealed class StandardSecurity
         // /Length is in bits and the key is in bytes, limited to 5..16; for example, 128 gives 16
         // and a missing value gives 40/8 = 5, or 128/8 = 16 for V4. V1 always uses 5.
         var length = v == 1 ? 5 : Math.Clamp((resolve(encrypt["Length"]) is PdfNumber ln ? ln.Int : v >= 4 ? 128 : 40) / 8, 5, 16);
-        var cp = Encoding.Latin1.GetBytes(password);
-        var fileKey = FileKey(cp, o, p, firstId, r, length, encryptMetadata);
+        var passwordBytes = Encoding.Latin1.GetBytes(password);
+        var fileKey = FileKey(passwordBytes, o, p, firstId, r, length, encryptMetadata);
         if (UserPasswordMatches(fileKey, u, firstId, r))
             return new StandardSecurity(fileKey, strs, strm, r);
 
         // Owner password: recover the user password from /O and open as the user.
-        var oKey = OwnerKey(cp, r, length);
+        var oKey = OwnerKey(passwordBytes, r, length);
         var recovered = o;
         if (r == 2)
         {

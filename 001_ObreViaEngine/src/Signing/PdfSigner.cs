@@ -138,15 +138,15 @@ public static class PdfSigner {
             update.Set(root, catalog);
         }
 
-        byte[] stack = update.Save(out Dictionary<int, long> objects);
+        byte[] signedFile = update.Save(out Dictionary<int, long> offsets);
         // The placeholders are searched from where the signature object starts.
-        long position = objects[signatureReference.Number];
+        long position = offsets[signatureReference.Number];
         // Both searches start at the signature object so that equal bytes earlier in the file,
         // such as a zero-filled string in another object, are not taken for the placeholders.
-        int placeholder = IndexOf(stack, Encoding.ASCII.GetBytes(ByteRangePlaceholder), (int)position);
+        int placeholder = IndexOf(signedFile, Encoding.ASCII.GetBytes(ByteRangePlaceholder), (int)position);
         // The first match after the signature object is taken to be the Contents string, because
         // its reserved run of zeros is far longer than this pattern.
-        int hex = IndexOf(stack, "<00000000"u8.ToArray(), (int)position);
+        int hex = IndexOf(signedFile, "<00000000"u8.ToArray(), (int)position);
         if (placeholder < 0 || hex < 0) throw new PdfException(PdfError.OperationFailed, "The signature could not be written.");
         // The reserved hex digits plus the two angle brackets are excluded from the signed bytes;
         // the range ends just after '>'. Example: hex at 5000 and cmsSize 30000 give afterHex
@@ -155,17 +155,17 @@ public static class PdfSigner {
         // The ranges count from the %PDF- header, as the offsets of the update do; bytes before the
         // header are not covered.
         int header = document.HeaderOffset;
-        long[] byteRange = [0, hex - header, afterHex - header, stack.Length - afterHex];
+        long[] byteRange = [0, hex - header, afterHex - header, signedFile.Length - afterHex];
         // PadRight keeps the rewritten range exactly as long as the placeholder, so no offset
         // saved in the update (the cross-reference positions, the hex position) moves after Save.
         string rewritten = $"[{byteRange[0]} {byteRange[1]} {byteRange[2]} {byteRange[3]}]"
             .PadRight(ByteRangePlaceholder.Length);
-        Encoding.ASCII.GetBytes(rewritten).CopyTo(stack, placeholder);
-        ReadOnlySpan<byte> covered = stack.AsSpan(header, hex - header);
-        ReadOnlySpan<byte> covered2 = stack.AsSpan(afterHex);
-        byte[] coveredBytes = new byte[covered.Length + covered2.Length];
-        covered.CopyTo(coveredBytes);
-        covered2.CopyTo(coveredBytes.AsSpan(covered.Length));
+        Encoding.ASCII.GetBytes(rewritten).CopyTo(signedFile, placeholder);
+        ReadOnlySpan<byte> coveredBefore = signedFile.AsSpan(header, hex - header);
+        ReadOnlySpan<byte> coveredAfter = signedFile.AsSpan(afterHex);
+        byte[] coveredBytes = new byte[coveredBefore.Length + coveredAfter.Length];
+        coveredBefore.CopyTo(coveredBytes);
+        coveredAfter.CopyTo(coveredBytes.AsSpan(coveredBefore.Length));
 
         (byte[] signedCms, byte[] withoutTimestamp, string? problem) = Cms(coveredBytes, request, timestamp, timestampOptional);
         byte[] cms = signedCms;
@@ -179,8 +179,8 @@ public static class PdfSigner {
         timestampProblem = problem;
         // The CMS is written just after '<'. A CMS shorter than cmsSize leaves the rest of the
         // zeros in place, and that padding is not covered by the signature.
-        Encoding.ASCII.GetBytes(Convert.ToHexString(cms)).CopyTo(stack, hex + 1);
-        return stack;
+        Encoding.ASCII.GetBytes(Convert.ToHexString(cms)).CopyTo(signedFile, hex + 1);
+        return signedFile;
     }
 
     private static int IndexOf(byte[] data, byte[] value, int from) => PdfParser.IndexOf(data, value, from);
@@ -224,12 +224,12 @@ public static class PdfSigner {
             // taken after ComputeSignature. The token is then added as an unsigned attribute,
             // which leaves the signature unchanged.
             SignerInfo info = message.SignerInfos[0];
-            Rfc3161TimestampRequest request2 = Rfc3161TimestampRequest.CreateFromSignerInfo(info,
+            Rfc3161TimestampRequest timestampRequest = Rfc3161TimestampRequest.CreateFromSignerInfo(info,
                 HashAlgorithmName.SHA256, requestSignerCertificates: true,
                 nonce: RandomNumberGenerator.GetBytes(8));
-            byte[] requestBytes = request2.Encode();
+            byte[] requestBytes = timestampRequest.Encode();
             byte[] responseBytes = timestamp(requestBytes);
-            Rfc3161TimestampToken token = request2.ProcessResponse(responseBytes, out _);
+            Rfc3161TimestampToken token = timestampRequest.ProcessResponse(responseBytes, out _);
             info.AddUnsignedAttribute(new AsnEncodedData(new Oid("1.2.840.113549.1.9.16.2.14"),
                 token.AsSignedCms().Encode()));
             return (message.Encode(), result, null);
@@ -300,13 +300,13 @@ public static class PdfSigner {
         // Characters that code page 1252 cannot encode become '?' instead of throwing.
         Encoding winAnsi = Encoding.GetEncoding(1252, EncoderFallback.ReplacementFallback, DecoderFallback.ReplacementFallback);
         foreach (AppearanceLine line in look.Lines.Where(l => l.Text.Length > 0)) {
-            MemoryStream hex = new(); // the text as a PDF literal string
-            PdfSerializer.WriteString(hex, winAnsi.GetBytes(line.Text), hexadecimal: false);
+            MemoryStream literal = new(); // the text as a PDF literal string
+            PdfSerializer.WriteString(literal, winAnsi.GetBytes(line.Text), hexadecimal: false);
             content.Append($"BT\n/Helv {N(line.Size)} Tf\n{Color(look.TextColor, "rg")}{N(line.Baseline.X)} {N(height - line.Baseline.Y)} Td\n");
             // Latin-1 maps each byte to the character of the same value, so the escaped string's
             // bytes pass through the StringBuilder and are written back unchanged at the final
             // Latin-1 encoding.
-            content.Append(Encoding.Latin1.GetString(hex.ToArray())).Append(" Tj\nET\n");
+            content.Append(Encoding.Latin1.GetString(literal.ToArray())).Append(" Tj\nET\n");
         }
         content.Append("Q\n");
 

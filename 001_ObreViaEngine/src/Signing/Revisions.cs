@@ -103,14 +103,14 @@ public static class Revisions
 
         // These roots hold form data, validation data and metadata. Objects reached only from them
         // may change at a granted level, not as other.
-        List<PdfObject?> others = [catalog["AcroForm"], catalog["DSS"], catalog["Metadata"], trailer["Info"]];
+        List<PdfObject?> grantedRoots = [catalog["AcroForm"], catalog["DSS"], catalog["Metadata"], trailer["Info"]];
         var widgets = new List<PdfObject?>();
         var annotations = new List<PdfObject?>();
         foreach (var reference in pages)
         {
             if (now.Get(reference) is PdfDictionary page)
             {
-                others.Add(page["Annots"]);
+                grantedRoots.Add(page["Annots"]);
                 foreach (var annotation in ReferencesIn(now, page["Annots"]))
                     (Named(now, now.Resolve(annotation) as PdfDictionary, "Subtype", "Widget") ? widgets : annotations).Add(annotation);
             }
@@ -118,7 +118,7 @@ public static class Revisions
         // The catalog and the page-tree nodes are left out, so parent links from widgets or fields
         // cannot pull the whole document into the granted set.
         var aside = new HashSet<PdfReference>(nodes) { root };
-        var otherObjects = Reachable(now, others, aside);
+        var grantedObjects = Reachable(now, grantedRoots, aside);
 
         var acroForm = now.Resolve(catalog["AcroForm"]) as PdfDictionary;
         var thenAcroForm = then.Resolve(thenCatalog["AcroForm"]) as PdfDictionary;
@@ -127,18 +127,18 @@ public static class Revisions
 
         // This is a copy, so the timestamp exclusions narrow only the form's objects and not the
         // annotation or other sets.
-        var asides = new HashSet<PdfReference>(aside);
+        var formAside = new HashSet<PdfReference>(aside);
         foreach (var reference in FieldTree(now, acroForm?["Fields"]))
         {
             // A timestamp field that shows nothing is not counted among the form's
             // objects, so a change to it rates as validation.
             if (now.Resolve(reference) is PdfDictionary field && PartOf(now, field) == Part.Timestamp && ShowsNothing(now, field))
-                asides.Add(reference);
+                formAside.Add(reference);
         }
 
         // Widgets sit in page annotation lists but count as form objects, so a change to them
         // rates as filling.
-        var fieldObjects = Reachable(now, [catalog["AcroForm"], .. widgets], asides);
+        var fieldObjects = Reachable(now, [catalog["AcroForm"], .. widgets], formAside);
         var annotationObjects = Reachable(now, annotations, aside);
         // Nothing is excluded here: every object the current revision reaches from Root or Info is
         // compared. An object only the earlier revision reaches is never visited.
@@ -211,7 +211,7 @@ public static class Revisions
         {
             // A list of fields or annotations outside the page tree was rated by its
             // members above.
-            var granted = otherObjects.Contains(reference) && !pageObjects.Contains(reference);
+            var granted = grantedObjects.Contains(reference) && !pageObjects.Contains(reference);
             // Only granted list objects are skipped, because ListChanges already rated their
             // membership.
             if (granted && lists.Contains(reference))
@@ -379,9 +379,9 @@ public static class Revisions
                         stack.Push((element, null));
                     break;
                 case PdfDictionary dictionary:
-                    var thePage = source is not null && (pageTree?.Contains(source) ?? false);
+                    var isPageTreeNode = source is not null && (pageTree?.Contains(source) ?? false);
                     foreach (var (key, value) in dictionary.Entries)
-                        if (!thePage || key != "Annots")
+                        if (!isPageTreeNode || key != "Annots")
                             stack.Push((value, null));
                     break;
                 case PdfStream stream:

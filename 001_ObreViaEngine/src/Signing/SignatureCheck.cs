@@ -99,9 +99,7 @@ public static class SignatureCheck
                 var carriedSpan = carried.AsSpan();
                 first.CopyTo(carriedSpan.Slice(offset, first.Length));
                 offset += first.Length;
-                carriedSpan = carried.AsSpan();
                 second.CopyTo(carriedSpan.Slice(offset, second.Length));
-                offset += second.Length;
 
                 try
                 {
@@ -207,8 +205,8 @@ public static class SignatureCheck
         {
             // The offset after the first element marks its full encoded length, so trailing
             // padding is dropped; if it cannot be read, the bytes are used unchanged.
-            AsnDecoder.ReadEncodedValue(contents, AsnEncodingRules.BER, out _, out _, out var contentOffset);
-            return contents[..contentOffset];
+            AsnDecoder.ReadEncodedValue(contents, AsnEncodingRules.BER, out _, out _, out var encodedLength);
+            return contents[..encodedLength];
         }
         catch (AsnContentException)
         {
@@ -231,7 +229,7 @@ public static class SignatureCheck
         if (pdf[(int)gapStart] != (byte)'<' || pdf[(int)gapEnd - 1] != (byte)'>') return false;
 
         // The envelope hex between the angle brackets.
-        var signed = new List<byte>();
+        var envelope = new List<byte>();
         // Holds a half-read hex digit, or -1 when no digit is pending.
         var pending = -1;
         for (var i = gapStart + 1; i < gapEnd - 1; i++)
@@ -243,22 +241,22 @@ public static class SignatureCheck
             if (pending < 0) pending = digit;
             else
             {
-                signed.Add((byte)((pending << 4) | digit));
+                envelope.Add((byte)((pending << 4) | digit));
                 pending = -1;
             }
         }
         // An odd trailing digit counts as its high nibble with a zero low nibble, e.g. "A" gives
         // 0xA0.
-        if (pending >= 0) signed.Add((byte)(pending << 4));
+        if (pending >= 0) envelope.Add((byte)(pending << 4));
 
         // The placeholder reserves room that is usually much larger than the signature, so the
         // bytes pdfium reports are the envelope's zero padded out to the gap.
-        if (signed.Count > contents.Length && signed.Skip(contents.Length).All(static b => b == 0))
-            signed = signed.Take(contents.Length).ToList();
+        if (envelope.Count > contents.Length && envelope.Skip(contents.Length).All(static b => b == 0))
+            envelope = envelope.Take(contents.Length).ToList();
 
         // The gap must hold exactly what pdfium reported, so a hex string changed inside the gap
         // makes the signature Broken.
-        return signed.Count == contents.Length && signed.SequenceEqual(contents);
+        return envelope.Count == contents.Length && envelope.SequenceEqual(contents);
     }
 
     /// Matches the certificate's digest against every certificate-hash signed attribute the

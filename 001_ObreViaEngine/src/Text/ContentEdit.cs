@@ -23,9 +23,9 @@ public sealed class ContentEdit
     public ContentEdit(IReadOnlySet<int> ordinals, int objectCount, byte[] content)
     {
         var stream = new ContentStream(content);
-        IReadOnlyList<TextShowings.Showing> show = new TextShowings(stream).Showings;
+        IReadOnlyList<TextShowings.Showing> showings = new TextShowings(stream).Showings;
 
-        var creating = show.Where(s => s.CreatesObject).ToList();
+        var creating = showings.Where(s => s.CreatesObject).ToList();
         // The generated object count must match the caller's, or the ordinals could point at
         // different showings than the caller chose.
         if (creating.Count != objectCount || ordinals.Count == 0 || ordinals.Max() >= creating.Count)
@@ -41,7 +41,7 @@ public sealed class ContentEdit
         var selectedRuns = new HashSet<int>();
         // Runs are recorded in stream order, so a showing on a selected line is only caught when
         // it comes after a selected one.
-        foreach (TextShowings.Showing s in show)
+        foreach (TextShowings.Showing s in showings)
         {
             if (selected.Contains(s.Operation)) selectedRuns.Add(s.Run);
             else if (s.CreatesObject && selectedRuns.Contains(s.Run))
@@ -51,7 +51,7 @@ public sealed class ContentEdit
         // Render modes 4 and up add to the clipping path, so removing such a showing, or one
         // sharing its text object, would change what later content is clipped to.
         if (removed.Any(s => s.RenderMode >= 4) || first.ClippedByText
-            || first.TextObject is { } textObject && show.Any(s => s.TextObject == textObject && s.RenderMode >= 4))
+            || first.TextObject is { } textObject && showings.Any(s => s.TextObject == textObject && s.RenderMode >= 4))
             throw new TextEditException(TextEditException.Reason.NotEditable, TextEditProblem.ClipsContent);
 
         // Checked here as well so that a singular transformation fails before any edit is built.
@@ -83,18 +83,18 @@ public sealed class ContentEdit
                 && stretches.Any(s => s is not null))
                 text = WidenSpaces(generated, stretches, code);
 
-            var g = new ContentStream(text);
+            var generatedStream = new ContentStream(text);
 
-            if (new TextShowings(g).Showings.Count(s => s.CreatesObject) != generatedObjects
+            if (new TextShowings(generatedStream).Showings.Count(s => s.CreatesObject) != generatedObjects
                 || _first.Ctm.Inverted is not { } inverse)
                 throw new TextEditException(TextEditException.Reason.Failed, null);
 
             var checkedBytes = text.ToList();
             // A leading q followed by cm is the generated content's own setup; that cm is dropped,
             // leaving only the inverse written below.
-            if (g.Operations.Count > 1 && g.Operations[0].Name == "q" && g.Operations[1].Name == "cm")
+            if (generatedStream.Operations.Count > 1 && generatedStream.Operations[0].Name == "q" && generatedStream.Operations[1].Name == "cm")
             {
-                Operation own = g.Operations[1];
+                Operation own = generatedStream.Operations[1];
                 checkedBytes.RemoveRange(own.Start, own.End - own.Start);
             }
 
@@ -136,12 +136,12 @@ public sealed class ContentEdit
                         text.AddRange(" T*\n"u8.ToArray());
                         break;
                     case "\"":
-                        // For ", the operand second from the end is character spacing and the last
-                        // is word spacing.
-                        string spacing = ContentMatrix.Format(operation.Number(2));
-                        string leading = ContentMatrix.Format(operation.Number(1));
-                        // For example, 2 1 (x) " becomes 1 Tw 2 Tc T* once the showing is removed.
-                        text.AddRange(Encoding.ASCII.GetBytes($" {spacing} Tw {leading} Tc T*\n"));
+                        // The operands of " are word spacing, character spacing, then the string, so
+                        // Number(2) is the word spacing and Number(1) the character spacing.
+                        string wordSpacing = ContentMatrix.Format(operation.Number(2));
+                        string characterSpacing = ContentMatrix.Format(operation.Number(1));
+                        // For example, 2 1 (x) " becomes 2 Tw 1 Tc T* once the showing is removed.
+                        text.AddRange(Encoding.ASCII.GetBytes($" {wordSpacing} Tw {characterSpacing} Tc T*\n"));
                         break;
                 }
                 // Offsets are into the original content; the ascending order below lets a single

@@ -39,8 +39,8 @@ public readonly record struct ContentMatrix(double A, double B, double C, double
             // Near-zero determinants are treated as singular so the inverse never holds huge or
             // infinite values.
             if (Math.Abs(determinant) <= 1e-12) return null;
-            double d = determinant;
-            return new(D / d, -B / d, -C / d, A / d, (C * F - D * E) / d, (B * E - A * F) / d);
+            return new(D / determinant, -B / determinant, -C / determinant, A / determinant,
+                (C * F - D * E) / determinant, (B * E - A * F) / determinant);
         }
     }
 

@@ -164,11 +164,11 @@ public static class TextLayout
             bool closeLine = gap > size * 0.6 && gap < size * 2 && Math.Abs(gap - previousGap) < size * 0.35;
             // Lines join when they match the first line's left edge, centre or right edge, so
             // left, centred and right-aligned paragraphs all group.
-            bool compatibleModel = Math.Abs(line.Origin.X - first.Origin.X) < size * 1.5
+            bool alignedWithFirst = Math.Abs(line.Origin.X - first.Origin.X) < size * 1.5
                 || Math.Abs((line.Origin.X + line.Right) / 2 - (first.Origin.X + first.Right) / 2) < size
                 || Math.Abs(line.Right - first.Right) < size * 0.5;
             // A line that looks like a list item always starts a new block.
-            if (sameParagraphStyle && closeLine && compatibleModel && !StartsListItem(line.Text)) previousBlock.Add(line);
+            if (sameParagraphStyle && closeLine && alignedWithFirst && !StartsListItem(line.Text)) previousBlock.Add(line);
             else grouped.Add([line]);
         }
         var objectCharacters = new Dictionary<IntPtr, HashSet<int>>();

@@ -24,7 +24,7 @@ public sealed class TextShowings
     public TextShowings(ContentStream stream)
     {
         List<State> stack = [new State { Ctm = ContentMatrix.Identity, Line = ContentMatrix.Identity }];
-        int? BT = null;
+        int? textObjectStart = null;
         bool hasGlyphClip = false;
         // Path bounding box, as a union of every segment's endpoints and control points.
         PdfRect path = PdfRect.Null;
@@ -106,13 +106,13 @@ public sealed class TextShowings
 
                 // text objects
                 case "BT":
-                    BT = index;
+                    textObjectStart = index;
                     // BT resets the line matrix and starts a new run at this operation.
                     stack[top] = state with { Line = ContentMatrix.Identity, Run = index };
                     hasGlyphClip = false;
                     break;
                 case "ET":
-                    BT = null;
+                    textObjectStart = null;
                     if (hasGlyphClip) stack[top] = state with { ClippedByText = true };
                     break;
 
@@ -171,7 +171,7 @@ public sealed class TextShowings
                     if (state.RenderMode >= 4) hasGlyphClip = true;
                     // CreatesObject also needs an earlier Tf in this graphics state, since glyphs
                     // cannot be drawn without a font.
-                    showings.Add(new() { Operation = index, Name = operation.Name, CreatesObject = showsGlyphs && state.HasFont, Run = state.Run, TextObject = BT, LineMatrix = showingMatrix, Ctm = state.Ctm, RenderMode = state.RenderMode, Clip = state.Clip, ClippedByText = state.ClippedByText });
+                    showings.Add(new() { Operation = index, Name = operation.Name, CreatesObject = showsGlyphs && state.HasFont, Run = state.Run, TextObject = textObjectStart, LineMatrix = showingMatrix, Ctm = state.Ctm, RenderMode = state.RenderMode, Clip = state.Clip, ClippedByText = state.ClippedByText });
                     break;
             }
         }
