@@ -1,7 +1,7 @@
 namespace ObreVia.Engine.Compare;
 
 /// <summary>
-/// The two canvases as ONE vertical scroll (plan §5b): each compared row reserves a band as tall as
+/// The two canvases as ONE vertical scroll: each compared row reserves a band as tall as
 /// its taller page and the pages are placed side by side inside it, so every row holds the SAME
 /// source content on both sides and a fold or an insertion never shifts the pairing. The frames
 /// live here, per side and row — the views clip to [0,size] so neither side ever paints the other.
@@ -28,7 +28,7 @@ public sealed class CompareLayout
         if (widestLeft <= 0) widestLeft = widestRight > 0 ? widestRight : 612;
         if (widestRight <= 0) widestRight = widestLeft;
         // Each side is as wide as its widest page + two margins, so neither centres inside the
-        // other's pages (plan §5b: the canvases show DIFFERENT sizes).
+        // other's pages (the canvases show DIFFERENT sizes).
         LeftWidth = widestLeft + Margin * 2;
         RightWidth = widestRight + Margin * 2;
 
@@ -78,7 +78,7 @@ public sealed class CompareLayout
 
     /// <summary>
     /// The dashed placeholder for a row's missing side: the OTHER side's page size in that row, in the
-    /// row's centred lane (plan §5b). Null when the side HAS a page in that row.
+    /// row's centred lane. Null when the side HAS a page in that row.
     /// </summary>
     public PdfRect? Placeholder(CompareSide side, RowFrame row)
     {
@@ -117,7 +117,7 @@ public sealed class CompareLayout
         Frame(side, page) is { } frame ? display.Offset(frame.X, frame.Y) : null;
 
     /// <summary>
-    /// Auto-reveal after step/follow/find (plan §5b): if the affected area does not fit the viewport,
+    /// Auto-reveal after step/follow/find: if the affected area does not fit the viewport,
     /// the scroll lands so the SOURCE part (default right canvas side) is visible.
     /// </summary>
     public double Reveal(PdfRect? left, PdfRect? right, double viewport, double current,

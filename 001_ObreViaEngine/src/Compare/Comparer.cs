@@ -290,19 +290,19 @@ public static class Comparer
             for (var i = 0; i < hunks.Count; i++)
             {
                 var hunk = hunks[i];
-                var pure = hunk.BLength == 0 && hunk.ALength > 0;
+                var deleted = hunk.BLength == 0 && hunk.ALength > 0;
                 var inserted = hunk.ALength == 0 && hunk.BLength > 0;
-                if (!pure && !inserted)
+                if (!deleted && !inserted)
                     continue;
-                var tokens = pure ? _a : _b;
-                var ids = pure ? _aIds : _bIds;
-                var start = pure ? hunk.A : hunk.B;
-                var end = pure ? hunk.AEnd : hunk.BEnd;
+                var tokens = deleted ? _a : _b;
+                var ids = deleted ? _aIds : _bIds;
+                var start = deleted ? hunk.A : hunk.B;
+                var end = deleted ? hunk.AEnd : hunk.BEnd;
                 // The previous hunk may already have slid, and its end is the floor, so a slid
                 // hunk never overlaps either neighbour.
-                var floor = i > 0 ? (pure ? hunks[i - 1].AEnd : hunks[i - 1].BEnd) : 0;
+                var floor = i > 0 ? (deleted ? hunks[i - 1].AEnd : hunks[i - 1].BEnd) : 0;
                 // As far as the next hunk.
-                var ceiling = i + 1 < hunks.Count ? (pure ? hunks[i + 1].A : hunks[i + 1].B) : tokens.Length;
+                var ceiling = i + 1 < hunks.Count ? (deleted ? hunks[i + 1].A : hunks[i + 1].B) : tokens.Length;
                 // How far the run can move in either direction without
                 // changing: back until a token differs, forward likewise.
                 var back = start;
@@ -715,10 +715,10 @@ public static class Comparer
                 var best = PageMoveSimilarity;
                 for (var candidate = 0; candidate < _rows.Count; candidate++)
                 {
-                    var row2 = _rows[candidate];
-                    if (row2.Left == null && row2.Right is { } page2 && _rightText[page2])
+                    var candidateRow = _rows[candidate];
+                    if (candidateRow.Left == null && candidateRow.Right is { } candidatePage && _rightText[candidatePage])
                     {
-                        var similarity = Dice(page, page2);
+                        var similarity = Dice(page, candidatePage);
                         // With >= the later of equally good rows wins. A right page that has been
                         // taken leaves the list, so it pairs at most once.
                         if (similarity >= best)

@@ -165,11 +165,11 @@ public static partial class ComparisonReport
             }
             foreach (var (lines, x) in new[] { (before, leftX), (after, rightX) })
             {
-                var y2 = top;
+                var lineY = top;
                 foreach (var (text, size, bold, color) in lines)
                 {
-                    y2 += size + 3;
-                    page.Add(new TextOp(text, x, y2 - 1, size, bold, color));
+                    lineY += size + 3;
+                    page.Add(new TextOp(text, x, lineY - 1, size, bold, color));
                 }
             }
             y += height;
@@ -181,22 +181,22 @@ public static partial class ComparisonReport
     {
         var w = layout.Width;
         var h = layout.Height;
-        // columns maps a left page to its row index, and rows maps a right page to its row index.
-        var columns = new Dictionary<int, int>();
-        var rows = new Dictionary<int, int>();
+        // leftRows maps a left page to its row index, and rightRows maps a right page to its row index.
+        var leftRows = new Dictionary<int, int>();
+        var rightRows = new Dictionary<int, int>();
         for (var i = 0; i < comparison.Rows.Count; i++)
         {
             var row = comparison.Rows[i];
-            if (row.Left is { } l) columns[l] = i;
-            if (row.Right is { } r) rows[r] = i;
+            if (row.Left is { } l) leftRows[l] = i;
+            if (row.Right is { } r) rightRows[r] = i;
         }
         // Row indexes are collected in a sorted set, so each page pair appears once and in row
         // order however many changes touch it.
-        var pages = new SortedSet<int>();
+        var rowIndexes = new SortedSet<int>();
         foreach (var change in comparison.Changes)
         {
-            foreach (var mark in change.Left.Marks) if (columns.TryGetValue(mark.Page, out var n)) pages.Add(n);
-            foreach (var mark in change.Right.Marks) if (rows.TryGetValue(mark.Page, out var n)) pages.Add(n);
+            foreach (var mark in change.Left.Marks) if (leftRows.TryGetValue(mark.Page, out var n)) rowIndexes.Add(n);
+            foreach (var mark in change.Right.Marks) if (rightRows.TryGetValue(mark.Page, out var n)) rowIndexes.Add(n);
         }
 
         // For 842-wide paper each panel is (842 − 72 − 18) / 2 = 376 wide.
@@ -204,10 +204,10 @@ public static partial class ComparisonReport
         // 60 points leave room for the panel headings drawn at baseline 46.
         const double top = 60;
         var pageHeight = h - Margin - top;
-        foreach (var pageNumber in pages)
+        foreach (var rowIndex in rowIndexes)
         {
             var content = layout.NewPage();
-            var row = comparison.Rows[pageNumber];
+            var row = comparison.Rows[rowIndex];
             var sizes = new Dictionary<CompareSide, PdfSize>();
             if (row.Left is { } leftPage) sizes[CompareSide.Left] = left.DisplaySize(leftPage);
             if (row.Right is { } rightPage) sizes[CompareSide.Right] = right.DisplaySize(rightPage);
@@ -334,11 +334,11 @@ public static partial class ComparisonReport
         public FontFace? Face(string text, bool bold)
         {
             text = Writable(text);
-            var family = bold ? _bold ?? _regular : _regular;
-            if (family is not null && family.Covers(text)) return family;
+            var face = bold ? _bold ?? _regular : _regular;
+            if (face is not null && face.Covers(text)) return face;
             // If no face covers the text, the style's own face is returned anyway. A null result
             // makes AddText use standard Helvetica.
-            return _fallback is { } fallback && fallback.Covers(text) ? fallback : family ?? _fallback;
+            return _fallback is { } fallback && fallback.Covers(text) ? fallback : face ?? _fallback;
         }
 
         public double Width(string text, double size, bool bold)

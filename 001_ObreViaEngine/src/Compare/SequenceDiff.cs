@@ -232,9 +232,7 @@ public static class SequenceDiff
                 }
                 else
                 {
-                    var (downResult, rightResult) = Moves(frontiers[d - 1], d - 1, k, n, m);
-                    int down = downResult;
-                    int right = rightResult;
+                    var (down, right) = Moves(frontiers[d - 1], d - 1, k, n, m);
                     if (down < 0 && right < 0)
                     {
                         current[k + d] = -1;
@@ -282,9 +280,7 @@ public static class SequenceDiff
             // x, y is the point just after that edit, and the snake from there to posA, posB is
             // the Equal run.
             int diagonal = posA - posB;
-            var (downResult, rightResult) = Moves(frontiers[d - 1], d - 1, diagonal, n, m);
-            int downMove = downResult;
-            int rightMove = rightResult;
+            var (downMove, rightMove) = Moves(frontiers[d - 1], d - 1, diagonal, n, m);
 
             bool down = downMove >= rightMove;
             int x = down ? downMove : rightMove;

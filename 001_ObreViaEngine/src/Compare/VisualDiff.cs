@@ -72,13 +72,13 @@ public static class VisualDiff
         foreach ((Area area, int shiftX, int shiftY) in Areas(leftGray, rightGray, cancel))
         {
             // Pixels to points, and the right page's reading to its own coordinates.
-            PdfRect left1 = new(area.X / scale, area.Y / scale, area.Width / scale, area.Height / scale);
+            PdfRect leftRect = new(area.X / scale, area.Y / scale, area.Width / scale, area.Height / scale);
             // The right rect is the left one moved by the offset, so both have the same size in
             // points.
-            PdfRect right1 = left1.Offset(shiftX / scale, shiftY / scale);
+            PdfRect rightRect = leftRect.Offset(shiftX / scale, shiftY / scale);
             // Clipped because the two-pixel margin and the grid spread can reach past either
             // page's edge.
-            regions.Add((Clip(left1, leftSize), Clip(right1, rightSize)));
+            regions.Add((Clip(leftRect, leftSize), Clip(rightRect, rightSize)));
         }
         return regions;
     }
@@ -97,37 +97,37 @@ public static class VisualDiff
 
         // The darkest and lightest of each pixel's neighbourhood: a pixel of the other page within
         // that range is not counted.
-        var (leftIn, leftOut) = left.Range();
-        var (rightIn, rightOut) = right.Range();
+        var (leftMin, leftMax) = left.Range();
+        var (rightMin, rightMax) = right.Range();
 
         // The grid covers both pages, the right one as set back by the offset.
-        int spreadX = Math.Min(0, -shiftX);
-        int spreadY = Math.Min(0, -shiftY);
-        int rightSpreadX = Math.Max(left.Width, right.Width - shiftX);
-        int rightSpreadY = Math.Max(left.Height, right.Height - shiftY);
+        int gridLeft = Math.Min(0, -shiftX);
+        int gridTop = Math.Min(0, -shiftY);
+        int gridRight = Math.Max(left.Width, right.Width - shiftX);
+        int gridBottom = Math.Max(left.Height, right.Height - shiftY);
 
         // Differing pixels, counted per cell.
-        int columns = (rightSpreadX - spreadX + Tile - 1) / Tile;
-        int rows = (rightSpreadY - spreadY + Tile - 1) / Tile;
+        int columns = (gridRight - gridLeft + Tile - 1) / Tile;
+        int rows = (gridBottom - gridTop + Tile - 1) / Tile;
         var counts = new int[columns * rows];
-        for (int y = spreadY; y < rightSpreadY; y++)
+        for (int y = gridTop; y < gridBottom; y++)
         {
             // Cancellation is checked once every 64 rows, not per pixel.
             if ((y & 63) == 0)
                 cancel.ThrowIfCancellationRequested();
             // Subtracting the spread puts a negative y in cell row zero.
-            int rowBase = (y - spreadY) / Tile * columns;
-            for (int x = spreadX; x < rightSpreadX; x++)
+            int rowBase = (y - gridTop) / Tile * columns;
+            for (int x = gridLeft; x < gridRight; x++)
             {
                 int leftPixel = left.At(x, y), rightPixel = right.At(x + shiftX, y + shiftY);
                 // How far each page's pixel falls outside the range the other page shows around it:
                 // a stroke moved by a pixel stays within it, a change does not.
-                int leftBeyond = leftPixel < rightIn.At(x + shiftX, y + shiftY) ? rightIn.At(x + shiftX, y + shiftY) - leftPixel : leftPixel > rightOut.At(x + shiftX, y + shiftY) ? leftPixel - rightOut.At(x + shiftX, y + shiftY) : 0;
-                int rightBeyond = rightPixel < leftIn.At(x, y) ? leftIn.At(x, y) - rightPixel : rightPixel > leftOut.At(x, y) ? rightPixel - leftOut.At(x, y) : 0;
+                int leftBeyond = leftPixel < rightMin.At(x + shiftX, y + shiftY) ? rightMin.At(x + shiftX, y + shiftY) - leftPixel : leftPixel > rightMax.At(x + shiftX, y + shiftY) ? leftPixel - rightMax.At(x + shiftX, y + shiftY) : 0;
+                int rightBeyond = rightPixel < leftMin.At(x, y) ? leftMin.At(x, y) - rightPixel : rightPixel > leftMax.At(x, y) ? rightPixel - leftMax.At(x, y) : 0;
                 // Either page's pixel falling outside the other's range counts, so ink added and
                 // ink removed are both found.
                 if (Math.Max(leftBeyond, rightBeyond) > PixelTolerance)
-                    counts[rowBase + (x - spreadX) / Tile]++;
+                    counts[rowBase + (x - gridLeft) / Tile]++;
             }
         }
 
@@ -169,7 +169,7 @@ public static class VisualDiff
             // Single cells are dropped. The area kept is the cells' bounding box grown by two
             // pixels each side: 3 by 2 cells make 34 by 24 pixels.
             if (cells >= MinTiles)
-                areas.Add((new Area(spreadX + minColumn * Tile - 2, spreadY + minRow * Tile - 2, (maxColumn - minColumn + 1) * Tile + 4, (maxRow - minRow + 1) * Tile + 4), shiftX, shiftY));
+                areas.Add((new Area(gridLeft + minColumn * Tile - 2, gridTop + minRow * Tile - 2, (maxColumn - minColumn + 1) * Tile + 4, (maxRow - minRow + 1) * Tile + 4), shiftX, shiftY));
         }
         return areas;
     }
@@ -184,15 +184,14 @@ public static class VisualDiff
     /// </remarks>
     internal static (int shiftX, int shiftY) Offset(Gray left, Gray right)
     {
-        Gray reduced = left.Shrunk(4), reducedRight = right.Shrunk(4);
+        Gray reducedLeft = left.Shrunk(4), reducedRight = right.Shrunk(4);
         // Example: a 1100 by 850 render shrinks to 275 by 212; 212 / 12 = 17 is clamped to 10, so
         // the coarse search covers ±10 shrunk pixels, ±40 full ones.
-        int close = Math.Clamp(Math.Min(reduced.Width, reduced.Height) / 12, 2, Tile);
-        (int column, int row) = Search(reduced, reducedRight, 0, 0, close, 1);
-        (int shiftX, int shiftY) = Search(left, right, column * 4, row * 4, 4, 2);
+        int close = Math.Clamp(Math.Min(reducedLeft.Width, reducedLeft.Height) / 12, 2, Tile);
+        (int column, int row) = Search(reducedLeft, reducedRight, 0, 0, close, 1);
         // The refine searched ±4 full pixels around the coarse result times four, covering what
         // shrinking by four rounds away, on every second pixel.
-        return (shiftX, shiftY);
+        return Search(left, right, column * 4, row * 4, 4, 2);
     }
 
     /// <summary>The offset, within <paramref name="reach"/> of <c>(cx, cy)</c>, that lines the two pages up best.</summary>

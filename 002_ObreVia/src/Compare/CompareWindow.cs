@@ -17,11 +17,6 @@ using ObreVia.Foundation;
 using ObreVia.MarkupTools;
 using ObreVia.Resources;
 using System.Diagnostics.CodeAnalysis;
-using CS = ObreVia.Create.DocumentOpener;
-using M = ObreVia.Foundation.AccessKeys;
-using P = ObreVia.Foundation.PasswordDialog;
-using PDFEngine = ObreVia.Engine.PdfDocument;
-using W = ObreVia.Foundation.MessageDialog;
 
 namespace ObreVia.Compare;
 
@@ -56,7 +51,7 @@ public sealed class CompareWindow: Window {
 	private readonly MenuItem NextItem = new();
 	private readonly MenuItem ScrollTogetherItem = new();
 	private readonly Border ListPanel = new();
-	private readonly List<PDFEngine> _retired = [];
+	private readonly List<PdfDocument> _retired = [];
 	private readonly Side _original;
 	private readonly Side _revised;
 	private Comparison? _comparison;
@@ -345,8 +340,8 @@ public sealed class CompareWindow: Window {
 		// At size 18 the glyph is plain content styled by the "glyph" class; other sizes need
 		// their own text block with font and size set.
 		button.Content = size == 18 ? glyph : new TextBlock { Text = glyph, FontFamily = Icons.Regular, FontSize = size };
-		// The tooltip and the automation name both get the text after M.Remove, so they match.
-		tip = M.Remove(tip);
+		// The tooltip and the automation name both get the text after AccessKeys.Remove, so they match.
+		tip = AccessKeys.Remove(tip);
 		ToolTip.SetTip(button, tip);
 		AutomationProperties.SetName(button, tip);
 	}
@@ -363,7 +358,7 @@ public sealed class CompareWindow: Window {
 
 	/// <summary>Asks for a file to put in a side</summary>
 	private void Choose(bool original) {
-		string[]? chosen = ChooseFilesForTests != null ? ChooseFilesForTests(this) : CS.AskForFiles(this, Strings.Compare_Title, pdfs: true, pictures: false);
+		string[]? chosen = ChooseFilesForTests != null ? ChooseFilesForTests(this) : DocumentOpener.AskForFiles(this, Strings.Compare_Title, pdfs: true, pictures: false);
 		if (chosen is { Length: > 0 }) Chosen(original, chosen);
 	}
 
@@ -381,25 +376,25 @@ public sealed class CompareWindow: Window {
 	/// <remarks>Returns false once the user gives up or the file cannot be opened.</remarks>
 	public bool Load(bool original, string path, bool compare = true) {
 		string name = Path.GetFileName(path);
-		PDFEngine? document = null;
+		PdfDocument? document = null;
 		try {
 			byte[] bytes = File.ReadAllBytes(path);
 			// Only a password error leads to the prompt; any other failure reaches the outer catch
 			// and its error dialog.
-			try { document = new PDFEngine(bytes); } catch (PdfException loading) when (loading.Error == PdfError.PasswordRequired) {
+			try { document = new PdfDocument(bytes); } catch (PdfException loading) when (loading.Error == PdfError.PasswordRequired) {
 				bool failed = false;
 				while (document == null) {
-					string? password = P.Ask(this, name, failed);
+					string? password = PasswordDialog.Ask(this, name, failed);
 					if (password == null) break;                    // the user gave up
 					// Any failure with a password, not just a wrong one, marks the next prompt as
 					// a retry; the loop ends on success or when the dialog returns null.
-					try { document = new PDFEngine(bytes, password); } catch (PdfException) { failed = true; }
+					try { document = new PdfDocument(bytes, password); } catch (PdfException) { failed = true; }
 				}
 				// Giving up at the password prompt returns false with no error dialog.
 				if (document == null) return false;
 			}
 		} catch (Exception failure) {
-			W.Show(this, string.Format(Strings.Error_CouldNotOpen, name), ErrorText.Describe(failure), MessageBoxImage.Error);
+			MessageDialog.Show(this, string.Format(Strings.Error_CouldNotOpen, name), ErrorText.Describe(failure), MessageBoxImage.Error);
 			return false;
 		}
 		// Outside the try, so a failure while showing the document is not reported as a failure to
@@ -410,13 +405,13 @@ public sealed class CompareWindow: Window {
 
 	/// <summary>Shows a document in one side, replacing what was there</summary>
 	/// <remarks>The comparison was computed against the replaced document, so it goes - the other side keeps its page and zoom.</remarks>
-	public void SetDocument(bool original, PDFEngine document, string fileName, string? path = null, bool compare = true) {
+	public void SetDocument(bool original, PdfDocument document, string fileName, string? path = null, bool compare = true) {
 		Side side = original ? _original : _revised;
 		// Cancelled and cleared before the swap, because both the running comparison and the old
 		// result refer to the document being replaced.
 		CancelComparison();
 		ClearComparison();
-		PDFEngine? displaced = side.Document;
+		PdfDocument? displaced = side.Document;
 		side.Document = document;
 		side.Path = path;
 		side.FileName = fileName;
@@ -460,7 +455,7 @@ public sealed class CompareWindow: Window {
 		if (failure != null) {
 			Log.Write(failure);
 			UpdateState();
-			W.Show(this, Strings.Compare_Failed, ErrorText.Describe(failure), MessageBoxImage.Error);
+			MessageDialog.Show(this, Strings.Compare_Failed, ErrorText.Describe(failure), MessageBoxImage.Error);
 			return;
 		}
 		if (result != null) ShowComparison(result);
@@ -711,7 +706,7 @@ public sealed class CompareWindow: Window {
 		string? start = Path.GetDirectoryName(_revised.Path ?? _original.Path ?? "");
 		string? destination = SaveLocationForTests != null
 			? SaveLocationForTests(this, name + ".pdf")
-			: CS.AskForSaveLocation(this, name + ".pdf", start);
+			: DocumentOpener.AskForSaveLocation(this, name + ".pdf", start);
 		if (destination == null) return false;
 		ReportTexts texts = MakeReportTexts(comparison);
 		// The report is written to a hidden file beside the destination and then moved over it, so
@@ -728,7 +723,7 @@ public sealed class CompareWindow: Window {
 			// Deleting the leftover is best effort; its own failure is ignored so the real error
 			// is the one shown.
 			try { File.Delete(temporary); } catch { }
-			W.Show(this, string.Format(Strings.Error_CouldNotSave, Path.GetFileName(destination)), ErrorText.Describe(failure), MessageBoxImage.Error);
+			MessageDialog.Show(this, string.Format(Strings.Error_CouldNotSave, Path.GetFileName(destination)), ErrorText.Describe(failure), MessageBoxImage.Error);
 			return false;
 		}
 	}
@@ -736,7 +731,7 @@ public sealed class CompareWindow: Window {
 	// MARK: - Comparisons
 
 	/// <summary>Keeps a replaced document until any comparison running over it has ended, then disposes it on the main thread</summary>
-	private void DisposeAfterComparing(PDFEngine document) {
+	private void DisposeAfterComparing(PdfDocument document) {
 		_retired.Add(document);
 		// Waits for the comparison task as it stands now, then disposes on the UI thread; Remove
 		// succeeding means a document retired twice is disposed only once.
@@ -749,7 +744,7 @@ public sealed class CompareWindow: Window {
 		// are disposed.
 		_original.View.SetDocument(null);
 		_revised.View.SetDocument(null);
-		foreach (PDFEngine document in new[] { _original.Document, _revised.Document }.OfType<PDFEngine>()) DisposeAfterComparing(document);
+		foreach (PdfDocument document in new[] { _original.Document, _revised.Document }.OfType<PdfDocument>()) DisposeAfterComparing(document);
 		_original.Document = null;
 		_revised.Document = null;
 	}
@@ -758,7 +753,7 @@ public sealed class CompareWindow: Window {
 	internal sealed class Side {
 		public required bool IsOriginal { get; init; }
 		public required ComparePagesView View { get; init; }
-		public PDFEngine? Document { get; set; }
+		public PdfDocument? Document { get; set; }
 		public string? Path { get; set; }
 		/// <summary>
 		/// AllowAutoHide is off so the bar stays visible beside the pages.

@@ -37,8 +37,8 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
         // corrupt document.
         using var codec = SKCodec.Create(new SKMemoryStream(data))
             ?? throw new PdfException(PdfError.Damaged);
-        var decoded = codec.Info;
-        if (decoded.Width <= 0 || decoded.Height <= 0)
+        var info = codec.Info;
+        if (info.Width <= 0 || info.Height <= 0)
         {
             throw new PdfException(PdfError.Damaged);
         }
@@ -50,7 +50,7 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
         var resolution = Resolution(data) ?? 72;
         // The page takes the upright size. A 4000x3000 picture stored with a quarter turn gets a
         // 3000-wide, 4000-high page.
-        var pageSize = PageSizeFor(quarterTurn ? decoded.Height : decoded.Width, quarterTurn ? decoded.Width : decoded.Height, resolution);
+        var pageSize = PageSizeFor(quarterTurn ? info.Height : info.Width, quarterTurn ? info.Width : info.Height, resolution);
 
         // A JPEG that is already upright goes in unchanged: no decode, nothing recompressed.
         var isJpeg = codec.EncodedFormat == SKEncodedImageFormat.Jpeg;
@@ -69,7 +69,7 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
 
         // An opaque alpha type skips the scan, and a picture with an alpha channel that is fully
         // opaque counts as opaque.
-        var hasAlpha = decoded.AlphaType != SKAlphaType.Opaque && HasTransparency(upright);
+        var hasAlpha = info.AlphaType != SKAlphaType.Opaque && HasTransparency(upright);
         // JPEG has no alpha channel, so transparency always keeps pixels. The long product avoids
         // int overflow; 3000x2000 is exactly six million and still keeps pixels.
         if (!hasAlpha && (isJpeg || codec.EncodedFormat is SKEncodedImageFormat.Heif or SKEncodedImageFormat.Avif

@@ -61,11 +61,11 @@ public sealed class ImportSource : IDisposable
             {
                 // False on the first prompt, true after any password was refused.
                 var asked = false;
-                while (askPassword(Path.GetFileName(path), asked) is { } word)
+                while (askPassword(Path.GetFileName(path), asked) is { } password)
                 {
                     try
                     {
-                        return new ImportSource(new PdfDocument(bytes, word), null);
+                        return new ImportSource(new PdfDocument(bytes, password), null);
                     }
                     catch (PdfException)
                     {

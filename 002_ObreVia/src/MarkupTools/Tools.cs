@@ -38,14 +38,14 @@ public static class Tools
     /// </summary>
     public static string Glyph(this Tool tool) => tool switch
     {
-        Tool.Select => "\uE444", //XPhosIcons/eye
+        Tool.Select => "\uE444", //phosphor/eye
         Tool.Highlight => "\uF47D",   //phosphor-fill/marker-circle-fill
         Tool.Underline => "\uF80B",   //phosphor-light/text-underline-light
         Tool.Strikeout => "\uED60",   //phosphor/text-strikethrough
         Tool.Pen => "\uF4A8", //phosphor-fill/pen-fill
         Tool.Rectangle => "\uEB76",   //phosphor/rectangle
         Tool.Oval => "\uF2BC", //phosphor-fill/circle-fill
-        Tool.Line => "\uE766",    //XPhosIcons/line-segment
+        Tool.Line => "\uE766",    //phosphor/line-segment
         Tool.Arrow => "\uF1A3",   //phosphor-fill/arrow-right-fill
         Tool.Text => "\uED64",    //phosphor/text-t
         Tool.EditText => "\uF7DA",    //phosphor-fill/textbox-fill

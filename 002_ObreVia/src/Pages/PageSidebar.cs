@@ -258,8 +258,8 @@ public sealed class PageSidebar : UserControl
                 // + 4 leaves room for the 2 px current-page border on each side.
                 double scale = ThumbnailBox / Math.Max(Math.Max(size.Width, size.Height), 1);
                 // Falls back to the 1-based page number when the page has no label.
-                string stamp = editor.Pdf.PageLabel(index) ?? (index + 1).ToString();
-                return new PageItem(index, stamp,
+                string label = editor.Pdf.PageLabel(index) ?? (index + 1).ToString();
+                return new PageItem(index, label,
                     Math.Round(size.Width * scale) + 4, Math.Round(size.Height * scale) + 4);
             }).ToList();
             // Guards SelectionChanged so that replacing the source and restoring the selection
@@ -350,12 +350,12 @@ public sealed class PageSidebar : UserControl
     {
         if (_syncingSelection || _editor is not { } editor) return;
         var pages = new HashSet<int>(_thumbnails.SelectedItems?.Cast<PageItem>().Select(item => item.Index)
-            ?? Array.Empty<PageItem>().Cast<PageItem>().Select(item => item.Index));
+            ?? Array.Empty<PageItem>().Select(item => item.Index));
         editor.SelectedPages = pages;
     }
 
     public int[] SelectedPages => (_thumbnails.SelectedItems?.Cast<PageItem>()
-        ?? Array.Empty<PageItem>().Cast<PageItem>()).Select(item => item.Index).Order().ToArray();
+        ?? Array.Empty<PageItem>()).Select(item => item.Index).Order().ToArray();
 
     public void FocusThumbnails() => _thumbnails.Focus();
     public bool HasKeyboard => _thumbnails.IsKeyboardFocusWithin;

@@ -66,7 +66,7 @@ public static class TextRecognizer
         // Order matters: the first three entries become the language string, so earlier additions
         // win when more than three qualify.
         var wanted = new List<string>();
-        static void Add(System.Globalization.CultureInfo culture, ref LanguageChoice a)
+        static void Add(System.Globalization.CultureInfo culture, ref LanguageChoice choice)
         {
             // Regional cultures (`en-US`, `nb-NO`) are not in the table; walking up the parents
             // reaches one that is.
@@ -79,9 +79,9 @@ public static class TextRecognizer
                     // A language is added only when its traineddata is installed and it is not
                     // already in the list, so locale variables that repeat the UI language add
                     // nothing.
-                    if (a.installed.Contains(name) && !a.wanted.Contains(name))
+                    if (choice.installed.Contains(name) && !choice.wanted.Contains(name))
                     {
-                        a.wanted.Add(name);
+                        choice.wanted.Add(name);
                     }
                     return;
                 }
@@ -89,14 +89,14 @@ public static class TextRecognizer
         }
         // The list and set travel together by ref so the static local function can reach them
         // without capturing locals.
-        LanguageChoice a = new()
+        LanguageChoice choice = new()
         {
             installed = installed,
             wanted = wanted
         };
 
         // The UI language first: it is almost always the document's.
-        Add(AppLanguage.Current, ref a);
+        Add(AppLanguage.Current, ref choice);
 
         // Then every language of the locale the desktop says the user lives in.
         foreach (var variable in new[] { "LANGUAGE", "LC_ALL", "LC_MESSAGES", "LANG" })
@@ -107,7 +107,7 @@ public static class TextRecognizer
             {
                 // Every part goes through the same parent walk, so "nb_NO.UTF-8" can still end at
                 // "nb" if FromLocale yields that culture.
-                Add(AppLanguage.FromLocale(part), ref a);
+                Add(AppLanguage.FromLocale(part), ref choice);
             }
         }
 
@@ -198,7 +198,7 @@ public static class TextRecognizer
     {
         // 300 / 72 ≈ 4.17 pixels per point. A 595×842 A4 page gives about 2481×3508 px, well under
         // the cap.
-        var atDpi = 300.0 / 72; // points -> px at 300 dpi
+        var atDpi = DotsPerInch / 72.0; // points -> px at 300 dpi
         var longest = Math.Max(size.Width, size.Height);
         // The -1 keeps the longest side strictly below 10,000 px. For a 5,000-point side the scale
         // is 9,999 / 5,000 ≈ 2.0. Max(longest, 1) avoids dividing by zero on an empty page.
@@ -330,8 +330,8 @@ public static class TextRecognizer
         {
             using var image = SKImage.FromPixels(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul), (nint)data, pixels.Stride);
             // The quality setting does not matter here, because PNG is lossless.
-            using var data_ = image.Encode(SKEncodedImageFormat.Png, quality: 60);
-            return data_.ToArray();
+            using var encoded = image.Encode(SKEncodedImageFormat.Png, quality: 60);
+            return encoded.ToArray();
         }
     }
 
