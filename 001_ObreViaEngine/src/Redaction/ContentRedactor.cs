@@ -17,7 +17,7 @@ internal sealed class ContentRedactor
     private readonly Dictionary<int, byte[]> _replacements = new();
     private readonly List<(int Index, bool Touched)> _marked = new();
     private readonly HashSet<int> _touchedMarked = new();
-    private int _names;
+    private int _nameCounter;
 
     public bool UnbalancedRestore { get; private set; }
     public int OpenSaves { get; private set; }
@@ -61,15 +61,15 @@ internal sealed class ContentRedactor
         // Both the resources and the category are copied before writing, so shared dictionaries
         // are never modified.
         _changedResources ??= _resources.Copy();
-        var resources = _context.Resolve(_changedResources[category]) as PdfDictionary;
-        resources = resources?.Copy() ?? new PdfDictionary();
+        var categoryEntries = _context.Resolve(_changedResources[category]) as PdfDictionary;
+        categoryEntries = categoryEntries?.Copy() ?? new PdfDictionary();
         string name;
         // One counter serves every category, and the loop skips names already taken. XObjects are
         // named RdX1, RdX2 and so on.
-        do name = $"Rd{category[0]}{++_names}";
-        while (resources.ContainsKey(name));
-        resources[name] = value;
-        _changedResources[category] = resources;
+        do name = $"Rd{category[0]}{++_nameCounter}";
+        while (categoryEntries.ContainsKey(name));
+        categoryEntries[name] = value;
+        _changedResources[category] = categoryEntries;
         return name;
     }
 
@@ -108,8 +108,7 @@ internal sealed class ContentRedactor
                     else restoresWithoutSave++;
                     break;
                 case "cm":
-                    var matrix = ContentMatrix.Of(operation);
-                    state.Ctm = matrix.Then(state.Ctm);
+                    state.Ctm = ContentMatrix.Of(operation).Then(state.Ctm);
                     break;
                 case "w":
                     state.LineWidth = operation.Number(0);
@@ -469,16 +468,16 @@ internal sealed class ContentRedactor
             {
                 var (start, code) = codes[c];
                 var end = c + 1 < codes.Count ? codes[c + 1].Item1 : bytes.Length;
-                var (horizontal, vertical2) = font.Advance(code)!.Value;
+                var (horizontalAdvance, verticalAdvance) = font.Advance(code)!.Value;
                 var isSpace = code.Length == 1 && code.Value == 32;
                 // Horizontal advance is (width × size + Tc + Tw) × Tz. Vertical advance ignores
                 // Tz. For example, width 0.5, size 10, Tc 1 and Tz 100% give 6. Word spacing
                 // applies only to the single-byte code 32.
-                var advance = vertical ? vertical2 * position.Size + position.CharSpacing
+                var advance = vertical ? verticalAdvance * position.Size + position.CharSpacing
                     + (isSpace ? position.WordSpacing : 0)
-                    : (horizontal * position.Size + position.CharSpacing
+                    : (horizontalAdvance * position.Size + position.CharSpacing
                     + (isSpace ? position.WordSpacing : 0)) * position.Scale;
-                if (Under(position, font, vertical ? vertical2 : horizontal, vertical))
+                if (Under(position, font, vertical ? verticalAdvance : horizontalAdvance, vertical))
                 {
                     Flush();
                     var unit = vertical ? position.Size : position.Size * position.Scale;
@@ -608,12 +607,12 @@ internal sealed class ContentRedactor
         // The box is shrunk by a small margin so a mark ending right at a character's
         // edge does not count as covering it.
         var along = Math.Sqrt(axis.X * axis.X + axis.Y * axis.Y);
-        var across2 = Math.Sqrt(side.X * side.X + side.Y * side.Y);
+        var sideLength = Math.Sqrt(side.X * side.X + side.Y * side.Y);
         // The margin is 0.05 units plus 1% of the side, capped at 25% so the box never inverts.
         // For example, a 10-unit side shrinks by 0.015 of its length at each end. A zero-length
         // side gets no margin.
         var horizontalMargin = along > 1e-9 ? Math.Min(0.05 / along + 0.01, 0.25) : 0.0;
-        var verticalMargin = across2 > 1e-9 ? Math.Min(0.05 / across2 + 0.01, 0.25) : 0.0;
+        var verticalMargin = sideLength > 1e-9 ? Math.Min(0.05 / sideLength + 0.01, 0.25) : 0.0;
         var box = new[]
         {
             Corner(horizontalMargin, verticalMargin),
@@ -719,7 +718,7 @@ internal sealed class ContentRedactor
         // When the marks cover the whole painted area, every operator of the path is dropped.
         if (RedactGeometry.Covered(bounds, near))
         {
-            foreach (var operator_ in ops) Replace(operator_, Array.Empty<byte>());
+            foreach (var operationIndex in ops) Replace(operationIndex, Array.Empty<byte>());
             Touch();
             _context.Report.PathsRemoved++;
             return;
@@ -730,7 +729,7 @@ internal sealed class ContentRedactor
             && near.Exists(mark => RedactGeometry.Overlap(RedactGeometry.Bounds(s.Points).Inset(-reach, -reach), mark, 0)))) return;
         // Without an inverse, cut pieces cannot be written back in user space, so the whole path
         // is removed.
-        if (matrix.Inverted is not { } inverse) { foreach (var operator_ in ops) Replace(operator_, Array.Empty<byte>()); Touch(); _context.Report.PathsRemoved++; return; }
+        if (matrix.Inverted is not { } inverse) { foreach (var operationIndex in ops) Replace(operationIndex, Array.Empty<byte>()); Touch(); _context.Report.PathsRemoved++; return; }
 
         var text = new System.Text.StringBuilder();
         void Move(PdfPoint page, string op)
@@ -751,9 +750,9 @@ internal sealed class ContentRedactor
             // At most 512 regions are produced. When there would be more, the path is removed
             // whole.
             var regions = RedactGeometry.RegionsOutside(bounds, near, 512);
-            if (regions is null) { foreach (var operator_ in ops) Replace(operator_, Array.Empty<byte>()); Touch(); _context.Report.PathsRemoved++; return; }
+            if (regions is null) { foreach (var operationIndex in ops) Replace(operationIndex, Array.Empty<byte>()); Touch(); _context.Report.PathsRemoved++; return; }
             // The even-odd rule is kept. Curves come out flattened into line segments.
-            var operator_Name = paint is "f*" or "B*" or "b*" ? "f*" : "f";
+            var fillOperator = paint is "f*" or "B*" or "b*" ? "f*" : "f";
             foreach (var region in regions)
             {
                 var drew = false;
@@ -768,7 +767,7 @@ internal sealed class ContentRedactor
                     text.Append("h\n");
                     drew = true;
                 }
-                if (drew) text.Append(operator_Name).Append('\n');
+                if (drew) text.Append(fillOperator).Append('\n');
             }
         }
         if (stroked)
@@ -801,7 +800,7 @@ internal sealed class ContentRedactor
         }
         // The construction ops are dropped first. The paint operator then gets the new text, since
         // the last replacement for an index wins.
-        foreach (var operator_ in ops) Replace(operator_, Array.Empty<byte>());
+        foreach (var operationIndex in ops) Replace(operationIndex, Array.Empty<byte>());
         Replace(index, text.ToString());
         Touch();
         _context.Report.PathsCut++;
@@ -866,16 +865,16 @@ internal sealed class ContentRedactor
         // An unchanged form keeps its original draw.
         if (!nested.Changed) return;
 
-        var dictionary2 = dictionary.Copy();
+        var redactedDictionary = dictionary.Copy();
         // These entries describe the old encoding or old content. The stream is written again with
         // Flate.
         foreach (var removed in new[] { "Length", "Filter", "DecodeParms", "F", "FFilter", "FDecodeParms", "DL", "PieceInfo", "LastModified", "Metadata" })
-            dictionary2[removed] = null;
-        dictionary2["Filter"] = new PdfName("FlateDecode");
+            redactedDictionary[removed] = null;
+        redactedDictionary["Filter"] = new PdfName("FlateDecode");
         // A form that inherited resources now gets them written in explicitly.
-        if (nested.ResourcesChanged || dictionary["Resources"] is null) dictionary2["Resources"] = nested.Resources;
+        if (nested.ResourcesChanged || dictionary["Resources"] is null) redactedDictionary["Resources"] = nested.Resources;
         // The redacted form is a new object, and the original object is not modified.
-        var replacement = _context.Store.Add(new PdfStream(dictionary2, Objects.StreamFilters.Deflate(rewritten)));
+        var replacement = _context.Store.Add(new PdfStream(redactedDictionary, Objects.StreamFilters.Deflate(rewritten)));
         foreach (var mcid in nested.TouchedMcids) TouchedMcids.Add(mcid);
         _context.Report.FormsChanged++;
         Replace(index, "/" + AddResource("XObject", replacement) + " Do");

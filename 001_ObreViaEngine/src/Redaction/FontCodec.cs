@@ -131,7 +131,7 @@ public sealed class FontCodec
                 case "usecmap":
                     // A later usecmap replaces the dictionary's UseCMap; a name Predefined does
                     // not know clears the baseline.
-                    if (operation.OperandFromEnd(0)?.Name is { } base0) baseline = Predefined(base0);
+                    if (operation.OperandFromEnd(0)?.Name is { } baseName) baseline = Predefined(baseName);
                     break;
 
                 case "def":

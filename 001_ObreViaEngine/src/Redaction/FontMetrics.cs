@@ -99,10 +99,10 @@ internal static class FontProbe
                     var first = Native.FPDFPage_GetObject(page.Handle, 2 * i);
                     var second = Native.FPDFPage_GetObject(page.Handle, 2 * i + 1);
 
-                    FS_MATRIX result1, result2;
+                    FS_MATRIX firstMatrix, secondMatrix;
                     if (Native.FPDFPageObj_GetType(first) != Native.FPDF_PAGEOBJ_TEXT
-                        || Native.FPDFPageObj_GetMatrix(first, &result1) == 0
-                        || Native.FPDFPageObj_GetMatrix(second, &result2) == 0)
+                        || Native.FPDFPageObj_GetMatrix(first, &firstMatrix) == 0
+                        || Native.FPDFPageObj_GetMatrix(second, &secondMatrix) == 0)
                     {
                         // Advances already stored for earlier codes of this font are kept.
                         metrics.Failed = true; return;
@@ -110,7 +110,7 @@ internal static class FontProbe
 
                     // Example: a second origin at E 600 minus a first at E 0 gives an advance of
                     // 0.6 em.
-                    metrics.Advances[codes[i].Key] = ((result2.E - result1.E) / 1000.0, (result2.F - result1.F) / 1000.0);
+                    metrics.Advances[codes[i].Key] = ((secondMatrix.E - firstMatrix.E) / 1000.0, (secondMatrix.F - firstMatrix.F) / 1000.0);
                     if (i == 0)
                     {
                         // Ascent and descent come from the font program itself.

@@ -18,10 +18,10 @@ internal sealed class ImageRedactor
     /// <summary>Stands for an image that could not be redacted and is to be dropped instead.</summary>
     public static readonly PdfReference Removed = new(0, 0);
 
-    private readonly RedactionContext rx;
+    private readonly RedactionContext _context;
     private readonly Dictionary<string, PdfReference?> _done = new();
 
-    public ImageRedactor(RedactionContext context) => rx = context;
+    public ImageRedactor(RedactionContext context) => _context = context;
 
     private const long MaximumPixels = 120_000_000;
 
@@ -56,7 +56,7 @@ internal sealed class ImageRedactor
         _done[key] = replacement;
         if (replacement is not null)
         {
-            rx.Report.ImagesChanged++;
+            _context.Report.ImagesChanged++;
         }
         return replacement;
     }
@@ -113,7 +113,7 @@ internal sealed class ImageRedactor
             }
         }
 
-        return rx.Store.Add(replacement);
+        return _context.Store.Add(replacement);
     }
 
     /// <summary>
@@ -160,10 +160,10 @@ internal sealed class ImageRedactor
             ? DrawnMask(null, operation, width, height, ctm, marks, resources, null)
             : Decoded(null, operation, width, height, ctm, marks, resources, null);
         // Counted whether the inline image is replaced or dropped.
-        rx.Report.ImagesChanged++;
+        _context.Report.ImagesChanged++;
         if (replacement is not null)
         {
-            return rx.Store.Add(replacement);
+            return _context.Store.Add(replacement);
         }
 
         return Removed;
@@ -370,7 +370,7 @@ internal sealed class ImageRedactor
     private byte[] Probe(PdfStream? image, PdfReference? source, byte[]? inline, int width, int height,
         PdfDictionary? resources)
     {
-        var store = new PdfUpdate(rx.File);
+        var store = new PdfUpdate(_context.File);
         // The page needs a /Parent before the page tree exists, so a slot is reserved and filled
         // in below.
         var placeholder = store.Add(PdfNull.Instance);
@@ -431,14 +431,14 @@ internal sealed class ImageRedactor
                     return null;
                 }
 
-                var o = FPDFPage_GetObject(page.Handle, 0);
+                var imageObject = FPDFPage_GetObject(page.Handle, 0);
                 // 3: an image object.
-                if (FPDFPageObj_GetType(o) != 3)
+                if (FPDFPageObj_GetType(imageObject) != 3)
                 {
                     return null;
                 }
 
-                var bitmap = RedactionNative.ImageBitmap(o);
+                var bitmap = RedactionNative.ImageBitmap(imageObject);
                 if (bitmap == 0)
                 {
                     return null;
@@ -513,7 +513,7 @@ internal sealed class ImageRedactor
                 ["BitsPerComponent"] = new PdfNumber(8),
                 ["Filter"] = new PdfName("FlateDecode"),
             };
-            raw["SMask"] = rx.Store.Add(new PdfStream(mask, StreamFilters.Deflate(b.Soft)));
+            raw["SMask"] = _context.Store.Add(new PdfStream(mask, StreamFilters.Deflate(b.Soft)));
         }
 
         return new PdfStream(raw, StreamFilters.Deflate(b.Data));
@@ -538,7 +538,7 @@ internal sealed class ImageRedactor
         // Formats: 1 gray, 2 BGR, 3 BGRx, 4 BGRA. Anything other than gray is written as RGB.
         var colors = format == 1 ? 1 : 3;
         // Gray, BGR, BGRx, BGRA.
-        var bpp = format switch { 1 => 1, 2 => 3, 3 or 4 => 4, _ => 0 };
+        var bpp = format switch { 1 => 1, 2 => 3, 3 or FPDFBitmap_BGRA => 4, _ => 0 };
         if (bpp == 0)
         {
             return null;
@@ -546,7 +546,7 @@ internal sealed class ImageRedactor
 
         var data = new byte[(long)w * h * colors];
         // Only BGRA has an alpha channel worth keeping.
-        var soft = format == 4 ? new byte[(long)w * h] : null;
+        var soft = format == FPDFBitmap_BGRA ? new byte[(long)w * h] : null;
         for (var i = 0; i < h; i++)
         {
             var start = buffer + (long)i * stride;
@@ -668,7 +668,7 @@ internal sealed class ImageRedactor
         return new PdfStream(raw, StreamFilters.Deflate(bits));
     }
 
-    private PdfObject? Resolve(PdfObject? value) => rx.Resolve(value);
+    private PdfObject? Resolve(PdfObject? value) => _context.Resolve(value);
 
     private int Int(PdfObject? value) => (Resolve(value) as PdfNumber)?.Int ?? 0;
 }

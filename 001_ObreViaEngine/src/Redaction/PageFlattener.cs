@@ -9,7 +9,7 @@ namespace ObreVia.Engine.Redaction;
 internal static class PageFlattener
 {
     /// <summary>What we render from has to stay a render we can actually produce.</summary>
-    private const int MaximumPixels = 8000;
+    private const int MaximumSide = 8000;
 
     /// <summary>
     /// Replace the page with its own picture, and give the words back so a layer can be read from
@@ -74,23 +74,23 @@ internal static class PageFlattener
             // The normal is the direction turned a quarter-turn anticlockwise. With a direction of
             // (1, 0) it is (0, 1), and Across is simply Y.
             var normal = new PdfPoint(-dir.Y, dir.X);
-            var points = current.SelectMany(@in => Corners(@in.box)).ToList();
+            var points = current.SelectMany(entry => Corners(entry.box)).ToList();
             var low = points.Count > 0 ? points.Min(p => Across(p)) : Across(first.origin);
             var high = points.Count > 0 ? points.Max(p => Across(p)) : Across(first.origin);
 
             // The word's edges follow the ink, not the character origins: an origin stops where
             // the next character's starts, so reading to it is how a gap wider than the word's
             // own looseness ended up joining a peak's two digits together.
-            var up1 = Corners(first.box).Min(p => Along(p));
-            var up2 = Corners(last.box).Max(p => Along(p));
+            var start = Corners(first.box).Min(p => Along(p));
+            var end = Corners(last.box).Max(p => Along(p));
 
-            var glyphs = string.Concat(current.Select(@is => char.ConvertFromUtf32(@is.symbol)));
+            var glyphs = string.Concat(current.Select(entry => char.ConvertFromUtf32(entry.symbol)));
             // The height is at least half the font size and at least 1. A run of dots with ink 0.8
             // high at size 12 gets 6.
             var height = Math.Max(Math.Max(high - low, first.size * .5), 1);
             // Both ends sit on the lowest ink line, so the word's baseline is the bottom of its
             // ink rather than its origins.
-            words.Add(new RecognizedWord(glyphs, Point(up1, low), Point(up2, low), height));
+            words.Add(new RecognizedWord(glyphs, Point(start, low), Point(end, low), height));
 
             double Along(PdfPoint p) => dir.X * p.X + dir.Y * p.Y;
             double Across(PdfPoint p) => normal.X * p.X + normal.Y * p.Y;
@@ -165,7 +165,7 @@ internal static class PageFlattener
             {
                 var last = current[^1];
                 // Only the angles are compared: a difference of .01 or more starts a new word.
-                var sameFont = Math.Abs(last.angle - entry.angle) < .01;
+                var sameAngle = Math.Abs(last.angle - entry.angle) < .01;
 
                 // Far apart means another word (or, once we put them back in reading order, one
                 // down the page), whatever their angles do. The loose heights say whether the two
@@ -177,7 +177,7 @@ internal static class PageFlattener
                 var near = Math.Sqrt(Math.Pow(ink.MidX - last.box.MidX, 2) +
                                      Math.Pow(ink.MidY - last.box.MidY, 2)) <
                            Math.Max(Math.Max(last.box.Width, last.box.Height), ink.Width) * 1.5 + tall * .5;
-                if (!sameFont || !near)
+                if (!sameAngle || !near)
                 {
                     Flush();
                 }
@@ -209,11 +209,11 @@ internal static class PageFlattener
         {
             var effective = resolution / 72.0;
             var longest = Math.Max(crop.Width, crop.Height) * effective;
-            if (longest > MaximumPixels)
+            if (longest > MaximumSide)
             {
                 // At 300 dpi a page 2000 units tall would be 8334 pixels. Scaling the resolution
                 // by 8000 / 8333.3 keeps the longest side at 8000.
-                effective *= MaximumPixels / longest;
+                effective *= MaximumSide / longest;
             }
 
             // At least one pixel each way, so a degenerate crop box still gives a bitmap.

@@ -18,7 +18,7 @@ internal static class RedactedCopy {
     private sealed class Writer {
         PdfFile source, flat;
         IReadOnlyDictionary<int, List<PdfRect>> marks;
-        bool hidden;
+        bool removeHidden;
         readonly StandardSecurity? _security;
         readonly PdfDictionary? _encryption;
         int _nextNumber;
@@ -31,7 +31,7 @@ internal static class RedactedCopy {
             source = file;
             this.flat = flat;
             this.marks = marks;
-            hidden = removeHiddenInformation;
+            removeHidden = removeHiddenInformation;
             _security = source.Security;
             // The Encrypt dictionary is rebuilt with references resolved into direct values, so it
             // can be written as one object. References to streams become null. At depth 8 or more
@@ -105,10 +105,10 @@ internal static class RedactedCopy {
                 foreach (var (value, annotation) in Annotations(pages[index])) {
                     if (value is not PdfReference reference) continue;
                     bool over = rects != null && OverMark(annotation, rects);
-                    bool normal = hidden && Subtype(annotation) == "FileAttachment";
+                    bool attachment = removeHidden && Subtype(annotation) == "FileAttachment";
                     // Signature widgets are removed whether or not their page has marks.
-                    bool active = Subtype(annotation) == "Widget" && FieldType(annotation) == "Sig";
-                    if (!RedactionMarks.IsMark(annotation) && !over && !normal && !active) continue;
+                    bool signatureWidget = Subtype(annotation) == "Widget" && FieldType(annotation) == "Sig";
+                    if (!RedactionMarks.IsMark(annotation) && !over && !attachment && !signatureWidget) continue;
                     _removed.Add(reference.Number);
                     // A widget without its own T belongs to a parent field, so the parent is
                     // collected and the whole field goes.
@@ -160,7 +160,7 @@ internal static class RedactedCopy {
             if (flatPages.Count != pages.Count) throw new RedactionNotSafeException("The redacted pages do not match the document's.");
             for (var index = 0; index < pages.Count; index++) {
                 if (source.Get(pages[index]) is not PdfDictionary original) continue;
-                PdfDictionary page = (PdfDictionary)original.Copy();
+                PdfDictionary page = original.Copy();
                 bool changed = marks.TryGetValue(index, out List<PdfRect>? rects);
                 if (Resolve(page["Annots"]) is PdfArray annots) {
                     List<PdfObject> kept = new();
@@ -183,7 +183,7 @@ internal static class RedactedCopy {
                     page["Resources"] = UsedResources(flatPage);
                     foreach (string key in new[] { "Thumb", "PieceInfo", "Metadata", "StructParents", "Group" }) page[key] = null;
                 }
-                if (hidden) {
+                if (removeHidden) {
                     page["Thumb"] = null;
                     page["B"] = null;
                 }
@@ -288,12 +288,12 @@ internal static class RedactedCopy {
 
         void CleanCatalog() {
             if (source.Trailer["Root"] is not PdfReference root || Get(root) is not PdfDictionary original) throw new PdfException(PdfError.Damaged);
-            PdfDictionary catalog = (PdfDictionary)original.Copy();
+            PdfDictionary catalog = original.Copy();
             // When any page is marked, the structure tree is dropped and SE entries are skipped
             // later, so no structure element can point at removed content.
             if (marks.Count > 0) { _structureRemoved = catalog["StructTreeRoot"] != null; catalog["StructTreeRoot"] = null; catalog["MarkInfo"] = null; catalog["NeedsRendering"] = null; }
             catalog["Perms"] = null;
-            if (hidden) {
+            if (removeHidden) {
                 catalog["Metadata"] = null;
                 catalog["PieceInfo"] = null;
                 foreach (string key in new[] { "AF", "Threads", "Collection", "AA" }) catalog[key] = null;
@@ -314,7 +314,7 @@ internal static class RedactedCopy {
         }
 
         static PdfDictionary WithoutRiskyNames(PdfDictionary names) {
-            PdfDictionary result = (PdfDictionary)names.Copy();
+            PdfDictionary result = names.Copy();
             result["EmbeddedFiles"] = null;
             result["JavaScript"] = null;
             return result;
@@ -329,7 +329,7 @@ internal static class RedactedCopy {
         }
 
         PdfDictionary CleanForm(PdfDictionary original) {
-            PdfDictionary form = (PdfDictionary)original.Copy();
+            PdfDictionary form = original.Copy();
             form["XFA"] = null;
             // SigFlags go together with the removed signature fields, and XFA is dropped so the
             // form cannot be rebuilt from it.
@@ -352,7 +352,7 @@ internal static class RedactedCopy {
                     // A parent that keeps only some kids gets a trimmed copy. If it is referenced,
                     // the copy replaces it through _changes. If it is direct, the copy is added in
                     // its place and the original is skipped.
-                    if (kept.Count != kids.Count) { PdfDictionary inline = (PdfDictionary)field.Copy(); inline["Kids"] = kept; if (value is PdfReference changedParent) _changes[changedParent.Number] = inline; else { result.Add(inline); continue; } }
+                    if (kept.Count != kids.Count) { PdfDictionary trimmed = field.Copy(); trimmed["Kids"] = kept; if (value is PdfReference changedParent) _changes[changedParent.Number] = trimmed; else { result.Add(trimmed); continue; } }
                 }
                 result.Add(value);
             }
@@ -363,12 +363,12 @@ internal static class RedactedCopy {
             switch (value) {
             case PdfReference reference:
                 if (_removed.Contains(reference.Number)) return null;
-                if (hidden && Resolve(reference) is PdfDictionary action0 && IsRiskyAction(action0)) return null;
+                if (removeHidden && Resolve(reference) is PdfDictionary action && IsRiskyAction(action)) return null;
                 return reference;
             case PdfArray array:
                 return new PdfArray(array.Items.Select(Clean).OfType<PdfObject>());
             case PdfDictionary dictionary:
-                if (hidden && IsRiskyAction(dictionary)) return null;
+                if (removeHidden && IsRiskyAction(dictionary)) return null;
                 return CleanDictionary(dictionary);
             case PdfStream stream:
                 PdfDictionary streamDictionary = CleanDictionary(stream.Dictionary);
@@ -382,7 +382,7 @@ internal static class RedactedCopy {
         PdfDictionary CleanDictionary(PdfDictionary dictionary) {
             PdfDictionary result = new();
             foreach (var (key, value) in dictionary.Entries) {
-                if (hidden && key is "Metadata" or "PieceInfo" or "Thumb" or "AA" or "AF") continue;
+                if (removeHidden && key is "Metadata" or "PieceInfo" or "Thumb" or "AA" or "AF") continue;
                 // A field value that is a signature dictionary is dropped even on fields that
                 // stay.
                 if (key == "V" && Resolve(value) is PdfDictionary sig && IsSignatureValue(sig)) continue;
@@ -411,7 +411,7 @@ internal static class RedactedCopy {
             SortedDictionary<int, (PdfObject Value, int Generation)> objects = new();
             Stack<PdfReference> pending = new();
             pending.Push((PdfReference)trailer["Root"]!);
-            PdfObject? info = hidden ? null : trailer["Info"];
+            PdfObject? info = removeHidden ? null : trailer["Info"];
             if (info is not null and not PdfReference) info = Clean(info);
             if (info is not null) References(info, pending);
             while (pending.Count > 0) {
@@ -422,9 +422,9 @@ internal static class RedactedCopy {
                 // object's key from its number and generation. Objects added here get generation
                 // 0.
                 int generation = source.Entries.TryGetValue(reference.Number, out PdfFile.Entry entry) ? entry.Generation : reference.Generation;
-                PdfObject next = Clean(value) ?? PdfNull.Instance;
-                objects[reference.Number] = (next, generation);
-                References(next, pending);
+                PdfObject cleaned = Clean(value) ?? PdfNull.Instance;
+                objects[reference.Number] = (cleaned, generation);
+                References(cleaned, pending);
             }
             PdfReference? encryptReference = null;
             if (_security != null && _encryption != null) {
@@ -445,10 +445,10 @@ internal static class RedactedCopy {
             foreach (var (number, (value, generation)) in objects) {
                 offsets[number] = output.Position;
                 PdfSerializer.Ascii(output, $"{number} {generation} obj\n");
-                bool encryptedObject = encryptReference != null && number == encryptReference.Number;
+                bool isEncryptDictionary = encryptReference != null && number == encryptReference.Number;
                 // The Encrypt dictionary itself is written unencrypted. Every other object's
                 // strings and streams are encrypted with its own number and generation.
-                PdfSerializer.Write(output, encryptedObject ? value! : Encrypted(value, number, generation));
+                PdfSerializer.Write(output, isEncryptDictionary ? value! : Encrypted(value, number, generation));
                 PdfSerializer.Ascii(output, "\nendobj\n");
             }
             long xref = output.Position;
@@ -468,7 +468,7 @@ internal static class RedactedCopy {
             // A fresh random ID is written only when hiding information on an unencrypted file.
             // With encryption the original ID is kept, because the standard security handler's
             // file key depends on it.
-            if (hidden && encryptReference == null) newTrailer["ID"] = NewId(); else if ((trailer["ID"] ?? flat.Trailer["ID"]) is { } id) newTrailer["ID"] = id;
+            if (removeHidden && encryptReference == null) newTrailer["ID"] = NewId(); else if ((trailer["ID"] ?? flat.Trailer["ID"]) is { } id) newTrailer["ID"] = id;
             PdfSerializer.Ascii(output, "trailer\n");
             PdfSerializer.Write(output, newTrailer);
             PdfSerializer.Ascii(output, $"\nstartxref\n{xref}\n%%EOF\n");
@@ -478,14 +478,14 @@ internal static class RedactedCopy {
         static PdfArray NewId() => new(new PdfObject[] { new PdfString(RandomNumberGenerator.GetBytes(16), true), new PdfString(RandomNumberGenerator.GetBytes(16), true) });
 
         static IEnumerable<(int FirstNumber, int Count)> Runs(IEnumerable<int> numbers) {
-            int start = -1, next = 0;
+            int start = -1, length = 0;
             foreach (int number in numbers) {
-                if (next > 0 && number == start + next) { next++; continue; }
-                if (next > 0) yield return (start, next);
+                if (length > 0 && number == start + length) { length++; continue; }
+                if (length > 0) yield return (start, length);
                 start = number;
-                next = 1;
+                length = 1;
             }
-            if (next > 0) yield return (start, next);
+            if (length > 0) yield return (start, length);
         }
 
         PdfObject Encrypted(PdfObject value, int number, int generation) {

@@ -9,8 +9,8 @@ public sealed class RedactionNotSafeException : Exception
     {
         // The detail is echoed to standard error only when BELSAREL_TRACE is set and non-empty. The
         // exception carries it either way.
-        string? path = Environment.GetEnvironmentVariable("BELSAREL_TRACE");
-        if (path is { Length: > 0 })
+        string? trace = Environment.GetEnvironmentVariable("BELSAREL_TRACE");
+        if (trace is { Length: > 0 })
         {
             Console.Error.WriteLine("Redaction refused: " + detail);
         }

@@ -148,7 +148,7 @@ public static partial class Redactor
             var remaining = redactor.Redact(ContentUpdate.Joined(streams), ContentMatrix.Identity);
             // Keyed by the page's object number to match the Pg entries walked in CleanStructure.
             touchedMcids[reference.Number] = redactor.TouchedMcids;
-            var stream2 = new MemoryStream();
+            var newContent = new MemoryStream();
             // A single fill of all rectangles paints overlapping marks black as well.
             var drawn = new System.Text.StringBuilder("0 0 0 rg\n");
             foreach (var mark in marks) drawn.Append(ContentMatrix.Format(mark.X)).Append(' ').Append(ContentMatrix.Format(mark.Y)).Append(' ')
@@ -158,22 +158,22 @@ public static partial class Redactor
             if (!redactor.UnbalancedRestore)
             {
                 // The content is wrapped in a saved state, every state still open is closed, then the black is drawn.
-                stream2.Write("q\n"u8);
-                stream2.Write(remaining);
+                newContent.Write("q\n"u8);
+                newContent.Write(remaining);
                 // One Q closes the q written above and each further one closes a save the cut
                 // content left open, so the black fill starts from the page's default state
                 // whatever transformation the content set.
-                for (int i = 0; i <= redactor.OpenSaves; i++) stream2.Write("Q\n"u8);
-                stream2.Write(System.Text.Encoding.ASCII.GetBytes("q\n" + drawn + "Q\n"));
+                for (int i = 0; i <= redactor.OpenSaves; i++) newContent.Write("Q\n"u8);
+                newContent.Write(System.Text.Encoding.ASCII.GetBytes("q\n" + drawn + "Q\n"));
             }
             else
             {
                 // The content restores more states than it saves, so it is not wrapped. The black is
                 // drawn after undoing the final base transformation.
-                stream2.Write(remaining);
+                newContent.Write(remaining);
                 // Only the saves left open are closed here, since there is no wrapping q, so the
                 // content's final base transformation can still be in force.
-                for (int i = 0; i < redactor.OpenSaves; i++) stream2.Write("Q\n"u8);
+                for (int i = 0; i < redactor.OpenSaves; i++) newContent.Write("Q\n"u8);
                 // The resources are copied before the opaque state is added, so a dictionary
                 // shared with other pages is not changed, and this page then gets its own
                 // resources.
@@ -185,9 +185,9 @@ public static partial class Redactor
                 // If that transformation cannot be inverted, the marks are drawn without
                 // correction.
                 var undo = redactor.FinalBaseCtm.Inverted ?? ContentMatrix.Identity;
-                stream2.Write(System.Text.Encoding.ASCII.GetBytes("q\n" + undo.Pdf + " cm\n/RdOpaque gs\n" + drawn + "Q\n"));
+                newContent.Write(System.Text.Encoding.ASCII.GetBytes("q\n" + undo.Pdf + " cm\n/RdOpaque gs\n" + drawn + "Q\n"));
             }
-            copy["Contents"] = context.Store.Add(new PdfStream(new PdfDictionary { ["Filter"] = new PdfName("FlateDecode") }, StreamFilters.Deflate(stream2.ToArray())));
+            copy["Contents"] = context.Store.Add(new PdfStream(new PdfDictionary { ["Filter"] = new PdfName("FlateDecode") }, StreamFilters.Deflate(newContent.ToArray())));
             // Unchanged resources are referenced as before; changed ones belong to this page.
             copy["Resources"] = ReferenceEquals(resources, originalResources) && resourcesObject != null ? resourcesObject : resources;
         }
@@ -251,13 +251,13 @@ public static partial class Redactor
         {
             if (context.Resolve(item) is not PdfDictionary annotation) continue;
             string subtype = (context.Resolve(annotation["Subtype"]) as PdfName)?.Value ?? "";
-            bool ours = (hidden && subtype is "FileAttachment") || subtype == "Redact"
+            bool remove = (hidden && subtype is "FileAttachment") || subtype == "Redact"
                 || Markup.FromJson((context.Resolve(annotation["ObreVia"]) as PdfString)?.Text ?? "")?.Type == Markup.Kind.Redact;
             // Popups are not tested by position. They go with their parent, either through its
             // Popup entry or through their own Parent entry below.
-            if (!ours && Rect(context, annotation["Rect"]) is { } rect && subtype != "Popup")
-                ours = marks.Any(mark => RedactGeometry.Overlap(rect, mark, 0.01));
-            if (ours)
+            if (!remove && Rect(context, annotation["Rect"]) is { } rect && subtype != "Popup")
+                remove = marks.Any(mark => RedactGeometry.Overlap(rect, mark, 0.01));
+            if (remove)
             {
                 removed.Add(annotation);
                 if (item is PdfReference leaf) { numbers.Add(leaf.Number); if (subtype == "Widget") removedWidgets.Add(leaf.Number); }
@@ -368,12 +368,12 @@ public static partial class Redactor
         copy["XFA"] = null;
         copy["SigFlags"] = null;
         // A direct form lives inside the catalog, so the catalog is replaced instead.
-        if (formObject is PdfReference owner2) context.Store.Set(owner2, copy);
-        else if (context.File.Trailer["Root"] is PdfReference root2)
+        if (formObject is PdfReference formReference) context.Store.Set(formReference, copy);
+        else if (context.File.Trailer["Root"] is PdfReference rootReference)
         {
-            var changedCatalog = Current(context, root2).Copy();
+            var changedCatalog = Current(context, rootReference).Copy();
             changedCatalog["AcroForm"] = copy;
-            context.Store.Set(root2, changedCatalog);
+            context.Store.Set(rootReference, changedCatalog);
         }
     }
 
@@ -405,10 +405,10 @@ public static partial class Redactor
             foreach (var item in items)
             {
                 var resolved = context.Resolve(item);
-                if (resolved is PdfNumber content)
+                if (resolved is PdfNumber mcidKid)
                 {
                     if (own != null && (flattenedPages.Contains(own.Value)
-                        || touchedMcids.TryGetValue(own.Value, out var touched) && touched.Contains(content.Int))) dropped = true;
+                        || touchedMcids.TryGetValue(own.Value, out var touched) && touched.Contains(mcidKid.Int))) dropped = true;
                 }
                 else if (resolved is PdfDictionary child)
                 {
@@ -508,14 +508,14 @@ public static partial class Redactor
     /// dictionary.</summary>
     private static PdfDictionary WithoutHiddenInformation(RedactionContext context, PdfDictionary dictionary)
     {
-        string[] own = ["Metadata", "PieceInfo", "LastModified", "AA", "AF", "Thumb"];
+        string[] droppedKeys = ["Metadata", "PieceInfo", "LastModified", "AA", "AF", "Thumb"];
         bool page = (context.Resolve(dictionary["Type"]) as PdfName)?.Value == "Page";
         bool Script(PdfObject? value) => context.Resolve(value) is PdfDictionary action
             && context.Resolve(action["S"]) is PdfName name && name.Value is "JavaScript" or "Launch";
         // The same instance comes back when nothing would change; a Next array is always copied.
-        if (!own.Any(dictionary.ContainsKey) && !(page && dictionary.ContainsKey("B")) && !Script(dictionary["A"]) && !Script(dictionary["OpenAction"]) && !Script(dictionary["Next"]) && context.Resolve(dictionary["Next"]) is not PdfArray) return dictionary;
+        if (!droppedKeys.Any(dictionary.ContainsKey) && !(page && dictionary.ContainsKey("B")) && !Script(dictionary["A"]) && !Script(dictionary["OpenAction"]) && !Script(dictionary["Next"]) && context.Resolve(dictionary["Next"]) is not PdfArray) return dictionary;
         var copy = dictionary.Copy();
-        foreach (var name in own) copy[name] = null;
+        foreach (var name in droppedKeys) copy[name] = null;
         if (page) copy["B"] = null;
         foreach (var name in new[] { "A", "OpenAction" }) if (Script(copy[name])) copy[name] = null;
         if (Script(copy["Next"])) copy["Next"] = null;

@@ -211,14 +211,12 @@ public static class SensitiveText
                 foreach (Match m in Url.Matches(line))
                 {
                     var value = m.Value;
-                    int end;
 
                     // A sentence keeps its final stop, so peel trailing punctuation back.
                     while (value.Length > 0 && ".,;:!?)]}>".Contains(value[^1])
                         && !(value[^1] == ')' && value.Contains('(')))
                     {
-                        end = value.Length - 1;
-                        value = value[..end];
+                        value = value[..^1];
                     }
 
                     if (CharacterCount(value) <= (value.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? 6 : 9))
@@ -234,8 +232,8 @@ public static class SensitiveText
 
             case SensitiveKind.Ip:
                 // Materialised so the IPv6 pass can test overlap against it.
-                var fourth = Ipv4.Matches(line).Select(MakeMatch).ToList();
-                foreach (var m in fourth)
+                var ipv4Matches = Ipv4.Matches(line).Select(MakeMatch).ToList();
+                foreach (var m in ipv4Matches)
                 {
                     yield return m;
                 }
@@ -249,13 +247,13 @@ public static class SensitiveText
                         continue;
                     }
 
-                    var six = Make(m.Index, m.Index + text.Length);
-                    if (fourth.Any(four => four.Start < six.End && six.Start < four.End))
+                    var ipv6Match = Make(m.Index, m.Index + text.Length);
+                    if (ipv4Matches.Any(four => four.Start < ipv6Match.End && ipv6Match.Start < four.End))
                     {
                         continue;
                     }
 
-                    yield return six;
+                    yield return ipv6Match;
                 }
 
                 break;

@@ -36,23 +36,23 @@ internal sealed class CompactWriter(PdfFile file, SortedDictionary<int, PdfObjec
             : new List<int>();
 
         // Null values are never written and have no entry, so the trailer lists them as free.
-        foreach(var number in objects.Where(pair => pair.Value is not null && streamed.IndexOf(pair.Key) < 0))
+        foreach(var entry in objects.Where(pair => pair.Value is not null && streamed.IndexOf(pair.Key) < 0))
         {
             // Signatures are written as they stand in the file, the encryption dictionary is never encrypted.
-            var generation = Generation(number.Key);
+            var generation = Generation(entry.Key);
             // Priority: the encryption dictionary as parsed, then a signature in its raw form,
             // then the encrypted copy of the parsed value. If the raw read fails, a signature
             // falls back to the encrypted copy.
-            var value = number.Key == encryptNumber ? number.Value!
-                : IsSignature(number.Value!) && Raw(number.Key) is { } raw ? raw
-                : Encrypted(number.Value, number.Key, generation)!;
-            WriteObject(number.Key, generation, value, ref state);
+            var value = entry.Key == encryptNumber ? entry.Value!
+                : IsSignature(entry.Value!) && Raw(entry.Key) is { } raw ? raw
+                : Encrypted(entry.Value, entry.Key, generation)!;
+            WriteObject(entry.Key, generation, value, ref state);
         }
 
         // Object streams are numbered after the highest object and the encryption dictionary, so
         // they collide with neither. For example, objects up to 40 with encryption at 41 put the
         // first object stream at 42.
-        var next = Math.Max(objects.Count == 0 ? 0 : objects.Keys.Max(), encryptNumber ?? 0) + 1;
+        var streamNumber = Math.Max(objects.Count == 0 ? 0 : objects.Keys.Max(), encryptNumber ?? 0) + 1;
         for(var index = 0; index < streamed.Count; index += PerObjectStream)
         {
             var numbers = streamed.Skip(index).Take(PerObjectStream).ToList();
@@ -65,7 +65,7 @@ internal sealed class CompactWriter(PdfFile file, SortedDictionary<int, PdfObjec
                 header.Append($"{numbers[position]} {group.Position} ");
                 // A type 2 entry holds the object stream's number in the offset field and the
                 // index within the stream in the generation field.
-                entries[numbers[position]] = (2, next, position);
+                entries[numbers[position]] = (2, streamNumber, position);
                 PdfSerializer.Write(group, objects[numbers[position]]!);
                 // The newline keeps the tokens of adjacent objects from running together.
                 PdfSerializer.Ascii(group, "\n");
@@ -87,8 +87,8 @@ internal sealed class CompactWriter(PdfFile file, SortedDictionary<int, PdfObjec
 
             // Object streams are only built for unencrypted files, so this one is written without
             // encryption.
-            WriteObject(next, 0, new PdfStream(dictionary, packed), ref state);
-            next++;
+            WriteObject(streamNumber, 0, new PdfStream(dictionary, packed), ref state);
+            streamNumber++;
         }
 
         return Trailer(output, entries);

@@ -74,9 +74,9 @@ internal static class Raster
                     Array.Clear(accumulator);
                     for(var tap = 0; tap < weights.Length; tap++)
                     {
-                        var source4 = rowStart + (first + tap) * components;
+                        var sourceOffset = rowStart + (first + tap) * components;
                         for(var component = 0; component < components; component++)
-                            accumulator[component] += source.Samples[source4 + component] * weights[tap];
+                            accumulator[component] += source.Samples[sourceOffset + component] * weights[tap];
                     }
                     for(var component = 0; component < components; component++)
                         horizontal[targetStart + target * components + component] = Clamp(accumulator[component]);
@@ -90,11 +90,11 @@ internal static class Raster
         var rowBytes = width * components;
         var vertical = new byte[rowBytes * height];
         var accumulators = new float[rowBytes];
-        var vertical2 = Spans(source.Height, height);
+        var verticalSpans = Spans(source.Height, height);
 
         for(var target = 0; target < height; target++)
         {
-            var (first, weights) = vertical2[target];
+            var (first, weights) = verticalSpans[target];
             Array.Clear(accumulators);
             for(var tap = 0; tap < weights.Length; tap++)
             {
@@ -123,10 +123,10 @@ internal static class Raster
 
         for(var target = 0; target < to; target++)
         {
-            double center = target * ratio;
+            double start = target * ratio;
             double end = Math.Min((target + 1) * ratio, from);
             // first stays below from, so the first tap always indexes a real sample.
-            var first = Math.Min((int)Math.Floor(center), from - 1);
+            var first = Math.Min((int)Math.Floor(start), from - 1);
             // last is at least first + 1, so every span has one or more taps.
             var last = Math.Max(Math.Min((int)Math.Ceiling(end), from), first + 1);
 
@@ -134,7 +134,7 @@ internal static class Raster
             double sum = 0;
             for(var source = first; source < last; source++)
             {
-                var covered = Math.Max(Math.Min(end, source + 1) - Math.Max(center, source), 0);
+                var covered = Math.Max(Math.Min(end, source + 1) - Math.Max(start, source), 0);
                 weights[source - first] = (float)covered;
                 sum += covered;
             }
@@ -186,14 +186,14 @@ internal static class Raster
                     // 0 there.
                     var left = component < components ? (byte)0 : current[component - components];
                     var above = previousRow[component];
-                    var above2 = component < components ? (byte)0 : previousRow[component - components];
+                    var aboveLeft = component < components ? (byte)0 : previousRow[component - components];
 
                     int prediction = predictor switch
                     {
                         1 => left,
                         2 => above,
                         3 => (left + above) / 2,
-                        4 => Paeth(left, above, above2),
+                        4 => Paeth(left, above, aboveLeft),
                         _ => 0
                     };
                     // The difference wraps modulo 256, as PNG defines it.

@@ -142,7 +142,7 @@ internal sealed class ReductionJob
                     }
 
                     // Cross-reference and object streams are rebuilt by the writer, never copied.
-                    if (resolved is PdfStream nonMetadata && nonMetadata.Dictionary["Type"] is PdfName structural
+                    if (resolved is PdfStream streamObject && streamObject.Dictionary["Type"] is PdfName structural
                         && structural.Value is "XRef" or "ObjStm")
                     {
                         break;
@@ -463,8 +463,8 @@ internal sealed class ReductionJob
 
             if (subtype != "Type0")
             {
-                if (Resolve(font["FontDescriptor"]) is PdfDictionary flags &&
-                    flags["FontFile2"] is PdfReference whole)
+                if (Resolve(font["FontDescriptor"]) is PdfDictionary fontDescriptor &&
+                    fontDescriptor["FontFile2"] is PdfReference whole)
                 {
                     Whole(whole.Number);
                 }
@@ -1175,7 +1175,7 @@ internal sealed class ReductionJob
             return false;
         }
 
-        if (Resolve(dictionary["SMask"]) is PdfStream matte && matte.Dictionary.ContainsKey("Matte"))
+        if (Resolve(dictionary["SMask"]) is PdfStream softMask && softMask.Dictionary.ContainsKey("Matte"))
         {
             return false;
         }
