@@ -93,10 +93,10 @@ public class App : Application
             () => false,
             Restart), automatic: !args.Any(arg => CheckOptions.Contains(arg, StringComparer.OrdinalIgnoreCase)));
 
-        var firstLaunch = FilesIn(args);
-        if (firstLaunch.Length > 0)
+        var files = FilesIn(args);
+        if (files.Length > 0)
         {
-            DocumentOpener.Open(firstLaunch);
+            DocumentOpener.Open(files);
         }
         if (args.Contains("--sample", StringComparer.OrdinalIgnoreCase))
         {
@@ -204,8 +204,7 @@ public class App : Application
                 HelpWindow.ShowSingle(null);
                 break;
             case "settings":
-                SettingsWindow.Section? section = null;
-                SettingsWindow.ShowSingle(section);
+                SettingsWindow.ShowSingle();
                 break;
             default:
                 // "Settings-Privacy" asks Parse for "privacy". If Parse returns null, nothing is

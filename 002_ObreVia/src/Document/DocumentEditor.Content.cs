@@ -556,8 +556,8 @@ public sealed partial class DocumentEditor
                 try { ReplaceDocument(task.Result.Data, Strings.Action_SignWithCertificate); }
                 catch (Exception error) { RaiseError(error); return; }
                 // The file is signed either way; a failed timestamp only changes the notice.
-                if (task.Result.TimestampError is { } noTime)
-                    NoticeRaised?.Invoke(string.Format(Strings.CertificateSign_SignedWithoutTimestamp, noTime));
+                if (task.Result.TimestampError is { } timestampError)
+                    NoticeRaised?.Invoke(string.Format(Strings.CertificateSign_SignedWithoutTimestamp, timestampError));
                 else NoticeRaised?.Invoke(string.Format(job.Timestamp
                     ? Strings.CertificateSign_SignedWithTimestamp
                     : Strings.CertificateSign_Signed, job.Identity.Name));

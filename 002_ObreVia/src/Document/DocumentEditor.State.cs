@@ -282,7 +282,7 @@ public sealed partial class DocumentEditor
     public void Redo() => Step(_redo, _undo, +1);
 
     private void Step(List<(string name, Snapshot snapshot)> from,
-                      List<(string name, Snapshot snapshot)> to, int count)
+                      List<(string name, Snapshot snapshot)> to, int change)
     {
         // Nothing is reopened while locked or when the list is empty.
         if (State != EditorState.Ready || from.Count == 0) return;
@@ -303,7 +303,7 @@ public sealed partial class DocumentEditor
         finally { _restoring = false; }
         // Undo counts down and redo back up, so undoing back to the save point makes IsEdited
         // false.
-        _changeCount += count;
+        _changeCount += change;
         EditedChanged?.Invoke();
         OnPropertyChanged(nameof(UndoName));
         OnPropertyChanged(nameof(RedoName));

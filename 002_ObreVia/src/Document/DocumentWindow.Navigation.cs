@@ -189,9 +189,9 @@ public partial class DocumentWindow
     /// <param name="index">Where it goes: between pages at <c>index - 1</c> and <c>index</c>.</param>
     private void InsertFromFile(int index)
     {
-        var file = DocumentOpener.AskForFiles(this, Strings.Dialog_InsertTitle, true, true);
-        if (file is not null)
-            InsertFiles(file, index);
+        var files = DocumentOpener.AskForFiles(this, Strings.Dialog_InsertTitle, true, true);
+        if (files is not null)
+            InsertFiles(files, index);
     }
 
     /// <summary>

@@ -204,7 +204,7 @@ public partial class DocumentWindow
         // A null answer means the dialog was cancelled; otherwise it says whether to remove
         // embedded data.
         var choice = RedactionDialog.Ask(this, Editor.Pdf.SignatureCount > 0);
-        if (choice is not bool ripEmbeddedData) return;
+        if (choice is not bool removeHidden) return;
 
         string folder = FilePath is not null
             ? Path.GetDirectoryName(FilePath) ?? "" : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
@@ -230,7 +230,7 @@ public partial class DocumentWindow
         Engine.Redaction.RedactionResult result;
         try
         {
-            result = await Editor.RedactedCopy(ripEmbeddedData, cancel.Token);
+            result = await Editor.RedactedCopy(removeHidden, cancel.Token);
             // A cancel that arrives just as the copy finishes still writes nothing.
             if (cancel.IsCancellationRequested) return;
             WriteCopy(path, result.Data);

@@ -295,9 +295,9 @@ public partial class DocumentWindow
 
         AddSaved(SignatureStore.Signatures, Strings.Sign_Signatures);
         AddSaved(SignatureStore.Initials, Strings.Sign_Initials);
-        var name = new MenuItem { Header = Strings.Sign_NewSignature, IsEnabled = ready };
-        name.Click += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => NewSignature(Signature.Kind.Signature));
-        items.Add(name);
+        var newSignature = new MenuItem { Header = Strings.Sign_NewSignature, IsEnabled = ready };
+        newSignature.Click += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => NewSignature(Signature.Kind.Signature));
+        items.Add(newSignature);
         var initials = new MenuItem { Header = Strings.Sign_NewInitials, IsEnabled = ready };
         initials.Click += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => NewSignature(Signature.Kind.Initials));
         items.Add(initials);
@@ -401,7 +401,7 @@ public partial class DocumentWindow
         {
             Header = Strings.Tools_DeleteAnnotation,
             InputGesture = KeyGesture.Parse("Delete"),
-            IsEnabled = Editor.SelectedAnnotation?.Annotation is { } unlocked && !unlocked.IsLocked,
+            IsEnabled = Editor.SelectedAnnotation?.Annotation is { } annotation && !annotation.IsLocked,
         };
         remove.Click += (_, _) => Editor.RemoveSelectedAnnotation();
         ToolsMenu.Items.Add(remove);

@@ -79,7 +79,7 @@ public sealed class RedactionDialog : Window
 
         // MaxWidth caps the width at which the wrapped texts break, since SizeToContent would
         // otherwise let them grow wide.
-        var children = new StackPanel
+        var texts = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center,
             MaxWidth = 440,
@@ -139,14 +139,12 @@ public sealed class RedactionDialog : Window
         {
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(24, 22),
-            Children = { icon, children }
+            Children = { icon, texts }
         };
 
         // Order matters: DockPanel fills the remaining space with its last child, so the footer
         // must come first to stay docked at the bottom while the body fills the rest.
-        var panel = new DockPanel { Children = { footer, body } };
-
-        Content = panel;
+        Content = new DockPanel { Children = { footer, body } };
     }
 
     /// <summary>

@@ -50,19 +50,19 @@ public static class AppIcons
         {
             image.Source = Logo;
             if (global::Avalonia.Application.Current is { } app)
-                app.ActualThemeVariantChanged += Attached;
+                app.ActualThemeVariantChanged += ThemeChanged;
         };
         // Unsubscribing on detach keeps the application's event from holding on to an image that
         // has left the tree.
         image.DetachedFromVisualTree += (_, _) =>
         {
             if (global::Avalonia.Application.Current is { } app)
-                app.ActualThemeVariantChanged -= Attached;
+                app.ActualThemeVariantChanged -= ThemeChanged;
         };
         return image;
 
         // One handler, so the detach takes off the same delegate the attach subscribed.
-        void Attached(object? sender, EventArgs e) => image.Source = Logo;
+        void ThemeChanged(object? sender, EventArgs e) => image.Source = Logo;
     }
 
     private static Bitmap Load(string name)

@@ -21,16 +21,16 @@ public static class MessageDialog
     }
 
     /// <summary>
-    /// Asks a question with <paramref name="buttons"/>, left to right. <paramref name="destructive"/>
+    /// Asks a question with <paramref name="buttons"/>, left to right. <paramref name="preferred"/>
     /// is the button Enter chooses, which for a destructive question is the safe one;
     /// <paramref name="cancel"/> is the button Escape or closing the window chooses.
     /// </summary>
     /// <returns>The index of the button chosen.</returns>
-    public static int Ask(Window? owner, string title, string? detail, string[] buttons, int destructive, int cancel, MessageBoxImage image)
+    public static int Ask(Window? owner, string title, string? detail, string[] buttons, int preferred, int cancel, MessageBoxImage image)
     {
         if (!Dispatcher.UIThread.CheckAccess())
-            return Dispatcher.UIThread.Invoke(() => Ask(owner, title, detail, buttons, destructive, cancel, image));
-        var dialog = new MessageWindow(title, detail, buttons, destructive, cancel, image);
+            return Dispatcher.UIThread.Invoke(() => Ask(owner, title, detail, buttons, preferred, cancel, image));
+        var dialog = new MessageWindow(title, detail, buttons, preferred, cancel, image);
         owner = Usable(owner);
         if (owner is not null)
         {

@@ -137,7 +137,7 @@ public sealed partial class Updater
                 // A check is due on the first pass since launch, when no check is recorded, when a
                 // day has passed, or when the recorded time lies in the future, so a clock set
                 // back cannot postpone checking indefinitely.
-                var decide = !_checkedSinceLaunch
+                var checkDue = !_checkedSinceLaunch
                              || _record.LastCheck is null
                              || now - _record.LastCheck >= TimeSpan.FromDays(1)
                              || now < _record.LastCheck.Value;
@@ -147,7 +147,7 @@ public sealed partial class Updater
                     {
                         // Between daily checks only a critical update already on record is
                         // announced again, and only when ShouldAnnounce finds it due.
-                        if (decide) await CheckAsync(announce: true, stop);
+                        if (checkDue) await CheckAsync(announce: true, stop);
                         else if (Available is { Critical: true } again && ShouldAnnounce(again, false))
                             await AnnounceAsync(again, stop);
                     }

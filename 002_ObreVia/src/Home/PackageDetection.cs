@@ -85,7 +85,7 @@ public static class PackageDetection
         PackageFormat format, string path, string elevate, Func<string, string?> which)
     {
         // The default arm covers Arch and any other format.
-        var package = format switch
+        var tool = format switch
         {
             PackageFormat.Deb => ("apt", new[] { "install", "-y", path }),
             PackageFormat.RpmFedora => ("dnf", new[] { "install", "-y", path }),
@@ -97,12 +97,12 @@ public static class PackageDetection
         // Both tools are resolved to absolute paths. The elevator becomes the command and the
         // installer its first argument, e.g. ("/usr/bin/pkexec", ["/usr/bin/apt", "install", "-y",
         // path]).
-        if (which(elevate) is not { } elevator || which(package.Item1) is not { } installer)
+        if (which(elevate) is not { } elevator || which(tool.Item1) is not { } installer)
         {
             return null;
         }
 
-        return (elevator, [installer, .. package.Item2]);
+        return (elevator, [installer, .. tool.Item2]);
     }
 
     /// <summary>Where the usual (root) tools live. Elevation tools strip $PATH, so they are looked up absolutely.</summary>

@@ -69,7 +69,7 @@ public sealed class ReviewWindow : Window
         }
     }
 
-    private const int MaxChars = 800;
+    private const int MaxChars = ReviewDraft.TextMax;
     private int _rating;
 
     private readonly ToggleButton[] _stars = new ToggleButton[5];
@@ -247,8 +247,8 @@ public sealed class ReviewWindow : Window
         ToolTip.SetTip(_send, Draft.Problem() switch
         {
             "rating" => Strings.Review_NeedRating,
-            "name" => string.Format(Strings.Review_NeedName, 2, 60),
-            "text" => string.Format(Strings.Review_NeedText, 20, 800),
+            "name" => string.Format(Strings.Review_NeedName, ReviewDraft.NameMin, ReviewDraft.NameMax),
+            "text" => string.Format(Strings.Review_NeedText, ReviewDraft.TextMin, ReviewDraft.TextMax),
             _ => null,
         });
     }
@@ -306,8 +306,8 @@ public sealed class ReviewWindow : Window
                 Show(reason switch
                 {
                     "rating" => Strings.Review_NeedRating,
-                    "name" => string.Format(Strings.Review_NeedName, 2, 60),
-                    "text" => string.Format(Strings.Review_NeedText, 20, 800),
+                    "name" => string.Format(Strings.Review_NeedName, ReviewDraft.NameMin, ReviewDraft.NameMax),
+                    "text" => string.Format(Strings.Review_NeedText, ReviewDraft.TextMin, ReviewDraft.TextMax),
                     _ => string.Format(Strings.Review_Invalid, reason.Length > 0 ? reason : "?"),
                 }, error: true);
                 // Update re-evaluates the local rules, so Send comes back enabled if the draft

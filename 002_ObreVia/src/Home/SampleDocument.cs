@@ -206,10 +206,10 @@ public static class SampleDocument
         }
 
         // A pen ellipse around step four, drawn as one stroke.
-        if (RectsOf("Sample_Step4").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect)) is { IsNull: false } field)
+        if (RectsOf("Sample_Step4").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect)) is { IsNull: false } stepFour)
         {
             // A negative inset grows the box, leaving room between the ellipse and the text.
-            var box = field.Inset(-16, -10);
+            var box = stepFour.Inset(-16, -10);
             // There are 49 points over 48 steps, so the last point is at 2π and the ellipse closes
             // on its first point.
             var stroke = Enumerable.Range(0, 49).Select(i =>
@@ -307,7 +307,7 @@ public static class SampleDocument
                 var at = y - font.Metrics.Ascent;
                 foreach (var row in wrapped)
                 {
-                    canvas.DrawText(row, 64, (float)at, SKTextAlign.Left, font, ink);
+                    canvas.DrawText(row, (float)Left, (float)at, SKTextAlign.Left, font, ink);
                     at += step;
                 }
                 // A title line advances by twice its size. Other text advances by its wrapped rows
@@ -324,9 +324,9 @@ public static class SampleDocument
     /// <summary>The bundled serif face, else the computer's serif face, else the default one . </summary>
     private static SKTypeface Serif(bool bold)
     {
-        var also = Path.Combine(AppContext.BaseDirectory, "fonts", bold ? "LiberationSerif-Bold.ttf" : "LiberationSerif-Regular.ttf");
+        var bundled = Path.Combine(AppContext.BaseDirectory, "fonts", bold ? "LiberationSerif-Bold.ttf" : "LiberationSerif-Regular.ttf");
         // A file that exists but cannot be read as a face falls through to the system serif.
-        if (File.Exists(also) && SKTypeface.FromFile(also) is { } typeface) return typeface;
+        if (File.Exists(bundled) && SKTypeface.FromFile(bundled) is { } typeface) return typeface;
         // If no serif family is found, the default typeface is used, so a face is always returned.
         return SKTypeface.FromFamilyName("serif", bold? SKFontStyle.Bold : SKFontStyle.Normal) ?? SKTypeface.Default;
     }

@@ -274,7 +274,7 @@ public sealed class SettingsWindow : BelsaRel.SettingsKit.SettingsWindow
         // While off ours does not count.
         TextBlock needsCounting = SettingsUi.Note(
             Strings.InstallCount_NeedsCounting, SettingsTone.Muted);
-        // Kept in step with the counting switch at 285.
+        // Kept in step with the counting switch below.
         needsCounting.IsVisible = !pref.CountInstallation;
 
         return SettingsUi.Page(
@@ -465,7 +465,7 @@ public sealed class SettingsWindow : BelsaRel.SettingsKit.SettingsWindow
             Timestamps.Servers.Select(s => s.Name + " (" + new Uri(s.Url).Host + ")").ToArray(),
             Array.FindIndex(Timestamps.Servers, s => s.Url == Timestamps.ServerUrl),
             i => Timestamps.ServerUrl = Timestamps.Servers[i].Url);
-        // Kept in step with the switch at 451, so the server cannot be changed while timestamps
+        // Kept in step with the timestamp switch below, so the server cannot be changed while timestamps
         // are off.
         server.IsEnabled = Timestamps.IsEnabled;
 
@@ -748,7 +748,7 @@ public sealed class SettingsWindow : BelsaRel.SettingsKit.SettingsWindow
         if (MessageDialog.Ask(owner, Strings.Settings_DeleteCertificateTitle,
                 Strings.Settings_DeleteCertificateDetail,
                 new[] { Strings.Settings_Delete, Strings.Common_Cancel },
-                destructive: 1, cancel: 1, MessageBoxImage.Warning) != 0)
+                preferred: 1, cancel: 1, MessageBoxImage.Warning) != 0)
             return;
 
         OwnCertificate.Delete();

@@ -180,17 +180,17 @@ public static class RecentlyUsed
 
     public static string FileUri(string file)
     {
-        var path = new StringBuilder("file://");
+        var uri = new StringBuilder("file://");
         // Each UTF-8 byte is escaped separately, so "é" becomes "%C3%A9" and a space becomes
         // "%20".
-        foreach (byte following in Encoding.UTF8.GetBytes(Path.GetFullPath(file)))
+        foreach (byte octet in Encoding.UTF8.GetBytes(Path.GetFullPath(file)))
         {
-            char symbol = (char)following;
-            if (following < 128 && (char.IsAsciiLetterOrDigit(symbol)
-                || "/-._~!$&'()*+,;=:@".Contains(symbol))) path.Append(symbol);
-            else path.Append('%').Append(following.ToString("X2", CultureInfo.InvariantCulture));
+            char symbol = (char)octet;
+            if (octet < 128 && (char.IsAsciiLetterOrDigit(symbol)
+                || "/-._~!$&'()*+,;=:@".Contains(symbol))) uri.Append(symbol);
+            else uri.Append('%').Append(octet.ToString("X2", CultureInfo.InvariantCulture));
         }
-        return path.ToString();
+        return uri.ToString();
     }
 
     static string Timestamp(DateTime time) =>
