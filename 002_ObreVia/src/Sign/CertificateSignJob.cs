@@ -68,11 +68,11 @@ public static class SignatureAppearanceBuilder
         if (job.Appearance == CertificateSignJob.Look.SignatureAndDetails
             && job.Drawing?.Art is { } drawn)
         {
-            // Despite its name, this is the offset along the width where the text starts: 48% of
-            // the inset box, and the drawing gets that less one inset as a gap.
-            double height = box.Width * 0.48;   // the signature takes the left portion
-            art = drawn.Fitted(new PdfRect(box.MinX, box.MinY, height - inset, box.Height));
-            textBox = new PdfRect(box.MinX + height, box.MinY, box.Width - height, box.Height);
+            // The offset along the width where the text starts: 48% of the inset box, and the
+            // drawing gets that less one inset as a gap.
+            double textStart = box.Width * 0.48;   // the signature takes the left portion
+            art = drawn.Fitted(new PdfRect(box.MinX, box.MinY, textStart - inset, box.Height));
+            textBox = new PdfRect(box.MinX + textStart, box.MinY, box.Width - textStart, box.Height);
         }
 
         // Widths are measured at size 10 and scaled, so a line 200 wide in a 100-wide box gives

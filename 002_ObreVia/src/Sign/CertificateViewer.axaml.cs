@@ -123,7 +123,7 @@ public sealed class CertificateViewer : Window
         footer.Children.Add(close);
         footer.Children.Add(save);
 
-        var body2 = new Border
+        var bar = new Border
         {
             Child = footer,
             Padding = new Thickness(24, 16),
@@ -131,14 +131,14 @@ public sealed class CertificateViewer : Window
         };
         // Binding to resources rather than reading them once lets the footer follow theme changes
         // while the dialog is open.
-        body2.Bind(Border.BackgroundProperty, body2.GetResourceObservable("PdfBarBrush"));
-        body2.Bind(Border.BorderBrushProperty, body2.GetResourceObservable("PdfDividerBrush"));
+        bar.Bind(Border.BackgroundProperty, bar.GetResourceObservable("PdfBarBrush"));
+        bar.Bind(Border.BorderBrushProperty, bar.GetResourceObservable("PdfDividerBrush"));
 
         var root = new DockPanel();
         // The footer is docked before the scroll viewer is added, so the viewer fills the rest and
         // the buttons stay visible when content exceeds MaxHeight.
-        DockPanel.SetDock(body2, Dock.Bottom);
-        root.Children.Add(body2);
+        DockPanel.SetDock(bar, Dock.Bottom);
+        root.Children.Add(bar);
         // Disabling horizontal scrolling forces values to wrap within the fixed width instead of
         // widening the content.
         root.Children.Add(new ScrollViewer { Content = body, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled });

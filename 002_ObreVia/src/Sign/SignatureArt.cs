@@ -82,7 +82,7 @@ public static class SignatureArt
                 // This is the luminance, weighted 0.299/0.587/0.114 over the B, G, R bytes, with
                 // transparent pixels counted as white paper. A value of 1 is paper and 0 is black
                 // ink.
-                double ink_ness = alpha *
+                double brightness = alpha *
                     (0.299 * data[i + 2] + 0.587 * data[i + 1] + 0.114 * data[i]) / 255.0 +
                     (1 - alpha);
 
@@ -91,7 +91,7 @@ public static class SignatureArt
 
                 // Brightness maps linearly to opacity: 0.30 or darker becomes fully opaque, 0.72
                 // or lighter becomes transparent, and 0.51 gives an alpha of about 127.
-                byte a = (byte)(Math.Clamp((paperLevel - ink_ness) / (paperLevel - inkLevel), 0, 1) * 255);
+                byte a = (byte)(Math.Clamp((paperLevel - brightness) / (paperLevel - inkLevel), 0, 1) * 255);
 
                 data[i + 0] = (byte)inkBlue;
                 data[i + 1] = (byte)inkGreen;

@@ -20,40 +20,40 @@ namespace ObreVia.Viewer;
 public sealed partial class PagesCanvas : Control, IEditorCanvas
 {
     /// <summary>
-    /// Top handles move the MinY edge and Bottom handles the MaxY edge, so the variable named
-    /// bottom holds the edge a Top handle drags; the anchors below follow the same pairing.
+    /// Top handles move the MinY edge and Bottom handles the MaxY edge (in display space MinY is
+    /// the top); the anchors below follow the same pairing.
     /// </summary>
     private static PdfRect Resize(Handle handle, PdfRect rect, PdfPoint delta, bool keepAspect)
     {
         var left = rect.MinX;
         var right = rect.MaxX;
-        var bottom = rect.MinY;
-        var top = rect.MaxY;
+        var top = rect.MinY;
+        var bottom = rect.MaxY;
 
         switch (handle)
         {
             case Handle.TopLeft:
                 left += delta.X;
-                bottom += delta.Y;
+                top += delta.Y;
                 break;
             case Handle.TopRight:
                 right += delta.X;
-                bottom += delta.Y;
+                top += delta.Y;
                 break;
             case Handle.BottomLeft:
                 left += delta.X;
-                top += delta.Y;
+                bottom += delta.Y;
                 break;
             default:
                 right += delta.X;
-                top += delta.Y;
+                bottom += delta.Y;
                 break;
         }
 
         // Min and Max let a handle dragged past the opposite edge flip the box instead of giving a
         // negative size, and each side is at least 6. For example, left 100 dragged to right 90
         // gives x 90, width 10.
-        var resized = new PdfRect(Math.Min(left, right), Math.Min(bottom, top), Math.Max(Math.Abs(right - left), 6), Math.Max(Math.Abs(top - bottom), 6));
+        var resized = new PdfRect(Math.Min(left, right), Math.Min(top, bottom), Math.Max(Math.Abs(right - left), 6), Math.Max(Math.Abs(bottom - top), 6));
 
         if (keepAspect && rect.Width > 0 && rect.Height > 0)
         {

@@ -200,7 +200,7 @@ namespace ObreVia.Viewer
 
             // New text centres its first line on the click; an existing note reopens at its
             // own rect.
-            double leading = 1.149 * pointSize;
+            double leading = TextStamp.LineSpacing * pointSize;
             // New text moves up by half a leading so its first line centres on the click. At 12 pt
             // the leading is 13.788, so the origin rises by 6.894 plus the 2-unit border offset.
             // Both branches shift left by 3.
@@ -324,27 +324,27 @@ namespace ObreVia.Viewer
             double zoom = Scale;
             // The first baseline sits 0.905 × point size below the line top. At 12 pt that is
             // 10.86.
-            double pivot = 0.905 * box.PointSize;
-            double leading = 1.149 * box.PointSize;
+            double baseline = TextStamp.Baseline * box.PointSize;
+            double leading = TextStamp.LineSpacing * box.PointSize;
             string[] text = (box.Text ?? "").Replace("\r\n", "\n").Split('\n');
             // The field's border and padding set the glyphs three view pixels in from its origin.
             double compX = 3 / zoom, compY = 3 / zoom;
             double top = box.Origin.Y + compY - frame.Y;
             double x = box.Origin.X + compX - frame.X;
             var lines = new List<StampContent.Line>();
-            double padded = 0;
+            double widest = 0;
             for (int i = 0; i < text.Length; i++)
             {
                 // A blank line emits nothing but still takes its leading, because the position
                 // uses i. Three lines with an empty middle one place the third at top + 2 ×
                 // leading.
                 if (text[i].Length == 0) continue;
-                lines.Add(new StampContent.Line(text[i], new PdfPoint(x, top + i * leading + pivot)));
-                padded = Math.Max(padded, TextStamp.Width(text[i], box.PointSize));
+                lines.Add(new StampContent.Line(text[i], new PdfPoint(x, top + i * leading + baseline)));
+                widest = Math.Max(widest, TextStamp.Width(text[i], box.PointSize));
             }
             // The box feeds the markup's own rect, not the annotation's appearance, which draws
             // each line where the editor put it.
-            var bounds = new PdfRect(x, top, Math.Max(padded, 1), Math.Max(text.Length, 1) * leading);
+            var bounds = new PdfRect(x, top, Math.Max(widest, 1), Math.Max(text.Length, 1) * leading);
             return (lines, bounds);
         }
 
@@ -358,7 +358,7 @@ namespace ObreVia.Viewer
             // The typed text rides at the same point size and leading the stamp bakes.
             double fontSize = box.PointSize * Scale;
             box.FontSize = fontSize;
-            box.LineHeight = 1.149 * fontSize;
+            box.LineHeight = TextStamp.LineSpacing * fontSize;
             string[] lines = (box.Text ?? "").Replace("\r\n", "\n").Split('\n');
             // Split always yields at least one entry, so Max never sees an empty sequence.
             double typed = lines.Max(line => TextStamp.Width(line, box.PointSize)) * Scale;
@@ -366,7 +366,7 @@ namespace ObreVia.Viewer
             // font-size of width keeps room for the caret past the last glyph, and PageMargin sets
             // the floor.
             box.Width = Math.Max(typed + 6 + fontSize, PageMargin);
-            box.Height = Math.Max(lines.Length, 1) * 1.149 * fontSize + 6;
+            box.Height = Math.Max(lines.Length, 1) * TextStamp.LineSpacing * fontSize + 6;
             box.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         }
 

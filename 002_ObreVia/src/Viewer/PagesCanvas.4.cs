@@ -152,7 +152,7 @@ public sealed partial class PagesCanvas : Control, IEditorCanvas
             var size = Math.Max(block.FontSize * scale, 1);
             Box.FontSize = size;
             // A block of several lines keeps its own line spacing, scaled.
-            Box.LineHeight = block.Lines.Count > 1 ? block.LineSpacing * scale : 1.149 * size;
+            Box.LineHeight = block.Lines.Count > 1 ? block.LineSpacing * scale : EditTextFonts.LineSpacing * size;
             if (_keepsWidth)
             {
                 // For example, wrapWidth 200 at scale 1.5 gives 304.

@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using ObreVia.Document;
 using ObreVia.Engine;
 using ObreVia.MarkupTools;
-using AE = ObreVia.Engine;
 
 namespace ObreVia.Viewer;
 
@@ -354,14 +353,14 @@ public sealed partial class PagesCanvas : Control, IEditorCanvas
                 }
                 break;
 
-            case Drag.Transforming(var page, var annotation, _, _, var original):
-                var d = annotation.Rect;
+            case Drag.Transforming(var page, var annotation, _, _, var moved):
+                var original = annotation.Rect;
                 // A total change of 0.5 or less counts as a click and is not committed. The
-                // original rect goes to MoveSelectedAnnotation.
-                if (Math.Abs(original.MinX - d.MinX) + Math.Abs(original.MinY - d.MinY) +
-                    Math.Abs(original.Width - d.Width) + Math.Abs(original.Height - d.Height) > 0.5)
+                // moved rect goes to MoveSelectedAnnotation.
+                if (Math.Abs(moved.MinX - original.MinX) + Math.Abs(moved.MinY - original.MinY) +
+                    Math.Abs(moved.Width - original.Width) + Math.Abs(moved.Height - original.Height) > 0.5)
                 {
-                    Editor.MoveSelectedAnnotation(original);
+                    Editor.MoveSelectedAnnotation(moved);
                 }
                 break;
 

@@ -60,7 +60,7 @@ public sealed class SearchState : System.ComponentModel.INotifyPropertyChanged {
    public async void Run(string query, bool matchCase) {
       Query = query;
       // A newer query cancels the older one, so two runs never append to the same list.
-      _task?.Cancel();
+      _cancel?.Cancel();
       // A fresh list rather than a cleared one, so a run still finishing with the old list cannot
       // touch the new one's hits.
       Hits = [];
@@ -72,7 +72,7 @@ public sealed class SearchState : System.ComponentModel.INotifyPropertyChanged {
          return;
       }
       var cancel = new CancellationTokenSource();
-      _task = cancel;
+      _cancel = cancel;
       IsSearching = true;
       Changed();
       var document = _editor.Pdf!;
@@ -175,7 +175,7 @@ public sealed class SearchState : System.ComponentModel.INotifyPropertyChanged {
 
    /// <summary>Forgets the search and its hits.</summary>
    public void Clear() {
-      _task?.Cancel();
+      _cancel?.Cancel();
       Query = "";
       Hits = [];
       Current = null;
@@ -191,7 +191,7 @@ public sealed class SearchState : System.ComponentModel.INotifyPropertyChanged {
    }
 
    readonly DocumentEditor _editor;
-   CancellationTokenSource? _task;
+   CancellationTokenSource? _cancel;
 
    void Changed([System.Runtime.CompilerServices.CallerMemberName] string? name = null) {
       _editor.Canvas?.EditorOverlayChanged();
