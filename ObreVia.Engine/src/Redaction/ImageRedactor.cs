@@ -538,7 +538,7 @@ internal sealed class ImageRedactor
         // Formats: 1 gray, 2 BGR, 3 BGRx, 4 BGRA. Anything other than gray is written as RGB.
         var colors = format == 1 ? 1 : 3;
         // Gray, BGR, BGRx, BGRA.
-        var bpp = format switch { 1 => 1, 2 => 3, 3 or FPDFBitmap_BGRA => 4, _ => 0 };
+        var bpp = format switch { 1 => 1, 2 => 3, 3 or 4 => 4, _ => 0 };
         if (bpp == 0)
         {
             return null;

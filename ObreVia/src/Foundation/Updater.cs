@@ -138,9 +138,9 @@ public sealed partial class Updater
                 // day has passed, or when the recorded time lies in the future, so a clock set
                 // back cannot postpone checking indefinitely.
                 var checkDue = !_checkedSinceLaunch
-                             || _record.LastCheck is null
-                             || now - _record.LastCheck >= TimeSpan.FromDays(1)
-                             || now < _record.LastCheck.Value;
+                               || _record.LastCheck is null
+                               || now - _record.LastCheck >= TimeSpan.FromDays(1)
+                               || now < _record.LastCheck.Value;
                 try
                 {
                     if (_options.CheckAutomatically() || InstallsAtOnce)
