@@ -2106,8 +2106,7 @@ public sealed partial class PdfDocument : IDisposable
             for (int i = 0; i < objects; i++)
             {
                 nint obj = Native.FPDFPage_GetObject(page.Handle, i);
-                // 3 is an image object.
-                if (obj == 0 || Native.FPDFPageObj_GetType(obj) != 3)
+                if (obj == 0 || Native.FPDFPageObj_GetType(obj) != Native.FPDF_PAGEOBJ_IMAGE)
                 {
                     continue;
                 }
@@ -2581,7 +2580,6 @@ public sealed partial class PdfDocument : IDisposable
             for (int i = 0; i < objectCount; i++)
             {
                 nint obj = Native.FPDFPage_GetObject(page.Handle, i);
-                // 1 is a text object.
                 if (obj == 0 || Native.FPDFPageObj_GetType(obj) != Native.FPDF_PAGEOBJ_TEXT)
                 {
                     continue;

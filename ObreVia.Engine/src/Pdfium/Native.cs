@@ -35,6 +35,7 @@ internal static unsafe class Native
     public const int FPDF_FORMFIELD_UNKNOWN = 0;
     public const int FLAT_NORMALDISPLAY = 0;
     public const int FPDF_PAGEOBJ_TEXT = 1;
+    public const int FPDF_PAGEOBJ_IMAGE = 3;
 
     /// <summary>Search flags.</summary>
     public const int FPDF_MATCHCASE = 0x01;

@@ -432,8 +432,7 @@ internal sealed class ImageRedactor
                 }
 
                 var imageObject = FPDFPage_GetObject(page.Handle, 0);
-                // 3: an image object.
-                if (FPDFPageObj_GetType(imageObject) != 3)
+                if (FPDFPageObj_GetType(imageObject) != FPDF_PAGEOBJ_IMAGE)
                 {
                     return null;
                 }
